@@ -69,7 +69,7 @@ namespace LanmeRex.Simulation
                     Pilotage.DeciderIA(this, r, dt, vir || Piste.EnVirage(absX + 45), _rnd);
 
                 var a = Allures.Table[r.AllureEffective];
-                if (r.ModeCourse == Mode.Attaque && r.Reserve <= 0) r.ModeCourse = r.Allure <= 1 ? Mode.Allure : Mode.Suivre;
+                if (r.ModeCourse == Mode.Attaque && r.Reserve <= 0) r.ModeCourse = r.Allure <= 1 ? Mode.Retenir : Mode.Allure;
                 bool attaque = r.ModeCourse == Mode.Attaque;
 
                 double tFrais = r.StaminaMax > 0 ? Math.Max(0, r.Stamina) / r.StaminaMax : 0;

@@ -398,7 +398,7 @@ namespace LanmeRex.Simulation
                 coupable.Disqualifie = true;
                 // A very large finishing value ranks the withdrawn horse behind every runner.
                 coupable.Fini = 1e9;
-                coupable.MotifDisqualification = Motif.FautesDepart;
+                coupable.MotifDisqualification = Coureur.MotifDepart;
                 Messages.Add(new MessageDepart
                 {
                     Quoi = Evenement.Elimine,

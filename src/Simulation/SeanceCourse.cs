@@ -312,7 +312,7 @@ namespace LanmeRex.Simulation
             r.RetenirTenu = c.Retenir;
             // Holding back or running at gait 1 or below forces economy mode. Attack takes
             // priority over both.
-            r.ModeCourse = c.Attaque ? Mode.Attaque : (c.Retenir || r.Allure <= 1 ? Mode.Economie : Mode.Normal);
+            r.ModeCourse = c.Attaque ? Mode.Attaque : (c.Retenir || r.Allure <= 1 ? Mode.Retenir : Mode.Allure);
         }
 
         /// <summary>Fait avancer le monde d'un pas fixe.</summary>
