@@ -83,7 +83,7 @@ namespace LanmeRex.Jeu
                 Choix(_colonneDroite, "VIBRATIONS", ref gy, new string[] { "OUI", "NON" }, () => Reglages.Actuels.Vibrations, (int i) => Reglages.Enregistrer(Reglages.Actuels.AvecVibrations(i)));
             }
             TitreDeGroupe(_colonneDroite, "EN LIGNE", ref gy);
-            Choix(_colonneDroite, "CHAT DES RÉUNIONS", ref gy, new string[] { "OUI", "NON" }, () => 0, (int i) => { });
+            Choix(_colonneDroite, "CHAT DES RÉUNIONS", ref gy, new string[] { "OUI", "NON" }, () => Reglages.ChatActif ? 0 : 1, (int i) => Reglages.ChatActif = i == 0);
             Bouton(_colonneDroite, "RÉAFFICHER LES JOUEURS MASQUÉS", new Vector2(0f, gy), false,
                 () => { CloturerReunion(true); ToutAfficher(); }, new Vector2(742f, 62f), 24);
             // This leaves 80 units for the 62-unit button above, so the column height includes it.

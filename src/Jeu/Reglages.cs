@@ -45,7 +45,7 @@ namespace LanmeRex.Jeu
         /// <summary>
         /// This uses -2 instead of -1 because -1 is the valid AUTO value.
         /// </summary>
-        static int _qualite = -2; // -2 = pas encore lu, -1 = AUTO, 0..3 = Low..Ultra
+        static int _qualite = -2; // -2 = pas encore lu, -1 = AUTO, 0..3 = du plus riche au plancher (QualiteAdaptative)
         static int _camera = -1;
         static int _vibrations = -1;
         static int _luminosite = -1;
@@ -249,6 +249,62 @@ namespace LanmeRex.Jeu
         {
             get { if (_vibrations < 0) _vibrations = PlayerPrefs.GetInt(CleVibrations, 1); return _vibrations != 0; }
             set { _vibrations = value ? 1 : 0; PlayerPrefs.SetInt(CleVibrations, _vibrations); PlayerPrefs.Save(); }
+        }
+
+        /// Les réglages tels que l'écran des paramètres les montre, un index par choix
+        /// dans l'ordre de ses boutons ; Enregistrer n'écrit que ce qui a changé.
+        public sealed class Instantane
+        {
+            public float VolumeGeneral, VolumeVoix, VolumeEffets, VolumeMusique;
+            public int ProfilQualite, Luminosite, VueDepart, CommentairesEcrits, AffichageCourse,
+                Assistance, Manchot, TailleCommandes, ImagesParSeconde, Vibrations;
+
+            Instantane Avec(System.Action<Instantane> changement) { var r = (Instantane)MemberwiseClone(); changement(r); return r; }
+            public Instantane AvecVolume(int canal, float v) => Avec(r =>
+            {
+                if (canal == 0) r.VolumeGeneral = v; else if (canal == 1) r.VolumeVoix = v;
+                else if (canal == 2) r.VolumeEffets = v; else r.VolumeMusique = v;
+            });
+            public Instantane AvecProfil(int i) => Avec(r => r.ProfilQualite = i);
+            public Instantane AvecLuminosite(int i) => Avec(r => r.Luminosite = i);
+            public Instantane AvecCameraDepart(int vue) => Avec(r => r.VueDepart = vue);
+            public Instantane AvecCommentaires(int i) => Avec(r => r.CommentairesEcrits = i);
+            public Instantane AvecAffichage(int i) => Avec(r => r.AffichageCourse = i);
+            public Instantane AvecAssistance(int i) => Avec(r => r.Assistance = i);
+            public Instantane AvecManchot(int i) => Avec(r => r.Manchot = i);
+            public Instantane AvecTailleCommandes(int i) => Avec(r => r.TailleCommandes = i);
+            public Instantane AvecImages(int i) => Avec(r => r.ImagesParSeconde = i);
+            public Instantane AvecVibrations(int i) => Avec(r => r.Vibrations = i);
+        }
+
+        // QUALITÉ DE L'IMAGE : AUTO, puis BASSE (le plancher, 3) … MAX (le plus riche, 0).
+        public static Instantane Actuels => new Instantane
+        {
+            VolumeGeneral = VolumeGeneral, VolumeVoix = VolumeVoix, VolumeEffets = VolumeSons, VolumeMusique = VolumeMusique,
+            ProfilQualite = Qualite < 0 ? 0 : QualiteAdaptative.NiveauMax + 1 - Qualite,
+            Luminosite = NiveauLuminosite, VueDepart = CameraDepart,
+            CommentairesEcrits = CommentairesEcrits ? 0 : 1, AffichageCourse = AffichageSimple ? 0 : 1,
+            Assistance = ConduiteAssistee ? 1 : 0, Manchot = Gaucher ? 1 : 0, TailleCommandes = TailleCommandes,
+            ImagesParSeconde = ImagesParSeconde == 60 ? 0 : 1, Vibrations = Vibrations ? 0 : 1,
+        };
+
+        public static void Enregistrer(Instantane r)
+        {
+            Instantane a = Actuels;
+            if (r.VolumeGeneral != a.VolumeGeneral) VolumeGeneral = r.VolumeGeneral;
+            if (r.VolumeVoix != a.VolumeVoix) VolumeVoix = r.VolumeVoix;
+            if (r.VolumeEffets != a.VolumeEffets) VolumeSons = r.VolumeEffets;
+            if (r.VolumeMusique != a.VolumeMusique) VolumeMusique = r.VolumeMusique;
+            if (r.ProfilQualite != a.ProfilQualite) Qualite = r.ProfilQualite == 0 ? -1 : QualiteAdaptative.NiveauMax + 1 - r.ProfilQualite;
+            if (r.Luminosite != a.Luminosite) NiveauLuminosite = r.Luminosite;
+            if (r.VueDepart != a.VueDepart) CameraDepart = r.VueDepart;
+            if (r.CommentairesEcrits != a.CommentairesEcrits) CommentairesEcrits = r.CommentairesEcrits == 0;
+            if (r.AffichageCourse != a.AffichageCourse) AffichageSimple = r.AffichageCourse == 0;
+            if (r.Assistance != a.Assistance) ConduiteAssistee = r.Assistance == 1;
+            if (r.Manchot != a.Manchot) Gaucher = r.Manchot == 1;
+            if (r.TailleCommandes != a.TailleCommandes) TailleCommandes = r.TailleCommandes;
+            if (r.ImagesParSeconde != a.ImagesParSeconde) ImagesParSeconde = r.ImagesParSeconde == 0 ? 60 : 30;
+            if (r.Vibrations != a.Vibrations) Vibrations = r.Vibrations == 0;
         }
 
         // Au lancement : volume général, et images par seconde sur mobile.
