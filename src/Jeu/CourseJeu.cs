@@ -190,6 +190,9 @@ namespace LanmeRex.Jeu
             EnLigne = false;
             Spectateur = false;
             InfoEnLigne = null;
+            Depassements = 0;
+            _placeVue = -1;
+            _departAnnonce = false;
             _reserve = 0;
             _commande = new CommandeDriver();
             // A seed of 0 makes a time-seeded generator. The same generator then draws the session
@@ -300,7 +303,7 @@ namespace LanmeRex.Jeu
                 ? new Depart(LaCourse, info.Volte && hip.Volte, new System.Random(info.Graine)) : null;
             if (LeDepart != null)
                 LeDepart.Messages.Clear();
-            Phase = LeDepart != null ? PhaseCourse.Appel : PhaseCourse.Course;
+            Phase = LeDepart != null ? PhaseCourse.MiseEnPlace : PhaseCourse.Course;
             // Without a start procedure the race is running from the first frame. Otherwise
             // AppliquerInstants sets Lancee from the received phase.
             LaCourse.Lancee = LeDepart == null;
@@ -510,7 +513,7 @@ namespace LanmeRex.Jeu
         void Update()
         {
             QualiteAdaptative.EnCourse = LaCourse != null
-                && (Phase == PhaseCourse.Appel || Phase == PhaseCourse.Course);
+                && (Phase == PhaseCourse.MiseEnPlace || Phase == PhaseCourse.Course);
             Reglages.EnCourse = QualiteAdaptative.EnCourse;
             if (LaCourse == null) return;
             float dt = Time.deltaTime;
@@ -536,7 +539,7 @@ namespace LanmeRex.Jeu
             LireCommandes(dt);
             // During the presentation the simulation does not step. Any key, click or touch ends
             // it early.
-            if (_presentation > 0 && Phase == PhaseCourse.Appel)
+            if (_presentation > 0 && Phase == PhaseCourse.MiseEnPlace)
             {
                 _presentation -= dt;
                 var toucheCommencer = ChampTexte.Saisie ? null : InputSystemKeyboard.current;
@@ -860,7 +863,7 @@ namespace LanmeRex.Jeu
                 ? Math.Max(0, Math.Min(1, (_horloge - prec.Horloge) / (suiv.Horloge - prec.Horloge)))
                 : 1;
             Phase = suiv.Phase;
-            LaCourse.Lancee = Phase != PhaseCourse.Appel && Phase != PhaseCourse.Echauffement;
+            LaCourse.Lancee = Phase != PhaseCourse.MiseEnPlace && Phase != PhaseCourse.Echauffement;
             EchauffementReste = suiv.Echauffement;
             LaCourse.Finie = Phase == PhaseCourse.Arrivee;
             LaCourse.Temps = prec.TempsCourse + (suiv.TempsCourse - prec.TempsCourse) * t;
@@ -908,7 +911,7 @@ namespace LanmeRex.Jeu
         public void SimulerJusquAuLacher(double maxi = 90)
         {
             // The loop counts steps, so maxi is in seconds of simulation: 90 s is 5400 steps.
-            for (double t = 0; t < maxi / Pas && (Phase == PhaseCourse.Appel || Phase == PhaseCourse.Echauffement); t++)
+            for (double t = 0; t < maxi / Pas && (Phase == PhaseCourse.MiseEnPlace || Phase == PhaseCourse.Echauffement); t++)
                 Etape();
             PoserChevaux(0);
         }
@@ -975,7 +978,7 @@ namespace LanmeRex.Jeu
                     double sMondial = LaPiste.S0 + x;
                     ch.Poser(PisteMaillage.Monde(LaPiste, sMondial, lat, 0), PisteMaillage.Orientation(LaPiste, sMondial, lat),
                              phase, c.V, c.Faute > 0, c.ModeCourse == Mode.Attaque, dt,
-                             Phase == PhaseCourse.Appel || Phase == PhaseCourse.Echauffement);
+                             Phase == PhaseCourse.MiseEnPlace || Phase == PhaseCourse.Echauffement);
                     double ecart = c.LatCible - c.Lat;
                     float consigne = c == Joueur && !Spectateur
                         ? (float)_commande.Direction

@@ -105,7 +105,7 @@ namespace LanmeRex.Jeu
             // The tape drops on the first frame the phase is neither EnAttente nor Echauffement,
             // and the _lache flag keeps that latch to a single time. Any later phase counts as
             // started, so a new pre-start phase would have to be added to this test.
-            if (!_lache && _jeu.Phase != PhaseCourse.EnAttente && _jeu.Phase != PhaseCourse.Echauffement)
+            if (!_lache && _jeu.Phase != PhaseCourse.MiseEnPlace && _jeu.Phase != PhaseCourse.Echauffement)
             {
                 _lache = true; // la course est partie : le fil s'ouvre
                 _depuisLacher = 0f;

@@ -36,11 +36,11 @@ namespace LanmeRex.Jeu
             Course c = course.LaCourse;
 
             Panneau(new Rect(24 * k, 24 * k, 360 * k, 140 * k));
-            string place = course.Phase == PhaseCourse.Mise_en_place ? "—"
+            string place = course.Phase == PhaseCourse.MiseEnPlace ? "—"
                          : moi.Disqualifie ? "DAI" : moi.Place + (moi.Place == 1 ? "er" : "e");
             GUI.Label(new Rect(46 * k, 28 * k, 330 * k, 76 * k), place + "  /  " + c.Coureurs.Count, _grand);
             // L'état de la course : « à parcourir » ou « arrivé ».
-            string progres = course.Phase == PhaseCourse.Mise_en_place ? "Mise en place"
+            string progres = course.Phase == PhaseCourse.MiseEnPlace ? "Mise en place"
                            : moi.Fini >= 0 ? "Arrivé"
                            : ((int)System.Math.Max(0, c.Distance - moi.X)) + " m à parcourir";
             GUI.Label(new Rect(46 * k, 104 * k, 330 * k, 40 * k), progres, _texte);
@@ -75,7 +75,7 @@ namespace LanmeRex.Jeu
 
             // ------------------------------------- Mise en ligne et finale
 
-            if (course.Phase == PhaseCourse.Mise_en_place && course.LeDepart != null)
+            if (course.Phase == PhaseCourse.MiseEnPlace && course.LeDepart != null)
                 MiseEnLigne(k, moi);
 
             // The announcement is fully opaque for 3 s, then fades to 0 between 3 s and 4 s.

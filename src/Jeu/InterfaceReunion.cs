@@ -191,7 +191,7 @@ namespace LanmeRex.Jeu
             // index is ahead of this one, it is neither racing nor waiting, and the connection is
             // up.
             bool entre = salon != null && info != null && salon.Etat != EtatReunion.Course
-                && salon.Etat != EtatReunion.Attente && salon.IndexCourse > info.Index && !s.Perdue;
+                && salon.Etat != EtatReunion.Salon && salon.IndexCourse > info.Index && !s.Perdue;
             _panneau.SetActive(entre);
             if (!entre) return;
 

@@ -158,7 +158,7 @@ namespace LanmeRex.Jeu
             Vector3 monde = PisteMaillage.Monde(_jeu.LaPiste, _jeu.LaPiste.S0 + sAffiche, y);
 
             // Départ : la cloche, quand on quitte la première phase
-            if (_phaseAvant == PhaseCourse.Arrivent && _jeu.Phase != PhaseCourse.Arrivent)
+            if (_phaseAvant == PhaseCourse.MiseEnPlace && _jeu.Phase != PhaseCourse.MiseEnPlace)
             {
                 Jouer(cloche, 0.9f);
             }
@@ -437,7 +437,7 @@ namespace LanmeRex.Jeu
         /// </summary>
         private void Reagir(Course c, Coureur moi, float proche, float dt)
         {
-            if (_jeu.Phase == PhaseCourse.Arrivent || _jeu.Phase == PhaseCourse.Echauffement)
+            if (_jeu.Phase == PhaseCourse.MiseEnPlace || _jeu.Phase == PhaseCourse.Echauffement)
             {
                 return;
             }
