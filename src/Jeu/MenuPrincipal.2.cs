@@ -178,7 +178,7 @@ namespace LanmeRex.Jeu
             // La mise à jour est reléguée en petit bouton en haut à gauche,
             // caché tant qu'il n'y a pas de nouvelle version.
             _miseAJour = Bouton(racineAccueil, "NOUVELLE VERSION  ·  TÉLÉCHARGER", new Vector2(40f, -30f), true,
-                () => Application.OpenURL("https://studio.example/#telecharger"), new Vector2(460f, 60f), 22);
+                () => Application.OpenURL(MiseAJour.Page), new Vector2(460f, 60f), 22);
             // Hidden at start. It only shows once a newer version is known.
             _miseAJour.SetActive(false);
 

@@ -28,7 +28,7 @@ namespace LanmeRex.Jeu
                 SessionEnLigne session = SessionEnLigne.Instance;
                 // An empty or blank address field falls back to the default server address.
                 string adresse = string.IsNullOrEmpty((_champAdresse.Valeur ?? "").Trim())
-                    ? "203.0.113.10" : _champAdresse.Valeur.Trim();
+                    ? SessionEnLigne.AdresseInternet : _champAdresse.Valeur.Trim();
                 // A session counts as busy when it is driven automatically, sits in a room, is
                 // connecting or is resuming; a busy session is never replaced here, even if the
                 // address field has changed.

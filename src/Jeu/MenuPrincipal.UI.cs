@@ -358,7 +358,7 @@ namespace LanmeRex.Jeu
             pseudo = (_champPseudo.Valeur ?? "").Trim();
             // A blank address falls back to the built-in server address. The pseudo and address
             // are remembered only when a pseudo is present.
-            adresse = string.IsNullOrEmpty((_champAdresse.Valeur ?? "").Trim()) ? "203.0.113.10" : _champAdresse.Valeur.Trim();
+            adresse = string.IsNullOrEmpty((_champAdresse.Valeur ?? "").Trim()) ? SessionEnLigne.AdresseInternet : _champAdresse.Valeur.Trim();
             if (pseudo.Length == 0)
             {
                 _statutEnLigne.text = "Choisissez d'abord un pseudo : c'est le nom que verront les autres joueurs.";
@@ -512,7 +512,7 @@ namespace LanmeRex.Jeu
                 var sur = Carriere.Cheval(d.cheval);
                 _salonCheval.text = armesEgales ? "Le même cheval pour tous" : Carriere.NomDuCheval(d.cheval);
                 _salonChevalProfil.text = armesEgales ? "Armes égales : tout le monde court sur le même cheval, seule la conduite compte."
-                    : (d.cheval == 255 ? "Tiré au sort  ·  niveau " + Ecurie.Niveau(sur) + " / 100" : sur.Profil) + "\nì son meilleur sur " + Metres(sur.DistancePreferee);
+                    : (d.cheval == 255 ? "Tiré au sort  ·  niveau " + Ecurie.Niveau(sur) + " / 100" : sur.Profil) + "\nÀ son meilleur sur " + Metres(sur.DistancePreferee);
             }
             // Le cheval et la tenue ne se changent plus une fois la course lancée ou terminée.
             bool peutChanger = tire == null && salon != null && !armesEgales && salon.Etat != EtatReunion.Course && salon.Etat != EtatReunion.Terminee;

@@ -150,7 +150,7 @@ namespace LanmeRex.Jeu
             Text sTitre = Texte(((Component)panneauServeur).transform, "SERVEUR", 36, FontStyle.Bold, TextAnchor.UpperLeft, Or);
             sTitre.font = Polices.Titre;
             Placer(sTitre.rectTransform, new Vector2(0f, 1f), new Vector2(36f, -24f), new Vector2(400f, 48f));
-            _champAdresse = Champ(((Component)panneauServeur).transform, new Vector2(36f, -88f), new Vector2(688f, 60f), SessionEnLigne.AdresseMemorisee, "203.0.113.10", 64, false);
+            _champAdresse = Champ(((Component)panneauServeur).transform, new Vector2(36f, -88f), new Vector2(688f, 60f), SessionEnLigne.AdresseMemorisee, SessionEnLigne.AdresseInternet, 64, false);
             Text sNote = Texte(((Component)panneauServeur).transform, "Laissez vide pour le serveur Paddock Kings. « localhost » : la partie se joue sur cet appareil.", 19, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             sNote.horizontalOverflow = HorizontalWrapMode.Wrap;
             Placer(sNote.rectTransform, new Vector2(0f, 1f), new Vector2(36f, -162f), new Vector2(470f, 70f));

@@ -40,7 +40,7 @@ namespace LanmeRex.Jeu
             if (Array.IndexOf(args, "-portrait")  >= 0) Ecran.Force = true;
             if (Array.IndexOf(args, "-paysage")   >= 0) Ecran.Force = false;
             // La zone sûre d'un iPhone est imposée à la session, selon l'orientation choisie.
-            if (Array.IndexOf(args, "-encoche")   >= 0) ZoneSure.ImposerCelleDunIPhone(Ecran.Force != false);
+            if (Array.IndexOf(args, "-encoche")   >= 0) ZoneSure.ImposerCelleDunIPhone(Ecran.Portrait);
 
             var go = new GameObject("Contrôle des interfaces");
             // The object must survive the switch to the "Course" scene, otherwise the check would
