@@ -121,6 +121,26 @@ namespace LanmeRex.Jeu
             DisposerParametres(Ecran.Portrait);
         }
 
+        private void OuvrirCredits() => _carteCredits.gameObject.SetActive(true);
+
+        private void FermerCredits() => _carteCredits.gameObject.SetActive(false);
+
+        private void RetourOptions()
+        {
+            FermerCredits();
+            Afficher(_accueil);
+        }
+
+        /// <summary>Les joueurs masqués reparaissent : la liste de ce poste se vide.</summary>
+        private void ToutAfficher() => Reglages.ToutReafficher();
+
+        /// <summary>La réunion en cours reprend les masques du poste : son chat se redessine.</summary>
+        private void CloturerReunion(bool masques)
+        {
+            SessionEnLigne s = SessionEnLigne.Instance;
+            if (masques && s != null) s.AppliquerMasques();
+        }
+
         /// <summary>
         /// Columns are anchored and pivoted at the top-left, so their children stack downward from
         /// y 0. They are 1000 wide on touch screens, where one column fills the tab area, and 742
