@@ -214,7 +214,7 @@ namespace LanmeRex.Jeu
                      (n) => ChangerTenue((x) => { x.Casaque2 = n; return x; }));
             // The button label is filled in later by RemplirDriver, hence the empty text here.
             _texteMotifCasaque = Bouton(cl, "", new Vector2(110f, Ecran.Tactile ? -736f : -646f), false,
-                     () => ChangerTenue((x) => { x.MotifCasaque = MotifSuivant(x.MotifCasaque, 11, true); return x; }),
+                     () => ChangerTenue((x) => { x.MotifCasaque = MotifSuivant(x.MotifCasaque, MotifsTenue.NomsCasaque.Length, true); return x; }),
                      new Vector2(460f, 48f), 24).GetComponentInChildren<Text>();
 
             Etiquette(cl, Ecran.Tactile ? "TOQUE" : "TOQUE : COULEUR, SECONDE COULEUR, MOTIF", Ecran.Tactile ? -830f : -700f);
@@ -222,7 +222,7 @@ namespace LanmeRex.Jeu
             Couleurs(cl, Ecran.Tactile ? -986f : -840f, null, () => TenueChoisie.Toque2,
                      (n) => ChangerTenue((x) => { x.Toque2 = n; return x; }));
             _texteMotifToque = Bouton(cl, "", new Vector2(110f, Ecran.Tactile ? -1092f : -946f), false,
-                     () => ChangerTenue((x) => { x.MotifToque = MotifSuivant(x.MotifToque, 6, false); return x; }),
+                     () => ChangerTenue((x) => { x.MotifToque = MotifSuivant(x.MotifToque, MotifsTenue.NomsToque.Length, false); return x; }),
                      new Vector2(460f, 48f), 24).GetComponentInChildren<Text>();
 
             Bouton(cl, "ÉQUIPEMENT  ›", new Vector2(390f, Ecran.Tactile ? -1190f : -1006f), false,
@@ -389,9 +389,9 @@ namespace LanmeRex.Jeu
             // article the result falls back to 0.
             for (int i = 0; i < nombre; i++)
             {
-                // Wraps modulo nombre, so motif 0 is always reachable; with nombre 11, motif 10
-                // steps to 0, and 0 has no article for either part, so the loop normally stops
-                // there at the latest.
+                // Wraps modulo nombre, so motif 0 is always reachable; the last motif steps to 0,
+                // and 0 has no article for either part, so the loop normally stops there at the
+                // latest.
                 motif = (motif + 1) % nombre;
                 string article = ArticleMotif(motif, casaque);
                 // An empty article means the motif is free to wear; anything else must already be
