@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using LanmeRex.Data;
 using LanmeRex.Simulation;
 
 namespace LanmeRex.Jeu

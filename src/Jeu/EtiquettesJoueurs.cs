@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using LanmeRex.Data;
 using LanmeRex.Reseau;
 using LanmeRex.Simulation;
 using UnityEngine;

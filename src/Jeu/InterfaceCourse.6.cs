@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LanmeRex.Simulation;
-using LanmeRex.Theme;
-using LanmeRex.Visuels;
 using UnityEngine;
 using UnityEngine.UI;
 
