@@ -330,8 +330,6 @@ namespace LanmeRex.Jeu
                 _reactions[i].rt.anchoredPosition = new Vector2(0, -((_reactions.Count - 1 - i) * 60));
         }
 
-        readonly List<Reaction> _reactions = new List<Reaction>();
-
         void AjouterReaction(LigneEmoji e)
         {
             var bulle = Boite(_emojiReactions, "Réaction", Fond);
