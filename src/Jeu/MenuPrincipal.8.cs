@@ -83,7 +83,7 @@ namespace LanmeRex.Jeu
                 Choix(_colonneDroite, "VIBRATIONS", ref gy, new string[] { "OUI", "NON" }, () => Reglages.Actuels.Vibrations, (int i) => Reglages.Enregistrer(Reglages.Actuels.AvecVibrations(i)));
             }
             TitreDeGroupe(_colonneDroite, "EN LIGNE", ref gy);
-            Choix(_colonneDroite, "CHAT DES RÉUNIONS", ref gy, new string[] { "OUI", "NON" }, () => 0, (int i) => { });
+            Choix(_colonneDroite, "CHAT DES RÉUNIONS", ref gy, new string[] { "OUI", "NON" }, () => Reglages.ChatActif ? 0 : 1, (int i) => Reglages.ChatActif = i == 0);
             Bouton(_colonneDroite, "RÉAFFICHER LES JOUEURS MASQUÉS", new Vector2(0f, gy), false,
                 () => { CloturerReunion(true); ToutAfficher(); }, new Vector2(742f, 62f), 24);
             // This leaves 80 units for the 62-unit button above, so the column height includes it.
@@ -119,6 +119,26 @@ namespace LanmeRex.Jeu
             // layout.
             ConstruireOngletsParametres(p);
             DisposerParametres(Ecran.Portrait);
+        }
+
+        private void OuvrirCredits() => _carteCredits.gameObject.SetActive(true);
+
+        private void FermerCredits() => _carteCredits.gameObject.SetActive(false);
+
+        private void RetourOptions()
+        {
+            FermerCredits();
+            Afficher(_accueil);
+        }
+
+        /// <summary>Les joueurs masqués reparaissent : la liste de ce poste se vide.</summary>
+        private void ToutAfficher() => Reglages.ToutReafficher();
+
+        /// <summary>La réunion en cours reprend les masques du poste : son chat se redessine.</summary>
+        private void CloturerReunion(bool masques)
+        {
+            SessionEnLigne s = SessionEnLigne.Instance;
+            if (masques && s != null) s.AppliquerMasques();
         }
 
         /// <summary>
