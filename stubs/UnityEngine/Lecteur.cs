@@ -299,7 +299,7 @@ namespace UnityEngine
             _comportements.Insert(i, b);
         }
 
-        internal static void Desinscrire(Behaviour b) => _comportements.Remove(b);
+        internal static void Desinscrire(Behaviour b) => Object.Retirer(_comportements, b);
 
         static readonly Dictionary<(Type, string), MethodInfo> _methodes = new Dictionary<(Type, string), MethodInfo>();
 

@@ -44,6 +44,13 @@ namespace UnityEngine
             if (!Nul(o)) o.Detruire();
         }
 
+        /// <summary>Retire l'objet même de la liste : Remove, par Equals, confondrait deux objets détruits.</summary>
+        internal static void Retirer<T>(List<T> liste, T objet) where T : class
+        {
+            int i = liste.FindIndex(o => ReferenceEquals(o, objet));
+            if (i >= 0) liste.RemoveAt(i);
+        }
+
         /// <summary>Défait l'objet : les composants reçoivent OnDisable puis OnDestroy.</summary>
         internal virtual void Detruire() => _detruit = true;
 
@@ -227,7 +234,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Ajoute le composant, et d'abord ceux que [RequireComponent] exige ; Awake et OnEnable passent aussitôt.</summary>
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type requis in r.Types)
@@ -288,10 +295,11 @@ namespace UnityEngine
                 Parcourir(enfant.gameObject, inactifs, trouves);
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        /// <summary>Sur cet objet ou un parent, parmi les objets actifs.</summary>
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t._parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
+                if (t.gameObject.activeInHierarchy)
                     foreach (Component c in t.gameObject._composants)
                         if (c is T trouve) return trouve;
             return default;
@@ -312,8 +320,8 @@ namespace UnityEngine
         {
             foreach (Transform enfant in go.transform._enfants) Marquer(enfant.gameObject);
             foreach (Component c in go._composants) c._detruit = true;
+            Retirer(Lecteur._objets, go);
             go._detruit = true;
-            Lecteur._objets.Remove(go);
         }
     }
 
@@ -335,7 +343,7 @@ namespace UnityEngine
         public T GetComponent<T>() => _objet.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _objet.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _objet.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => _objet.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => _objet.GetComponentInParent<T>();
 
         internal override void Detruire()
         {
@@ -345,7 +353,7 @@ namespace UnityEngine
                 Lecteur.Eteindre(b);
                 b.Achever();
             }
-            _objet._composants.Remove(this);
+            Retirer(_objet._composants, this);
             _detruit = true;
         }
     }

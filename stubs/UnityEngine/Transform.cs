@@ -69,8 +69,6 @@ namespace UnityEngine
             rotation = q * rotation;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         /// <summary>Change de parent ; worldPositionStays garde la position, la rotation et l'échelle mondiales.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
