@@ -1,5 +1,11 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using LanmeRex.Simulation;
 
 namespace LanmeRex.Reseau
 {
@@ -513,5 +519,662 @@ namespace LanmeRex.Reseau
             }
             return inst;
         }
+    }
+
+    /// <summary>
+    /// Le serveur de réunion : il accueille les joueurs (le jeu en TCP, le navigateur en
+    /// WebSocket), tient les salons et fait courir leurs courses en temps réel, au pas fixe de la
+    /// séance. Il tourne seul sur ses fils : l'un accepte les connexions, l'autre joue. Les salons,
+    /// les classements et les records ne sont touchés que par ce dernier, et vivent autant que
+    /// le serveur.
+    /// </summary>
+    public sealed class ServeurReunion : IDisposable
+    {
+        /// <summary>Le journal du serveur : connexions, réunions, résultats, signalements.</summary>
+        public Action<string> Journal { get; set; }
+
+        /// <summary>Distance imposée à toutes les courses, en mètres ; 0 = celle du programme.</summary>
+        public double DistanceImposee { get; set; }
+
+        /// <summary>Secondes entre l'arrivée et le classement : les derniers passent le poteau,
+        /// le podium se fait (sa cérémonie dure jusqu'à 9,5 s après l'arrivée).</summary>
+        public double AttenteApresArrivee { get; set; } = 12;
+
+        /// <summary>Compte à rebours entre deux courses, et avant le départ d'une partie classée.</summary>
+        public double AttenteEntreCourses { get; set; } = 60;
+
+        /// <summary>Un instant de course part tous les six pas : dix par seconde.</summary>
+        private const int PasParEtat = 6;
+        /// <summary>Une réunion sans personne attend autant que la reprise du client (120 s) avant de fermer.</summary>
+        private const double DureeSalleVide = 120;
+        /// <summary>Les caractères d'un code de réunion : ni I, ni O, ni 0, ni 1, qu'on confond.</summary>
+        private const string Lettres = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        /// <summary>Un cheval tiré au sort par le serveur court sous ce numéro, avec son numéro du catalogue.</summary>
+        private const int ChevalDuCatalogue = 254;
+
+        /// <summary>Un joueur connecté, tel que son Bonjour l'a présenté.</summary>
+        private sealed class Joueur
+        {
+            public Liaison Liaison;
+            public int Id;
+            public string Pseudo = "";
+            public string NomCheval = "";
+            public int Casaque, Toque, Cheval, GraineTirage, Tenue;
+            public Salle Salle;
+            /// <summary>Heure de fermeture, le temps qu'une dernière erreur parte ; 0 = aucune.</summary>
+            public double FermerA;
+        }
+
+        /// <summary>Une réunion : son salon tel que les clients le lisent, son programme, sa course.</summary>
+        private sealed class Salle
+        {
+            public InfoSalon Info;
+            public CourseProgramme[] Programme;
+            public readonly List<Joueur> Membres = new List<Joueur>();
+            /// <summary>Le cheval du catalogue tiré pour chaque engagé d'une partie classée.</summary>
+            public readonly Dictionary<Engage, int> Tires = new Dictionary<Engage, int>();
+            /// <summary>Le nombre de courses courues par chaque engagé, pour le classement général.</summary>
+            public readonly Dictionary<Engage, int> Courues = new Dictionary<Engage, int>();
+            /// <summary>Le coureur de chaque engagé dans la course en cours : il reste le sien s'il part et revient.</summary>
+            public readonly Dictionary<Engage, Coureur> Coureurs = new Dictionary<Engage, Coureur>();
+            public SeanceCourse Seance;
+            public int Graine;
+            public int Terrain;
+            public int Pas;
+            /// <summary>Secondes écoulées depuis l'arrivée ; négatif tant que la course court.</summary>
+            public double Apres = -1;
+            public double Vide;
+        }
+
+        private readonly ConcurrentQueue<Joueur> _arrivants = new ConcurrentQueue<Joueur>();
+        private readonly List<Joueur> _joueurs = new List<Joueur>();
+        private readonly List<Salle> _salles = new List<Salle>();
+        private readonly Dictionary<string, LigneClassementGeneral> _general = new Dictionary<string, LigneClassementGeneral>();
+        private readonly Dictionary<string, LigneClassementJoueur> _classes = new Dictionary<string, LigneClassementJoueur>();
+        private readonly List<LigneRecord> _records = new List<LigneRecord>();
+        private readonly Random _rnd = new Random();
+        private TcpListener _ecoute;
+        private Thread _boucle;
+        private volatile bool _arret;
+        private int _dernierId;
+        private double _maintenant;
+
+        /// <summary>
+        /// Ouvre le port et lance le serveur. <paramref name="ouvert"/> faux : seul cet appareil
+        /// peut s'y joindre. Un port qui ne s'ouvre pas lève l'exception avant que rien ne tourne.
+        /// </summary>
+        public void Demarrer(int port, bool ouvert)
+        {
+            _ecoute = ouvert ? TcpListener.Create(port) : new TcpListener(IPAddress.Loopback, port);
+            _ecoute.Start();
+            new Thread(Accepter) { IsBackground = true, Name = "Serveur : accueil" }.Start();
+            _boucle = new Thread(Boucle) { IsBackground = true, Name = "Serveur : jeu" };
+            _boucle.Start();
+            Noter("à l'écoute sur le port " + port + (ouvert ? "" : ", réservé à cet appareil"));
+        }
+
+        public void Dispose()
+        {
+            if (_arret) return;
+            _arret = true;
+            try { _ecoute?.Stop(); } catch (Exception) { }
+            // La boucle de jeu ferme elle-même les liaisons en sortant.
+            if (_boucle != null && _boucle != Thread.CurrentThread) _boucle.Join(2000);
+        }
+
+        private void Noter(string texte) => Journal?.Invoke(texte);
+
+        // ------------------------------------------------------------------ accueil ---------
+
+        private void Accepter()
+        {
+            while (!_arret)
+            {
+                TcpClient tcp;
+                try { tcp = _ecoute.AcceptTcpClient(); }
+                catch (Exception) { if (_arret) return; continue; }
+                // La poignée de main d'un navigateur peut traîner : elle se fait à part.
+                ThreadPool.QueueUserWorkItem(_ => Ouvrir(tcp));
+            }
+        }
+
+        private void Ouvrir(TcpClient tcp)
+        {
+            try
+            {
+                string adresse = ((IPEndPoint)tcp.Client.RemoteEndPoint).Address.ToString();
+                Stream flux = null;
+                // Un navigateur commence par « GET » ; le jeu, par la longueur de son Bonjour.
+                tcp.ReceiveTimeout = 10000;
+                byte[] debut = new byte[3];
+                if (tcp.Client.Receive(debut, SocketFlags.Peek) == 3 && debut[0] == 'G' && debut[1] == 'E' && debut[2] == 'T')
+                {
+                    flux = FluxWebSocket.Accepter(tcp, Protocole.TailleMaxDuJoueur, ref adresse);
+                    if (flux == null) { tcp.Close(); return; }
+                }
+                tcp.ReceiveTimeout = 0;
+                Liaison liaison = new Liaison(tcp, flux) { Adresse = adresse, TailleMaxRecue = Protocole.TailleMaxDuJoueur };
+                liaison.Demarrer();
+                _arrivants.Enqueue(new Joueur { Liaison = liaison });
+                if (_arret) liaison.Fermer();
+            }
+            catch (Exception) { tcp.Close(); }
+        }
+
+        // ------------------------------------------------------------- boucle de jeu ---------
+
+        private void Boucle()
+        {
+            System.Diagnostics.Stopwatch montre = System.Diagnostics.Stopwatch.StartNew();
+            double fait = 0;
+            while (!_arret)
+            {
+                try
+                {
+                    _maintenant = montre.Elapsed.TotalSeconds;
+                    while (_arrivants.TryDequeue(out Joueur j)) _joueurs.Add(j);
+                    Lire();
+                    // Au pas fixe de la séance, en temps réel ; un retard de plus d'un quart de
+                    // seconde n'est pas rattrapé.
+                    fait = Math.Max(fait, _maintenant - 0.25);
+                    for (; fait + SeanceCourse.Pas <= _maintenant; fait += SeanceCourse.Pas)
+                        foreach (Salle s in _salles.ToArray()) Avancer(s);
+                }
+                catch (Exception e) { Noter("erreur : " + e); }
+                Thread.Sleep(4);
+            }
+            foreach (Joueur j in _joueurs) j.Liaison.Fermer();
+            while (_arrivants.TryDequeue(out Joueur j)) j.Liaison.Fermer();
+        }
+
+        private void Lire()
+        {
+            for (int i = _joueurs.Count - 1; i >= 0; i--)
+            {
+                Joueur j = _joueurs[i];
+                while (j.Liaison.Recus.TryDequeue(out Message m))
+                {
+                    try { Traiter(j, m); }
+                    catch (Exception e) { Noter("message " + m.Type + " refusé de " + j.Liaison.Adresse + " : " + e.Message); j.Liaison.Fermer(); }
+                }
+                if (j.FermerA > 0 && _maintenant >= j.FermerA) j.Liaison.Fermer();
+                if (!j.Liaison.Fermee) continue;
+                _joueurs.RemoveAt(i);
+                Sortir(j);
+                if (j.Id > 0) Noter(j.Pseudo + " déconnecté");
+            }
+        }
+
+        private void Traiter(Joueur j, Message m)
+        {
+            BinaryReader l = m.Lecteur();
+            // Rien n'est écouté avant le Bonjour.
+            if (j.Id == 0)
+            {
+                if (m.Type == TypeMessage.Bonjour && j.FermerA == 0) Saluer(j, l);
+                return;
+            }
+            Salle s = j.Salle;
+            Engage e = s?.Info.Trouver(j.Id);
+            switch (m.Type)
+            {
+                case TypeMessage.Creer:
+                    int nombre = l.ReadByte();
+                    bool nocturne = l.ReadBoolean(), privee = l.ReadBoolean(), armesEgales = l.ReadBoolean(), echauffement = l.ReadBoolean();
+                    Entrer(j, NouvelleSalle(j, nombre, nocturne, privee, armesEgales, echauffement, false), true);
+                    break;
+                case TypeMessage.Rejoindre: Rejoindre(j, l.ReadString(), true); break;
+                case TypeMessage.Regarder: Rejoindre(j, l.ReadString(), false); break;
+                case TypeMessage.Classee:
+                    // La partie classée du moment, tant que son départ n'est pas donné ; sinon une nouvelle.
+                    Entrer(j, _salles.Find(x => x.Info.Classee && x.Info.Etat == EtatReunion.Salon && Connectes(x) < Protocole.JoueursMax)
+                              ?? NouvelleSalle(j, 1, false, false, false, false, true), true);
+                    break;
+                case TypeMessage.Pret:
+                    bool pret = l.ReadBoolean();
+                    if (e == null || s.Info.Etat == EtatReunion.Course || s.Info.Etat == EtatReunion.Terminee) break;
+                    e.Pret = pret;
+                    EnvoyerSalon(s);
+                    break;
+                case TypeMessage.Lancer:
+                    if (s != null && s.Info.HoteId == j.Id && s.Info.Etat == EtatReunion.Salon && !s.Info.Classee) Partir(s);
+                    break;
+                case TypeMessage.Cheval:
+                    j.NomCheval = l.ReadString(); j.Cheval = l.ReadByte(); j.GraineTirage = l.ReadInt32();
+                    j.Casaque = l.ReadByte(); j.Toque = l.ReadByte(); j.Tenue = l.ReadInt32();
+                    // Le cheval et la tenue ne changent plus une fois la course lancée ; le cheval,
+                    // ni en armes égales ni quand le serveur l'a tiré.
+                    if (e == null || s.Info.Etat == EtatReunion.Course || s.Info.Etat == EtatReunion.Terminee) break;
+                    Habiller(e, j, !s.Info.ArmesEgales && !s.Tires.ContainsKey(e));
+                    EnvoyerSalon(s);
+                    break;
+                case TypeMessage.Ferrure:
+                    int ferrure = Math.Min(3, (int)l.ReadByte());
+                    if (e == null) break;
+                    e.Ferrure = ferrure;
+                    EnvoyerTirage(s);
+                    break;
+                case TypeMessage.Commande:
+                    CommandeDriver c = Protocole.LireCommande(l);
+                    if (s?.Seance != null) s.Seance.Commander(s.Seance.CoureurDe(j.Id), c);
+                    break;
+                case TypeMessage.Quitter: j.Liaison.Fermer(); break;
+                case TypeMessage.Listes: EnvoyerListes(j); break;
+                case TypeMessage.Chat:
+                    string texte = l.ReadString().Trim();
+                    if (s == null || texte.Length == 0) break;
+                    texte = FiltreChat.Filtrer(texte);
+                    Diffuser(s, Protocole.Emballer(TypeMessage.ChatRecu, w => { w.Write(j.Pseudo); w.Write(texte); w.Write(e == null); }));
+                    break;
+                case TypeMessage.Emoji:
+                    byte emoji = l.ReadByte();
+                    if (s != null)
+                        Diffuser(s, Protocole.Emballer(TypeMessage.EmojiRecu, w => { w.Write(j.Id); w.Write(j.Pseudo); w.Write(emoji); w.Write(e == null); }));
+                    break;
+                case TypeMessage.Signaler:
+                    Noter("signalement : « " + l.ReadString() + " », par " + j.Pseudo + " (" + j.Liaison.Adresse + ")"
+                          + (s != null ? " dans la réunion " + s.Info.Code : ""));
+                    break;
+            }
+        }
+
+        private void Saluer(Joueur j, BinaryReader l)
+        {
+            string pseudo = l.ReadString();
+            int version = l.ReadInt32();
+            if (version != Protocole.Version)
+            {
+                Erreur(j, "Version du jeu différente de celle du serveur (" + version + " au lieu de " + Protocole.Version + ") : mettez le jeu à jour.");
+                j.FermerA = _maintenant + 0.5;
+                return;
+            }
+            j.NomCheval = l.ReadString();
+            j.Casaque = l.ReadByte(); j.Toque = l.ReadByte(); j.Cheval = l.ReadByte();
+            j.GraineTirage = l.ReadInt32(); j.Tenue = l.ReadInt32();
+            j.Id = ++_dernierId;
+            j.Pseudo = Protocole.Pseudo(pseudo, j.Id);
+            Envoyer(j, TypeMessage.Bienvenue, w => w.Write(j.Id));
+            Noter(j.Pseudo + " connecté (joueur n° " + j.Id + ", " + j.Liaison.Adresse + ")");
+        }
+
+        // ------------------------------------------------------------------ salons ---------
+
+        private Salle NouvelleSalle(Joueur hote, int nombre, bool nocturne, bool privee, bool armesEgales, bool echauffement, bool classee)
+        {
+            string code;
+            do
+            {
+                char[] c = new char[5];
+                for (int i = 0; i < c.Length; i++) c[i] = Lettres[_rnd.Next(Lettres.Length)];
+                code = new string(c);
+            } while (_salles.Exists(x => x.Info.Code == code));
+            CourseProgramme[] programme = Reunion.Programme(nombre);
+            Salle s = new Salle { Programme = programme, Terrain = Ferrures.TirerTerrain(_rnd) };
+            s.Info = new InfoSalon
+            {
+                Code = code, HoteId = hote.Id, Etat = EtatReunion.Salon, NombreCourses = programme.Length,
+                NomCourse = programme[0].Nom, Nocturne = nocturne, Privee = privee, ArmesEgales = armesEgales,
+                Echauffement = echauffement, Classee = classee,
+                // Une partie classée part d'elle-même au bout de son compte à rebours.
+                Compte = classee ? (float)AttenteEntreCourses : -1f,
+            };
+            _salles.Add(s);
+            Noter("réunion " + code + (classee ? " classée" : "") + " ouverte par " + hote.Pseudo + " : " + programme.Length + " course(s)"
+                  + (privee ? ", privée" : "") + (nocturne ? ", de nuit" : "") + (armesEgales ? ", armes égales" : ""));
+            return s;
+        }
+
+        /// <summary>Les réunions que tout le monde voit et que « * » peut rejoindre.</summary>
+        private static bool Publique(Salle s) => !s.Info.Privee && !s.Info.Classee;
+
+        private static int Connectes(Salle s) => s.Info.Engages.FindAll(e => e.Connecte).Count;
+
+        private void Rejoindre(Joueur j, string code, bool assis)
+        {
+            code = (code ?? "").Trim().ToUpperInvariant();
+            Salle s = code == "*"
+                ? _salles.Find(x => Publique(x) && x.Info.Etat == EtatReunion.Salon && Connectes(x) < Protocole.JoueursMax)
+                : _salles.Find(x => x.Info.Code == code);
+            if (s == null)
+                Erreur(j, code == "*" ? "Aucune réunion ouverte pour le moment : créez la vôtre." : "Aucune réunion ne porte le code " + code + ".");
+            else if (assis && s.Info.Etat == EtatReunion.Terminee)
+                Erreur(j, "La réunion " + code + " est terminée.");
+            else if (assis && s.Info.Engages.Find(x => x.Pseudo == j.Pseudo) == null && Connectes(s) >= Protocole.JoueursMax)
+                Erreur(j, "La réunion " + code + " est complète : " + Protocole.JoueursMax + " joueurs au plus.");
+            else
+                Entrer(j, s, assis);
+        }
+
+        /// <summary>
+        /// Fait entrer un joueur dans une réunion, à une place ou en spectateur. Un pseudo déjà
+        /// engagé reprend sa place (points, cheval tiré, coureur) sous son nouveau numéro : c'est
+        /// la reprise du client après une coupure.
+        /// </summary>
+        private void Entrer(Joueur j, Salle s, bool assis)
+        {
+            if (j.Salle != s) { Sortir(j); j.Salle = s; s.Membres.Add(j); }
+            Engage e = assis ? s.Info.Engages.Find(x => x.Pseudo == j.Pseudo) : null;
+            if (e != null && e.Id != j.Id)
+            {
+                Joueur ancien = s.Membres.Find(x => x.Id == e.Id);
+                if (ancien != null) { s.Membres.Remove(ancien); ancien.Salle = null; ancien.Liaison.Fermer(); }
+                if (s.Info.HoteId == e.Id) s.Info.HoteId = j.Id;
+                s.Seance?.Reprendre(e.Id, j.Id);
+                e.Id = j.Id;
+                Noter(j.Pseudo + " reprend sa place dans " + s.Info.Code);
+            }
+            else if (e == null && assis)
+            {
+                e = new Engage { Id = j.Id, Pseudo = j.Pseudo };
+                Habiller(e, j, true);
+                if (s.Info.Classee)
+                {
+                    int numero = _rnd.Next(Catalogue.Taille);
+                    s.Tires[e] = numero;
+                    e.NomCheval = Catalogue.Cheval(numero).Nom;
+                }
+                s.Info.Engages.Add(e);
+                Noter(j.Pseudo + " engagé dans " + s.Info.Code);
+            }
+            else if (!assis) Noter(j.Pseudo + " regarde " + s.Info.Code);
+            if (e != null) e.Connecte = true;
+            EnvoyerTirage(s);
+            EnvoyerSalon(s);
+            if (s.Seance != null) Envoyer(j, TypeMessage.DebutCourse, Decrire(s).Ecrire);
+        }
+
+        private static void Habiller(Engage e, Joueur j, bool cheval)
+        {
+            e.Casaque = j.Casaque; e.Toque = j.Toque; e.Tenue = j.Tenue;
+            if (cheval) { e.NomCheval = j.NomCheval; e.Cheval = j.Cheval; e.GraineTirage = j.GraineTirage; }
+        }
+
+        /// <summary>
+        /// Le joueur quitte sa réunion. Avant la première course, il n'y laisse rien ; ensuite il
+        /// reste au classement, « parti », et son coureur finit la course sans lui.
+        /// </summary>
+        private void Sortir(Joueur j)
+        {
+            Salle s = j.Salle;
+            if (s == null) return;
+            j.Salle = null;
+            s.Membres.Remove(j);
+            Engage e = s.Info.Trouver(j.Id);
+            if (e != null)
+            {
+                if (s.Info.Etat == EtatReunion.Salon) { s.Info.Engages.Remove(e); s.Tires.Remove(e); }
+                else { e.Connecte = false; e.Pret = false; s.Seance?.Abandonner(e.Id); }
+                // L'hôte parti, le premier engagé encore là prend la main.
+                Engage suivant = s.Info.HoteId == e.Id ? s.Info.Engages.Find(x => x.Connecte) : null;
+                if (suivant != null) s.Info.HoteId = suivant.Id;
+                Noter(j.Pseudo + " quitte " + s.Info.Code);
+            }
+            EnvoyerTirage(s);
+            EnvoyerSalon(s);
+        }
+
+        /// <summary>Un pas de la réunion : sa course, ou son compte à rebours.</summary>
+        private void Avancer(Salle s)
+        {
+            InfoSalon i = s.Info;
+            s.Vide = s.Membres.Count > 0 ? 0 : s.Vide + SeanceCourse.Pas;
+            if (s.Vide > DureeSalleVide)
+            {
+                _salles.Remove(s);
+                Noter("réunion " + i.Code + " fermée : plus personne");
+                return;
+            }
+            if (i.Etat == EtatReunion.Course) { Courir(s); return; }
+            if (i.Compte < 0) return;
+            int avant = (int)Math.Ceiling(i.Compte);
+            i.Compte = Math.Max(0f, i.Compte - (float)SeanceCourse.Pas);
+            // Entre deux courses, le départ se donne dès que tous les joueurs présents sont prêts.
+            bool prets = i.Etat == EtatReunion.EntreCourses && Connectes(s) > 0 && i.Engages.TrueForAll(e => !e.Connecte || e.Pret);
+            if (i.Compte <= 0 || prets) Partir(s);
+            // Le client ne décompte pas lui-même : le salon repart à chaque seconde.
+            else if ((int)Math.Ceiling(i.Compte) != avant) EnvoyerSalon(s);
+        }
+
+        // ----------------------------------------------------------------- courses ---------
+
+        private void Partir(Salle s)
+        {
+            InfoSalon i = s.Info;
+            CourseProgramme p = s.Programme[i.IndexCourse];
+            List<EngageHumain> humains = new List<EngageHumain>();
+            foreach (Engage e in i.Engages)
+            {
+                if (!e.Connecte || humains.Count >= Protocole.JoueursMax) continue;
+                bool tire = s.Tires.TryGetValue(e, out int numero);
+                humains.Add(new EngageHumain
+                {
+                    JoueurId = e.Id, Nom = string.IsNullOrEmpty(e.NomCheval) ? "Cheval de " + e.Pseudo : e.NomCheval,
+                    Driver = e.Pseudo, Casaque = e.Casaque, Toque = e.Toque, Tenue = e.Tenue,
+                    Cheval = tire ? ChevalDuCatalogue : e.Cheval, GraineTirage = tire ? numero : e.GraineTirage,
+                    // Le mieux classé de la réunion part au meilleur des postes tirés.
+                    Ferrure = e.Ferrure, Classement = e.Points,
+                });
+            }
+            s.Graine = _rnd.Next(1, int.MaxValue);
+            s.Seance = new SeanceCourse(new ParametresSeance
+            {
+                Hippodrome = p.Hippodrome ?? Reunion.Hippodrome, Graine = s.Graine,
+                Distance = DistanceImposee > 0 ? DistanceImposee : p.Distance, Volte = p.Volte,
+                Partants = p.Partants, Monte = p.Monte, MemeChevalPourTous = i.ArmesEgales,
+                Echauffement = i.Echauffement, Terrain = s.Terrain, Niveau = 1,
+            }, humains);
+            s.Coureurs.Clear();
+            foreach (Engage e in i.Engages)
+            {
+                Coureur r = s.Seance.CoureurDe(e.Id);
+                if (r != null) s.Coureurs[e] = r;
+            }
+            s.Pas = 0;
+            s.Apres = -1;
+            i.Etat = EtatReunion.Course;
+            i.Compte = -1f;
+            EnvoyerSalon(s);
+            Diffuser(s, Protocole.Emballer(TypeMessage.DebutCourse, Decrire(s).Ecrire));
+            Noter(i.Code + " : course " + (i.IndexCourse + 1) + "/" + i.NombreCourses + ", " + p.Nom + ", "
+                  + s.Seance.Course.Coureurs.Count + " partants dont " + s.Coureurs.Count + " joueur(s), "
+                  + s.Seance.Course.Distance + " m, terrain " + Ferrures.NomsTerrain[s.Terrain]);
+        }
+
+        /// <summary>La course en cours telle que le client la reconstruit : les partants dans
+        /// l'ordre de la séance, chacun avec le numéro actuel de son joueur.</summary>
+        private InfoCourse Decrire(Salle s)
+        {
+            SeanceCourse se = s.Seance;
+            CourseProgramme p = s.Programme[s.Info.IndexCourse];
+            InfoCourse info = new InfoCourse
+            {
+                Index = s.Info.IndexCourse, NombreCourses = s.Info.NombreCourses, Nom = p.Nom, Hippodrome = se.Lieu.Nom,
+                Distance = se.Course.Distance, Volte = p.Volte, Allocation = p.Allocation, Graine = s.Graine,
+                Nocturne = s.Info.Nocturne, Monte = p.Monte,
+            };
+            foreach (Coureur r in se.Course.Coureurs)
+            {
+                int joueur = 0;
+                foreach (KeyValuePair<Engage, Coureur> kv in s.Coureurs) if (kv.Value == r) joueur = kv.Key.Id;
+                // La robe part décalée d'un : -1, la robe au hasard, voyage en 0.
+                info.Partants.Add(new PartantInfo
+                {
+                    Numero = r.Numero, Nom = r.Nom, JoueurId = joueur, Casaque = r.Casaque, Toque = r.Toque,
+                    Robe = r.Robe + 1, Tenue = r.Tenue, Cote = r.Cote,
+                });
+            }
+            return info;
+        }
+
+        private void Courir(Salle s)
+        {
+            SeanceCourse se = s.Seance;
+            se.Etape();
+            if (se.Phase == PhaseCourse.Arrivee && s.Apres < 0) { s.Apres = 0; Records(s); }
+            foreach (AnnonceCourse a in se.Annonces)
+            {
+                byte[] annonce = Protocole.Emballer(TypeMessage.Annonce, w => { w.Write(a.Texte ?? ""); w.Write(a.Commentaire); });
+                if (a.Commentaire || a.Numero == 0) { Diffuser(s, annonce); continue; }
+                // Un conseil ne va qu'au joueur qui mène ce cheval.
+                foreach (KeyValuePair<Engage, Coureur> kv in s.Coureurs)
+                    if (kv.Value.Numero == a.Numero)
+                        foreach (Joueur j in s.Membres) if (j.Id == kv.Key.Id) j.Liaison.Envoyer(annonce);
+            }
+            se.Annonces.Clear();
+            if (s.Pas++ % PasParEtat == 0) Diffuser(s, Protocole.Emballer(TypeMessage.Etat, InstantCourse.Prendre(se).Ecrire));
+            if (s.Apres >= 0 && (s.Apres += SeanceCourse.Pas) >= AttenteApresArrivee) Resultats(s);
+        }
+
+        /// <summary>Les records du parcours, à l'arrivée : un par joueur, les dix meilleurs gardés.</summary>
+        private void Records(Salle s)
+        {
+            SeanceCourse se = s.Seance;
+            double distance = se.Course.Distance;
+            string parcours = se.Lieu.Nom + ", " + Math.Round(distance) + " m";
+            List<KeyValuePair<Engage, Coureur>> arrives = new List<KeyValuePair<Engage, Coureur>>();
+            foreach (KeyValuePair<Engage, Coureur> kv in s.Coureurs)
+                if (!kv.Value.Disqualifie && kv.Value.Fini > 0 && kv.Value.Fini < 1e8) arrives.Add(kv);
+            arrives.Sort((a, b) => a.Value.Fini.CompareTo(b.Value.Fini));
+            foreach (KeyValuePair<Engage, Coureur> kv in arrives)
+            {
+                float reduction = (float)(kv.Value.Fini / (distance / 1000.0));
+                List<LigneRecord> lignes = _records.FindAll(x => x.Parcours == parcours);
+                LigneRecord sienne = lignes.Find(x => x.Pseudo == kv.Key.Pseudo);
+                if (sienne != null && sienne.Reduction <= reduction) continue;
+                bool record = lignes.TrueForAll(x => x.Reduction > reduction);
+                if (sienne == null) { sienne = new LigneRecord { Parcours = parcours, Pseudo = kv.Key.Pseudo }; lignes.Add(sienne); _records.Add(sienne); }
+                sienne.Cheval = kv.Value.Nom;
+                sienne.Reduction = reduction;
+                sienne.Date = DateTime.Now.ToString("dd/MM/yyyy");
+                lignes.Sort((a, b) => a.Reduction.CompareTo(b.Reduction));
+                for (int k = 0; k < lignes.Count; k++) if ((lignes[k].Rang = k + 1) > 10) _records.Remove(lignes[k]);
+                if (!record) continue;
+                string texte = "Record de la piste ! " + kv.Key.Pseudo + " et " + kv.Value.Nom + " en "
+                               + SeanceCourse.Reduction(reduction) + " sur " + parcours + ".";
+                Diffuser(s, Protocole.Emballer(TypeMessage.Annonce, w => { w.Write(texte); w.Write(false); }));
+                Noter(s.Info.Code + " : " + texte);
+            }
+        }
+
+        /// <summary>Le classement après la course, puis le salon de la suivante, ou la fin.</summary>
+        private void Resultats(Salle s)
+        {
+            InfoSalon i = s.Info;
+            CourseProgramme p = s.Programme[i.IndexCourse];
+            int partants = s.Seance.Course.Coureurs.Count;
+            foreach (Engage e in i.Engages)
+            {
+                bool couru = s.Coureurs.TryGetValue(e, out Coureur r);
+                Reunion.Inscrire(e, couru ? r.Place : 0, couru && r.Disqualifie, p.Allocation);
+                if (!couru) continue;
+                s.Courues[e] = (s.Courues.TryGetValue(e, out int n) ? n : 0) + 1;
+                if (!i.Classee) continue;
+                // La note du classement des joueurs : la moyenne des places, 100 pour une
+                // victoire, 0 pour la dernière place ou la disqualification.
+                LigneClassementJoueur c = Classe(e.Pseudo);
+                c.Courses++;
+                if (!r.Disqualifie && r.Place == 1) c.Victoires++;
+                if (!r.Disqualifie && r.Place <= 3) c.Podiums++;
+                c.Points += e.DerniersPoints;
+                double score = r.Disqualifie ? 0 : 100.0 * (partants - r.Place) / Math.Max(1, partants - 1);
+                c.Note += (float)((score - c.Note) / c.Courses);
+            }
+            i.IndexCourse++;
+            i.Engages = Reunion.Classer(i.Engages);
+            foreach (Engage e in i.Engages) e.Pret = false;
+            s.Seance = null;
+            s.Coureurs.Clear();
+            bool fin = i.IndexCourse >= s.Programme.Length;
+            i.Etat = fin ? EtatReunion.Terminee : EtatReunion.EntreCourses;
+            i.Compte = fin ? -1f : (float)AttenteEntreCourses;
+            if (!fin)
+            {
+                i.NomCourse = s.Programme[i.IndexCourse].Nom;
+                s.Terrain = Ferrures.TirerTerrain(_rnd);
+            }
+            else Clore(s);
+            EnvoyerTirage(s);
+            EnvoyerSalon(s);
+            Noter(i.Code + " : " + p.Nom + " courue — "
+                  + string.Join(", ", i.Engages.ConvertAll(e => e.Pseudo + " " + (e.DernierDisqualifie ? "DAI" : e.DernierePlace + "e") + " " + e.Points + " pts"))
+                  + (fin ? " — réunion terminée" : ""));
+        }
+
+        /// <summary>La réunion terminée entre au classement général : la première le fait naître.</summary>
+        private void Clore(Salle s)
+        {
+            List<Engage> engages = s.Info.Engages;
+            for (int k = 0; k < engages.Count; k++)
+            {
+                Engage e = engages[k];
+                if (!_general.TryGetValue(e.Pseudo, out LigneClassementGeneral g))
+                    _general[e.Pseudo] = g = new LigneClassementGeneral { Pseudo = e.Pseudo };
+                bool champion = k == 0 && engages.Count > 1;
+                g.Points += e.Points;
+                g.Victoires += e.Victoires;
+                g.Courses += s.Courues.TryGetValue(e, out int n) ? n : 0;
+                g.Reunions++;
+                if (champion) g.Championnats++;
+                if (!s.Info.Classee) continue;
+                LigneClassementJoueur c = Classe(e.Pseudo);
+                c.Reunions++;
+                if (champion) c.Championnats++;
+            }
+        }
+
+        private LigneClassementJoueur Classe(string pseudo)
+        {
+            if (!_classes.TryGetValue(pseudo, out LigneClassementJoueur c))
+                _classes[pseudo] = c = new LigneClassementJoueur { Pseudo = pseudo };
+            return c;
+        }
+
+        // ----------------------------------------------------------------- envois ---------
+
+        private void EnvoyerListes(Joueur j)
+        {
+            List<ReunionOuverte> ouvertes = new List<ReunionOuverte>();
+            foreach (Salle s in _salles)
+                if (Publique(s) && s.Info.Etat != EtatReunion.Terminee)
+                    ouvertes.Add(new ReunionOuverte
+                    {
+                        Code = s.Info.Code, Hote = s.Info.Trouver(s.Info.HoteId)?.Pseudo ?? "", Joueurs = Connectes(s),
+                        Courses = s.Info.NombreCourses, Nocturne = s.Info.Nocturne, EnCours = s.Info.Etat != EtatReunion.Salon,
+                    });
+            List<LigneClassementGeneral> general = new List<LigneClassementGeneral>(_general.Values);
+            general.Sort((a, b) => b.Points.CompareTo(a.Points));
+            List<LigneClassementJoueur> classes = new List<LigneClassementJoueur>(_classes.Values);
+            classes.Sort((a, b) => b.Note.CompareTo(a.Note));
+            Envoyer(j, TypeMessage.Reunions, w => ReunionOuverte.EcrireListe(w, ouvertes));
+            Envoyer(j, TypeMessage.ClassementGeneral, w => LigneClassementGeneral.EcrireListe(w, general));
+            Envoyer(j, TypeMessage.Records, w => LigneRecord.EcrireListe(w, _records));
+            Envoyer(j, TypeMessage.ClassementJoueurs, w => LigneClassementJoueur.EcrireListe(w, classes));
+        }
+
+        private void EnvoyerSalon(Salle s) => Diffuser(s, Protocole.Emballer(TypeMessage.Salon, s.Info.Ecrire));
+
+        /// <summary>Le terrain de la prochaine course, le cheval tiré (ou -1) et la ferrure de chaque engagé.</summary>
+        private void EnvoyerTirage(Salle s) => Diffuser(s, Protocole.Emballer(TypeMessage.ChevauxTires, w =>
+        {
+            int n = Math.Min(255, s.Info.Engages.Count);
+            w.Write((byte)s.Terrain);
+            w.Write((byte)n);
+            for (int k = 0; k < n; k++)
+            {
+                Engage e = s.Info.Engages[k];
+                w.Write(e.Id);
+                w.Write(s.Tires.TryGetValue(e, out int numero) ? numero : -1);
+                w.Write((byte)e.Ferrure);
+            }
+        }));
+
+        private static void Diffuser(Salle s, byte[] paquet)
+        {
+            foreach (Joueur j in s.Membres) j.Liaison.Envoyer(paquet);
+        }
+
+        private static void Envoyer(Joueur j, TypeMessage type, Action<BinaryWriter> ecrire) => j.Liaison.Envoyer(Protocole.Emballer(type, ecrire));
+
+        private static void Erreur(Joueur j, string texte) => Envoyer(j, TypeMessage.Erreur, w => w.Write(texte));
     }
 }
