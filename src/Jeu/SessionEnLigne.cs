@@ -553,7 +553,7 @@ namespace LanmeRex.Jeu
             if (s.ServeurLocal != null)
             {
                 // Essai serré et contrôlé : distances courtes, pauses réduites.
-                if (double.TryParse(Argument(args, "-distance-test") ?? "0", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d))
+                if (double.TryParse(Argument(args, "-distance-test") ?? "0", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) && d > 0)
                 {
                     s.ServeurLocal.DistanceImposee = d;
                     s.ServeurLocal.AttenteApresArrivee = 6.0;
