@@ -9,7 +9,6 @@ namespace LanmeRex.Lanceur
     {
         static int Main(string[] arguments)
         {
-            Lecteur.Produit = "Paddock Kings";
             Lecteur.DeclarerScene("Menu", Scenes.Menu);
             Lecteur.DeclarerScene("Course", Scenes.Course);
             return Lecteur.Executer(arguments, Assembly.Load("Assembly-CSharp"));
