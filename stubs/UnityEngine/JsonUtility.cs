@@ -33,6 +33,14 @@ namespace UnityEngine
             return Lire(doc.RootElement, type);
         }
 
+        /// <summary>Recouvre les champs de l'objet que le JSON nomme ; les autres restent.</summary>
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            if (string.IsNullOrEmpty(json)) return;
+            using JsonDocument doc = JsonDocument.Parse(json);
+            Remplir(doc.RootElement, objectToOverwrite);
+        }
+
         static IEnumerable<FieldInfo> Champs(Type t)
         {
             if (t.BaseType != null && t.BaseType != typeof(object) && t.BaseType != typeof(ValueType))
@@ -101,9 +109,13 @@ namespace UnityEngine
                 return Convert.ChangeType(j.GetDouble(), t, CultureInfo.InvariantCulture);
             if (Simple(t))
                 return Convert.ChangeType(j.TryGetInt64(out long l) ? l : Math.Round(j.GetDouble()), t, CultureInfo.InvariantCulture);
-            object obj = Activator.CreateInstance(t, true);
+            return Remplir(j, Activator.CreateInstance(t, true));
+        }
+
+        static object Remplir(JsonElement j, object obj)
+        {
             if (j.ValueKind != JsonValueKind.Object) return obj;
-            foreach (FieldInfo f in Champs(t))
+            foreach (FieldInfo f in Champs(obj.GetType()))
                 if (j.TryGetProperty(f.Name, out JsonElement v) && v.ValueKind != JsonValueKind.Null)
                     f.SetValue(obj, Lire(v, f.FieldType));
             return obj;
