@@ -122,13 +122,13 @@ namespace LanmeRex.Reseau
         /// <summary>La note à partir de laquelle on entre dans la division k.</summary>
         public static int SeuilDeDivision(int k) => Seuils[Mathf.Clamp(k, 0, Seuils.Length - 1)];
 
-        /// <summary>Reprend le compte gardé dans les préférences.</summary>
+        /// <summary>Reprend le compte gardé dans les préférences (rien ne change si c'est déjà lui).</summary>
         public static void Ouvrir()
         {
-            if (APseudo) return;
+            string jeton = PlayerPrefs.GetString(CleJeton, "");
+            if (jeton == _e.Jeton) return;
+            _e = new Etat { Jeton = jeton, Pseudo = PlayerPrefs.GetString(ClePseudo, "") };
             long.TryParse(PlayerPrefs.GetString(CleId, ""), out _e.Id);
-            _e.Pseudo = PlayerPrefs.GetString(ClePseudo, "");
-            _e.Jeton = PlayerPrefs.GetString(CleJeton, "");
         }
 
         /// <summary>Fait tourner un appel sur un objet qui survit aux changements de scène.</summary>

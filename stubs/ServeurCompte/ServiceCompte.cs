@@ -572,9 +572,10 @@ namespace ServeurCompte
 
         string Cle(int palier, bool prestige) => _saison + ":" + palier + (prestige ? "P" : "L");
 
+        /// <summary>Voie libre : un jeton aux paliers impairs, des pièces aux pairs ; prestige : des pièces, des jetons tous les cinq, des tenues.</summary>
         static (int Pieces, int Jetons, string Article) Recompense(int p, bool prestige) => prestige
-            ? (40, p % 10 == 0 ? 2 : 0, p == 10 ? "tenues-geometriques" : p == 20 ? "tenues-bandes" : p == 30 ? "tenues-prestige" : "")
-            : (p % 5 == 0 ? 0 : 20, p % 5 == 0 ? 1 : 0, p == 10 ? "tenues-classiques" : "");
+            ? (50, p % 5 == 0 ? 2 : 0, p == 10 ? "tenues-geometriques" : p == 20 ? "tenues-bandes" : p == 30 ? "tenues-prestige" : "")
+            : (p % 2 == 0 ? 30 : 0, p % 2, p == 10 ? "tenues-classiques" : "");
 
         void Pass(Compte a, Dictionary<string, object> r)
         {
