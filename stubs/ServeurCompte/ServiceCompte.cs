@@ -216,12 +216,16 @@ namespace ServeurCompte
                     lock (_verrou) texte = Repondre(ctx.Request.Url.AbsolutePath.Trim('/'), d);
                 }
                 catch (Refus r) { statut = r.Statut; texte = r.Message; }
-                catch (JsonException e) { statut = 400; texte = "Requête illisible : " + e.Message; }
-                byte[] octets = Encoding.UTF8.GetBytes(texte);
-                ctx.Response.StatusCode = statut;
-                ctx.Response.ContentType = (statut == 200 ? "application/json" : "text/plain") + "; charset=utf-8";
-                ctx.Response.OutputStream.Write(octets, 0, octets.Length);
-                ctx.Response.Close();
+                catch (Exception e) { statut = 500; texte = "Le service n'a pas pu répondre : " + e.Message; }
+                try
+                {
+                    byte[] octets = Encoding.UTF8.GetBytes(texte);
+                    ctx.Response.StatusCode = statut;
+                    ctx.Response.ContentType = (statut == 200 ? "application/json" : "text/plain") + "; charset=utf-8";
+                    ctx.Response.OutputStream.Write(octets, 0, octets.Length);
+                    ctx.Response.Close();
+                }
+                catch (Exception) { }  // le client est parti
             }
         }
 
