@@ -39,6 +39,14 @@ namespace UnityEngine
         /// <summary>Aucun navigateur ici : l'adresse est écrite dans la console.</summary>
         public static void OpenURL(string url) => Console.WriteLine("[ouvrir] " + url);
 
+        /// <summary>La version fabriquée : celle du programme lancé.</summary>
+        public static string version =>
+            System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(2) ?? "1.0";
+        /// <summary>Aucune boutique n'a installé ce programme.</summary>
+        public static string installerName => null;
+        /// <summary>Pas un lecteur web : aucune adresse de page.</summary>
+        public static string absoluteURL => "";
+
         public static bool CanStreamedLevelBeLoaded(string levelName) => Lecteur.Scenes.ContainsKey(levelName);
 
         /// <summary>Termine le programme à la fin de la trame, avec ce code de sortie.</summary>
