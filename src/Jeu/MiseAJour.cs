@@ -44,9 +44,10 @@ namespace LanmeRex.Jeu
             catch (Exception) { yield break; }
 
             string attendue = plateforme == "windows" ? v.windows : v.android;
-            // Versions are compared character by character, not numerically: "1.10" sorts before
-            // "1.9". The callback fires only when an update is announced, never with false.
-            if (!string.IsNullOrEmpty(attendue) && string.CompareOrdinal(attendue, Application.version) > 0)
+            // Versions are compared number by number: "1.10" comes after "1.9". The callback fires
+            // only when an update is announced, never with false.
+            if (Version.TryParse(attendue, out Version annoncee) && Version.TryParse(Application.version, out Version fabriquee)
+                && annoncee > fabriquee)
                 rappel(true);
         }
 
