@@ -147,6 +147,7 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Application.targetFrameRate = -1;
             PlayerPrefs.Oublier();
+            InputSystem.InputDevice.Brancher();
         }
 
         /// <summary>Une trame, attendue jusqu'à son heure en temps réel.</summary>
