@@ -20,6 +20,8 @@ namespace UnityEngine
         Vector2[] _uv = new Vector2[0];
         readonly List<int[]> _sousMaillages = new List<int[]> { new int[0] };
 
+        public Mesh() { Resources.Inscrire(this); }
+
         public IndexFormat indexFormat { get; set; }
         /// <summary>Les tableaux restent lisibles : rien n'est envoyé à une carte graphique.</summary>
         public bool isReadable => true;

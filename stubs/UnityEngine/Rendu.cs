@@ -92,10 +92,12 @@ namespace UnityEngine
         {
             this.shader = shader;
             _proprietes = new Dictionary<string, object>();
+            Resources.Inscrire(this);
         }
 
         public Material(Material source)
         {
+            Resources.Inscrire(this);
             shader = source.shader;
             name = source.name;
             _proprietes = new Dictionary<string, object>(source._proprietes);
@@ -123,15 +125,5 @@ namespace UnityEngine
         internal Dictionary<string, object> Copie() => new Dictionary<string, object>(_valeurs);
         internal void Remplacer(Dictionary<string, object> valeurs) =>
             _valeurs = valeurs == null ? new Dictionary<string, object>() : new Dictionary<string, object>(valeurs);
-    }
-
-    public static class ColorUtility
-    {
-        /// <summary>« RRGGBB » en hexadécimal majuscule, sans l'alpha.</summary>
-        public static string ToHtmlStringRGB(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-        }
     }
 }
