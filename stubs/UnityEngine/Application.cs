@@ -50,7 +50,8 @@ namespace UnityEngine
         public static bool CanStreamedLevelBeLoaded(string levelName) => Lecteur.Scenes.ContainsKey(levelName);
 
         /// <summary>Termine le programme à la fin de la trame, avec ce code de sortie.</summary>
-        public static void Quit(int exitCode = 0) => Lecteur.DemanderFin(exitCode);
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode) => Lecteur.DemanderFin(exitCode);
     }
 
     public static class Debug

@@ -153,6 +153,8 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!moteur && (!f.IsPublic || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)))) continue;
+                    // La hiérarchie du clone est déjà posée par ClonerObjet.
+                    if (f.DeclaringType == typeof(Transform) && (f.Name == nameof(Transform._parent) || f.Name == nameof(Transform._enfants))) continue;
                     f.SetValue(cible, Reporter(f.GetValue(source), paires));
                 }
         }

@@ -94,6 +94,7 @@ namespace LanmeRex.Tests
             DonneesCarriere d = Neuve();
             d.pieces = 250;
             Assert.True(Carriere.Acheter("emojis-fete", 80));
+            Assert.True(Emojis.Disponible(11));
             Assert.False(Carriere.Acheter("emojis-fete", 80));
             Assert.False(Carriere.Acheter("motifs-pois", 200));
             Assert.Equal(170, d.pieces);
