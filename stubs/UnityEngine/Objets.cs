@@ -154,7 +154,7 @@ namespace UnityEngine
                 {
                     if (!moteur && (!f.IsPublic || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)))) continue;
                     // La hiérarchie du clone est déjà posée par ClonerObjet.
-                    if (f.DeclaringType == typeof(Transform) && (f.Name == nameof(Transform._parent) || f.Name == nameof(Transform._enfants))) continue;
+                    if (f.DeclaringType == typeof(UnityEngine.Transform) && (f.Name == "_parent" || f.Name == "_enfants")) continue;
                     f.SetValue(cible, Reporter(f.GetValue(source), paires));
                 }
         }
