@@ -38,6 +38,8 @@ namespace LanmeRex.Tests
             if (Directory.Exists(_donnees)) Directory.Delete(_donnees, true);
         }
 
+        static readonly Color Robe = new Color(0.4f, 0.25f, 0.1f);
+
         static Material Ebauche(string nom) => new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = nom };
 
         /// <summary>Le décor du Grand-Bois : son site relevé (vierge), ses matériaux et sa planche de panneaux.</summary>
@@ -91,7 +93,7 @@ namespace LanmeRex.Tests
         static Mesh Maillage(Transform t) => t.GetComponent<MeshFilter>().sharedMesh;
 
         [Fact]
-        public void LaCourseDuGrandBoisSeMonteDeNuitAvecSesDriversEnTenue()
+        public void LaCourseDuGrandBoisSeMonteDeNuitAvecSesAttelagesEnTenue()
         {
             var tenue = new Tenue { MotifCasaque = 8, Casaque2 = 12, MotifToque = 1 }.Emballer();
             var seance = new SeanceCourse(new ParametresSeance { Hippodrome = Reunion.Hippodrome, Graine = 5, Partants = 6 },
@@ -101,14 +103,10 @@ namespace LanmeRex.Tests
             GameObject driver = DriverEbauche();
 
             PisteMaillage.Construire(piste, _racine, _machefer, _herbe, _lice, _tribune, decor, Reunion.Hippodrome, null);
-            var drivers = new List<DriverAnime>();
             foreach (Coureur c in seance.Course.Coureurs)
-            {
-                var pilote = UnityEngine.Object.Instantiate(driver, _racine, false).GetComponent<DriverAnime>();
-                pilote.Initialiser(CouleursDriver.Couleur(c.Casaque > 0 ? c.Casaque : c.Numero),
-                    CouleursDriver.Couleur(c.Toque > 0 ? c.Toque : 1), 0.3f, c.Tenue);
-                drivers.Add(pilote);
-            }
+                ChevalProvisoire.Fabriquer(_racine, c.Numero + " " + c.Nom, _formes, Robe,
+                    CouleursDriver.Couleur(c.Casaque > 0 ? c.Casaque : c.Numero), CouleursDriver.Couleur(c.Toque > 0 ? c.Toque : 1),
+                    seance.Course.Attele, null, 0, 0.3f, null, driver, null, c.Tenue);
             AmbianceCourse.Appliquer(true, _racine, decor);
 
             // La piste et, sur le même site, la petite piste.
@@ -132,18 +130,22 @@ namespace LanmeRex.Tests
                 Transform t = Trouver("Arrivée").Find(nom);
                 Assert.True(t != null && Maillage(t).vertexCount > 0, nom);
             }
-            // Les drivers dans leurs couleurs, le joueur dans sa tenue.
-            for (int i = 0; i < drivers.Count; i++)
+            // Les attelages : chevaux de formes à leur robe, sulkys, drivers dans leurs couleurs, le joueur dans sa tenue.
+            foreach (Coureur c in seance.Course.Coureurs)
             {
-                Coureur c = seance.Course.Coureurs[i];
+                Transform attelage = _racine.Find(c.Numero + " " + c.Nom);
                 var bloc = new MaterialPropertyBlock();
-                drivers[i].casaque[0].GetPropertyBlock(bloc, 0);
+                attelage.Find("Corps/Tronc").GetComponent<MeshRenderer>().GetPropertyBlock(bloc);
+                Assert.Equal(Robe, bloc.GetColor("_BaseColor"));
+                Assert.NotNull(attelage.Find("Attelage/Roue/Jante").GetComponent<MeshFilter>().sharedMesh);
+                Renderer casaque = attelage.Find("Attelage/Driver").GetComponent<DriverAnime>().casaque[0];
+                casaque.GetPropertyBlock(bloc, 0);
                 Texture motif = bloc.GetTexture("_BaseMap");
                 if (c.PiloteParLeJoueur) Assert.Equal("casaque damier", motif.name);
                 else
                 {
                     Assert.Null(motif);
-                    drivers[i].casaque[0].GetPropertyBlock(bloc);
+                    casaque.GetPropertyBlock(bloc);
                     Assert.Equal(CouleursDriver.Couleur(c.Numero), bloc.GetColor("_BaseColor"));
                 }
             }
