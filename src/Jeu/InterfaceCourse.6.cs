@@ -94,11 +94,11 @@ namespace LanmeRex.Jeu
         private static string Reduction(double secondesParKm)
         {
             int min = (int)(secondesParKm / 60);
-            double reste = secondesParKm - min * 60;
+            // Rounded to the tenth first, so the carry goes into the seconds and the minutes:
+            // 75.96 s gives 1'16"0, 119.96 s gives 2'00"0.
+            double reste = Math.Round(secondesParKm - min * 60, 1);
+            if (reste >= 60) { min++; reste -= 60; }
             int sec = (int)reste;
-            // The tenths are rounded, not truncated, and then taken modulo 10 so a rounding up to
-            // 10 prints 0 instead of a two-digit tenth; for 75.96 s this gives 1'15"0, since the
-            // carry into the seconds is dropped.
             int dixiemes = (int)Math.Round((reste - sec) * 10) % 10;
             return min + "'" + sec.ToString("00") + "\"" + dixiemes;
         }

@@ -329,7 +329,7 @@ namespace LanmeRex.Jeu
             if (couleur == Fond)
             {
                 image.color = StyleJeu.Nuit;
-                StyleJeu.Habiller(image, sombre: false, arrondir: true);
+                StyleJeu.Habiller(image, principal: false, panneau: true);
             }
             return image;
         }

@@ -145,7 +145,9 @@ namespace UnityEngine.InputSystem
         public KeyControl rKey => Touche("r");
         public KeyControl spaceKey => Touche("space");
         public KeyControl tabKey => Touche("tab");
+        public KeyControl tKey => Touche("t");
         public KeyControl upArrowKey => Touche("upArrow");
+        public KeyControl vKey => Touche("v");
 
         /// <summary>La touche de ce nom (« space » pour spaceKey…), ou une erreur qui dit les noms connus.</summary>
         internal KeyControl Nommee(string nom)

@@ -132,6 +132,21 @@ namespace UnityEngine
             }
             return new Bounds((min + max) / 2f, max - min);
         }
+
+        /// <summary>Un point de l'écran, en pixels, dans l'espace local de rect, par la toile racine qui couvre l'écran.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            Canvas toile = null;
+            for (Transform t = rect; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<Canvas>() is Canvas c) toile = c;
+            localPoint = Vector2.zero;
+            if (toile == null) return false;
+            var racine = (RectTransform)toile.transform;
+            Vector2 dansRacine = screenPoint / toile.scaleFactor + new Vector2(racine.rect.x, racine.rect.y);
+            Vector3 p = RectTransform.DepuisRacine(rect, RectTransform.VersRacine(racine, dansRacine));
+            localPoint = new Vector2(p.x, p.y);
+            return true;
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -141,6 +156,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public float planeDistance { get; set; } = 100f;
+        public Camera worldCamera { get; set; }
 
         /// <summary>Une toile sans toile au-dessus d'elle.</summary>
         internal bool EstRacine
