@@ -288,13 +288,16 @@ namespace UnityEngine
             return trouves.ToArray();
         }
 
+        /// <summary>
+        /// Depuis cet objet, allumé ou non, vers le bas : sans les inactifs, un enfant éteint écarte sa
+        /// branche. Le libellé d'un bouton caché, ou d'un écran du menu caché, se trouve donc toujours.
+        /// </summary>
         static void Parcourir<T>(GameObject go, bool inactifs, List<T> trouves)
         {
-            if (!inactifs && !go.activeInHierarchy) return;
             foreach (Component c in go._composants)
                 if (c is T t) trouves.Add(t);
             foreach (Transform enfant in go.transform._enfants)
-                Parcourir(enfant.gameObject, inactifs, trouves);
+                if (inactifs || enfant.gameObject.activeSelf) Parcourir(enfant.gameObject, inactifs, trouves);
         }
 
         /// <summary>Sur cet objet ou un parent, parmi les objets actifs.</summary>
