@@ -1,7 +1,8 @@
 // Tient lieu du moteur Unity (stand-in) : l'écran et le clavier, à la console du lecteur. « ecran »
 // écrit l'interface visible (chaque texte actif dans l'ordre de la hiérarchie, chaque bouton ou
 // autre élément cliquable entre crochets, par son libellé ou son nom) ; « clic TEXTE » clique
-// l'élément de ce libellé ou de ce nom par le système d'événements ; « touche NOM » appuie une touche le temps d'une trame,
+// l'élément de ce libellé ou de ce nom par le système d'événements, « clic TEXTE #N » le N-ième
+// qu'« ecran » écrit [TEXTE] ; « touche NOM » appuie une touche le temps d'une trame,
 // « appuyer NOM » / « relacher NOM » la tiennent puis la lâchent ; « saisir TEXTE » tape le texte.
 using System;
 using System.Collections.Generic;
@@ -82,11 +83,17 @@ namespace UnityEngine
         [CommandeConsole("clic")]
         static void Clic(string nom)
         {
+            // « clic TEXTE #N » : le N-ième qu'« ecran » écrit [TEXTE].
+            int rang = 1, diese = nom.LastIndexOf(" #", StringComparison.Ordinal);
+            bool parRang = diese > 0 && int.TryParse(nom.Substring(diese + 2), out rang);
+            if (parRang) nom = nom.Substring(0, diese).TrimEnd();
+            else rang = 1;
             GameObject cible = null;
             foreach (GameObject racine in Racines())
                 foreach (GameObject go in Parcourir(racine))
                     if (cible == null && Cliquable(go)
-                        && (string.Equals(Libelle(go), nom, StringComparison.OrdinalIgnoreCase) || string.Equals(go.name, nom, StringComparison.OrdinalIgnoreCase)))
+                        && (string.Equals(Libelle(go), nom, StringComparison.OrdinalIgnoreCase) || !parRang && string.Equals(go.name, nom, StringComparison.OrdinalIgnoreCase))
+                        && --rang == 0)
                         cible = go;
             if (cible == null) throw new ArgumentException("rien de cliquable « " + nom + " ».");
             for (Transform t = cible.transform; t != null; t = t.parent)
