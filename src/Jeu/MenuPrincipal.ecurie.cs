@@ -341,7 +341,7 @@ namespace LanmeRex.Jeu
             // MontrerCheval uses.
             for (int i = 0; i < _boutonsChevaux.Length; i++) Voir(_boutonsChevaux[i], liste && i < trotteurs.Length);
             Voir(_retourEcurie, liste);
-            Voir(_boutonChauffeEcurie, liste);
+            Voir(_boutonChauffeEcurie, liste && _avantCourse);
             if (_ficheCheval != null) Voir(_ficheCheval.gameObject, fiche);
             Voir(_fermerFiche, doigt && _ficheEnFenetre && _chevalRegarde != 255);
             AdapterEcran();
