@@ -33,10 +33,10 @@ namespace LanmeRex.Jeu
         /// <summary>Vrai pendant les mesures et les vérifications : rien n'est écrit.</summary>
         public static bool SansEnregistrement { get; set; }
 
-        /// <summary>La carrière a changé depuis son dernier envoi au compte.</summary>
+        /// <summary>La carrière a changé depuis son dernier envoi au compte ; rien à envoyer pendant les mesures et les vérifications.</summary>
         public static bool ARenvoyer
         {
-            get => PlayerPrefs.GetInt(CleARenvoyer, 0) != 0;
+            get => !SansEnregistrement && PlayerPrefs.GetInt(CleARenvoyer, 0) != 0;
             set => PlayerPrefs.SetInt(CleARenvoyer, value ? 1 : 0);
         }
 

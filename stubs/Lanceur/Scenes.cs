@@ -16,6 +16,7 @@ namespace LanmeRex.Lanceur
             var camera = Camera("Caméra du menu");
             var menu = new GameObject("Menu").AddComponent<MenuPrincipal>();
             menu.cameraMenu = camera;
+            Qualite();
             Soleil();
             SystemeEvenements();
         }
@@ -31,6 +32,7 @@ namespace LanmeRex.Lanceur
             go.AddComponent<InterfaceCourse>().course = course;
             go.AddComponent<EtiquettesJoueurs>();
             Camera("Caméra de course").gameObject.AddComponent<CameraCourse>().course = course;
+            Qualite();
             Soleil();
             SystemeEvenements();
         }
@@ -41,6 +43,9 @@ namespace LanmeRex.Lanceur
             var go = new GameObject(nom, typeof(Camera), typeof(AudioListener));
             return go.GetComponent<Camera>();
         }
+
+        /// <summary>La qualité qui suit le rendu : son niveau, choisi dans la première scène, passe à la suivante.</summary>
+        static void Qualite() => new GameObject("Qualité", typeof(QualiteAdaptative));
 
         /// <summary>La lumière directionnelle, désignée comme soleil de la scène.</summary>
         static void Soleil()

@@ -59,10 +59,13 @@ namespace UnityEngine
         static double _simulee, _debutTrame = -1;
         internal static double Horloge => TempsSimule ? _simulee : _chrono.Elapsed.TotalSeconds;
 
-        /// <summary>Joue le jeu jusqu'à Application.Quit, puis termine le processus avec son code.</summary>
+        /// <summary>
+        /// Joue le jeu jusqu'à Application.Quit, puis termine le processus avec son code. En temps réel,
+        /// sauf LECTEUR_TEMPS_SIMULE=1 dans l'environnement : les trames s'enchaînent sans attendre.
+        /// </summary>
         public static int Executer(string[] arguments, Assembly jeu)
         {
-            Demarrer(arguments, jeu, false);
+            Demarrer(arguments, jeu, Environment.GetEnvironmentVariable("LECTEUR_TEMPS_SIMULE") == "1");
             if (!Application.isBatchMode) LireConsole();
             while (!Fini)
             {

@@ -20,7 +20,7 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => _parent == null ? _position : _parent.TransformPoint(_position);
+            get => TransformPoint(Vector3.zero);
             set => _position = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
 
@@ -50,14 +50,13 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point)
         {
-            Vector3 p = _position + _rotation * Produit(_echelle, point);
+            Vector3 p = RectTransform.VersParent(this, point);
             return _parent == null ? p : _parent.TransformPoint(p);
         }
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
-            Vector3 p = _parent == null ? point : _parent.InverseTransformPoint(point);
-            return Quotient(Quaternion.Inverse(_rotation) * (p - _position), _echelle);
+            return RectTransform.DepuisParent(this, _parent == null ? point : _parent.InverseTransformPoint(point));
         }
 
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
