@@ -93,7 +93,7 @@ namespace LanmeRex.Tests
             Jusqua(() => _changements > avant);
         }
 
-        static void Jusqua(Func<bool> condition)
+        internal static void Jusqua(Func<bool> condition)
         {
             DateTime limite = DateTime.UtcNow.AddSeconds(20);
             while (!condition())

@@ -48,7 +48,7 @@ namespace LanmeRex.Tests
     /// <summary>Le serveur de réunion dédié : le programme lancé avec -batchmode -nographics -serveur.</summary>
     public class ServeurDedieTests
     {
-        static int PortLibre()
+        internal static int PortLibre()
         {
             var libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
