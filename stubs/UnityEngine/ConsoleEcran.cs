@@ -46,11 +46,11 @@ namespace UnityEngine
 
         static string Ligne(Text t) => t.text.Replace("\n", " / ");
 
-        /// <summary>Un objet qui prend le clic : un bouton, un champ de saisie…</summary>
+        /// <summary>Un objet qui prend le clic ou l'appui : un bouton, un champ de saisie, une zone à presser…</summary>
         static bool Cliquable(GameObject go)
         {
             foreach (Component c in go._composants)
-                if (c is IPointerClickHandler && c is Behaviour b && b.isActiveAndEnabled) return true;
+                if ((c is IPointerClickHandler || c is IPointerDownHandler) && c is Behaviour b && b.isActiveAndEnabled) return true;
             return false;
         }
 
