@@ -6,8 +6,8 @@ namespace LanmeRex.Jeu
     /// <summary>
     /// Fait tenir le contenu d'un écran dans sa fenêtre par son échelle, autour de son pivot : réduit
     /// quand il déborde, agrandi jusqu'à la remplir si PeutGrossir. Par la largeur, chaque côté du
-    /// contenu doit tenir dans la part de la fenêtre qui est de son côté du pivot ; par la hauteur,
-    /// l'étendue du contenu doit tenir dans la fenêtre moins l'en-tête. Les enfants de pleine fenêtre
+    /// contenu doit tenir dans la part de la fenêtre qui est de son côté du pivot ; par la hauteur aussi,
+    /// et l'étendue du contenu doit tenir dans la fenêtre moins l'en-tête. Les enfants de pleine fenêtre
     /// (fond, surface de glissement) la suivent et ne comptent pas.
     /// </summary>
     public sealed class AjusterEcran : MonoBehaviour
@@ -56,7 +56,8 @@ namespace LanmeRex.Jeu
             }
             ParLaLargeur = premier ? 1f : Mathf.Min(Rapport(fenetre.width * (1f - page.pivot.x), max.x),
                                                     Rapport(fenetre.width * page.pivot.x, -min.x));
-            ParLaHauteur = premier ? 1f : Rapport(fenetre.height - Entete, max.y - min.y);
+            ParLaHauteur = premier ? 1f : Mathf.Min(Rapport(fenetre.height - Entete, max.y - min.y),
+                Mathf.Min(Rapport(fenetre.height * (1f - page.pivot.y), max.y), Rapport(fenetre.height * page.pivot.y, -min.y)));
             float echelle = Mathf.Min(ParLaHauteur, ParLaLargeur);
             if (echelle == float.MaxValue) echelle = 1f;
             if (!PeutGrossir) echelle = Mathf.Min(1f, echelle);

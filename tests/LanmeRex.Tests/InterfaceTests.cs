@@ -165,7 +165,8 @@ namespace LanmeRex.Tests
             var ajuste = page.gameObject.AddComponent<AjusterEcran>();
             Lecteur.Trames(1);
             Assert.Equal(toile.rect.width / 2400f, ajuste.ParLaLargeur, 3);
-            Assert.Equal((toile.rect.height - ajuste.Entete) / 200f, ajuste.ParLaHauteur, 3);
+            // Sous le pivot du haut, le bas du bloc (à -500) reste dans la fenêtre.
+            Assert.Equal(Mathf.Min((toile.rect.height - ajuste.Entete) / 200f, toile.rect.height / 500f), ajuste.ParLaHauteur, 3);
             Assert.Equal(ajuste.ParLaLargeur, page.localScale.x, 3);
 
             // Remis en place avant chaque mesure : un bloc ramené à 600 de large tient sans grossir.
@@ -174,7 +175,7 @@ namespace LanmeRex.Tests
             Assert.Equal(1f, page.localScale.x, 3);
             ajuste.PeutGrossir = true;
             ajuste.Recalculer();
-            Assert.Equal(Mathf.Min(toile.rect.width / 600f, (toile.rect.height - ajuste.Entete) / 200f), page.localScale.x, 3);
+            Assert.Equal(Mathf.Min(toile.rect.width / 600f, ajuste.ParLaHauteur), page.localScale.x, 3);
         }
     }
 }
