@@ -218,6 +218,9 @@ namespace LanmeRex.Tests
             string accueil = Ecran();
             Assert.Contains("[PARTIE RAPIDE]", accueil);
             Assert.DoesNotContain("inventés", accueil);
+            // Les réglages vivent dans des statiques : les essais suivants repartent des mêmes.
+            Reglages.Enregistrer(a);
+            Reglages.ChatActif = chat;
         }
 
         /// <summary>Le vrai programme, la console sur son entrée, ses données dans le dossier donné ; rend ce qu'il écrit.</summary>
