@@ -405,6 +405,8 @@ namespace LanmeRex.Tests
         {
             Compte("a", "Alice");
             Clic("PARTIE RAPIDE");
+            // Le choix de la discipline et de la piste reste d'un passage à l'autre.
+            foreach (string t in new[] { "ATTELÉ", "GRANDE PISTE" }) Clic(Ecran().Contains("[" + t + " ✓]") ? t + " ✓" : t);
             Clic("2\u202f100 m / autostart");
             Clic("8");
             Clic("COURIR");
