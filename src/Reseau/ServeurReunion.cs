@@ -593,11 +593,24 @@ namespace LanmeRex.Reseau
         private readonly Dictionary<string, LigneClassementJoueur> _classes = new Dictionary<string, LigneClassementJoueur>();
         private readonly List<LigneRecord> _records = new List<LigneRecord>();
         private readonly Random _rnd = new Random();
+        /// <summary>Le jeton de compte que chaque joueur a donné dans son Bonjour, par numéro de joueur.</summary>
+        private readonly Dictionary<int, string> _jetons = new Dictionary<int, string>();
+        private static readonly System.Net.Http.HttpClient _http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private TcpListener _ecoute;
         private Thread _boucle;
         private volatile bool _arret;
         private int _dernierId;
         private double _maintenant;
+
+        /// <summary>Le service des comptes (-compte sur la ligne de commande) : les courses des réunions
+        /// publiques et classées y font la note et le placement des joueurs. Sans lui, rien n'y part.</summary>
+        internal string Comptes { get; set; } = Argument(Environment.GetCommandLineArgs(), "-compte");
+
+        private static string Argument(string[] args, string nom)
+        {
+            int i = Array.IndexOf(args, nom);
+            return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        }
 
         /// <summary>
         /// Ouvre le port et lance le serveur. <paramref name="ouvert"/> faux : seul cet appareil
@@ -792,6 +805,7 @@ namespace LanmeRex.Reseau
             j.Casaque = l.ReadByte(); j.Toque = l.ReadByte(); j.Cheval = l.ReadByte();
             j.GraineTirage = l.ReadInt32(); j.Tenue = l.ReadInt32();
             j.Id = ++_dernierId;
+            _jetons[j.Id] = l.ReadString();
             j.Pseudo = Protocole.Pseudo(pseudo, j.Id);
             Envoyer(j, TypeMessage.Bienvenue, w => w.Write(j.Id));
             Noter(j.Pseudo + " connecté (joueur n° " + j.Id + ", " + j.Liaison.Adresse + ")");
@@ -1079,6 +1093,7 @@ namespace LanmeRex.Reseau
                 double score = r.Disqualifie ? 0 : 100.0 * (partants - r.Place) / Math.Max(1, partants - 1);
                 c.Note += (float)((score - c.Note) / c.Courses);
             }
+            if (!i.Privee) Rapporter(s);
             i.IndexCourse++;
             i.Engages = Reunion.Classer(i.Engages);
             foreach (Engage e in i.Engages) e.Pret = false;
@@ -1098,6 +1113,19 @@ namespace LanmeRex.Reseau
             Noter(i.Code + " : " + p.Nom + " courue — "
                   + string.Join(", ", i.Engages.ConvertAll(e => e.Pseudo + " " + (e.DernierDisqualifie ? "DAI" : e.DernierePlace + "e") + " " + e.Points + " pts"))
                   + (fin ? " — réunion terminée" : ""));
+        }
+
+        /// <summary>Une course publique ou classée part au service des comptes : les jetons des joueurs
+        /// qui l'ont courue, dans l'ordre d'arrivée, les disqualifiés derniers.</summary>
+        private void Rapporter(Salle s)
+        {
+            var arrivee = new List<KeyValuePair<Engage, Coureur>>(s.Coureurs);
+            arrivee.RemoveAll(kv => !_jetons.TryGetValue(kv.Key.Id, out string jeton) || string.IsNullOrEmpty(jeton));
+            if (string.IsNullOrEmpty(Comptes) || arrivee.Count == 0) return;
+            arrivee.Sort((a, b) => (a.Value.Disqualifie ? int.MaxValue : a.Value.Place).CompareTo(b.Value.Disqualifie ? int.MaxValue : b.Value.Place));
+            string corps = System.Text.Json.JsonSerializer.Serialize(new { Jetons = arrivee.ConvertAll(kv => _jetons[kv.Key.Id]) });
+            _http.PostAsync(Comptes + "reunion", new System.Net.Http.StringContent(corps, System.Text.Encoding.UTF8, "application/json"))
+                .ContinueWith(t => { if (t.IsFaulted || !t.Result.IsSuccessStatusCode) Noter("le service des comptes n'a pas reçu la course"); });
         }
 
         /// <summary>La réunion terminée entre au classement général : la première le fait naître.</summary>

@@ -24,6 +24,8 @@ namespace ServeurCompte
         public double Distance;
         public string[] Achats = new string[0];
         public CarriereRecue Carriere = new CarriereRecue();
+        /// <summary>Le serveur de réunion : les jetons des joueurs d'une course publique, dans l'ordre d'arrivée.</summary>
+        public string[] Jetons = new string[0];
     }
 
     /// <summary>Ce que le service retient de la carrière solo envoyée.</summary>
@@ -236,6 +238,11 @@ namespace ServeurCompte
         string Repondre(string action, Demande d)
         {
             Saisonner();
+            if (action == "reunion")
+            {
+                ReunionPublique(d.Jetons.Select(j => _comptes.Find(c => c.Jeton == j)).Where(c => c != null).Select(c => c.Id).ToArray());
+                return "{}";
+            }
             var r = new Dictionary<string, object>();
             Compte a = action == "creer" ? Creer(d, r)
                 : _comptes.Find(c => c.Jeton == d.Jeton) ?? throw new Refus("Compte inconnu du serveur : créez-le de nouveau depuis MON PROFIL.", 401);

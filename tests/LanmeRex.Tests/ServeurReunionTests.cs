@@ -30,9 +30,9 @@ namespace LanmeRex.Tests
         public List<LigneClassementGeneral> General;
         public List<LigneClassementJoueur> Classes;
 
-        public JoueurEssai(int port, string pseudo)
+        public JoueurEssai(int port, string pseudo, string jeton = "")
         {
-            Client.Connecter("127.0.0.1", port, pseudo, "Crin de " + pseudo, 3, 2, 7);
+            Client.Connecter("127.0.0.1", port, pseudo, "Crin de " + pseudo, 3, 2, 7, jeton: jeton);
             Attendre(() => Id > 0);
         }
 
@@ -101,11 +101,28 @@ namespace LanmeRex.Tests
             return serveur;
         }
 
+        /// <summary>Une requête au stand-in du service des comptes, comme le jeu la fait ; rend la réponse.</summary>
+        static string Compte(int port, string action, string corps)
+        {
+            using var http = new System.Net.Http.HttpClient();
+            return http.PostAsync("http://127.0.0.1:" + port + "/" + action, new System.Net.Http.StringContent(corps, Encoding.UTF8, "application/json"))
+                .Result.Content.ReadAsStringAsync().Result;
+        }
+
+        static string Jeton(string reponse) => System.Text.Json.JsonDocument.Parse(reponse).RootElement.GetProperty("Jeton").GetString();
+
         [Fact]
         public void DeuxJoueursCourentLaReunionJusquAuClassementSousLesYeuxDUnSpectateur()
         {
             using ServeurReunion serveur = Serveur(out int port, t => _sortie.WriteLine("[serveur] " + t));
-            using JoueurEssai alice = new JoueurEssai(port, "Alice"), bob = new JoueurEssai(port, "Bob"), carl = new JoueurEssai(port, "Carl");
+            // Le service des comptes reçoit les courses des réunions publiques : la note et le placement des joueurs.
+            var service = new ServeurCompte.ServiceCompte();
+            int portComptes = ServeurDedieTests.PortLibre();
+            service.Demarrer(portComptes);
+            serveur.Comptes = "http://127.0.0.1:" + portComptes + "/";
+            string jetonAlice = Jeton(Compte(portComptes, "creer", "{\"Pseudo\":\"Alice\",\"Pays\":\"FR\"}"));
+            string jetonBob = Jeton(Compte(portComptes, "creer", "{\"Pseudo\":\"Bobby\",\"Pays\":\"FR\"}"));
+            using JoueurEssai alice = new JoueurEssai(port, "Alice", jetonAlice), bob = new JoueurEssai(port, "Bob", jetonBob), carl = new JoueurEssai(port, "Carl");
 
             alice.Client.Creer(4);
             alice.Attendre(() => alice.Salon != null);
@@ -149,6 +166,9 @@ namespace LanmeRex.Tests
             foreach (JoueurEssai j in new[] { alice, bob })
                 Assert.Equal(salon.Trouver(j.Id).DernierDisqualifie ? 0 : 1, j.Annonces.Count(a => a.StartsWith("Au poteau")));
             Assert.DoesNotContain(carl.Annonces, a => a.StartsWith("Au poteau"));
+            JoueurEssai.Jusqua(() => Compte(portComptes, "profil", "{\"Jeton\":\"" + jetonBob + "\"}").Contains("\"Placement\":4"));
+            Assert.Contains("\"CoursesClassees\":1", Compte(portComptes, "profil", "{\"Jeton\":\"" + jetonAlice + "\"}"));
+            service.Arreter();
             Engage meilleur = salon.Engages.Where(e => !e.DernierDisqualifie).OrderBy(e => e.DernierePlace).FirstOrDefault();
             if (meilleur != null) Assert.Single(carl.Annonces, a => a.StartsWith("Record de la piste ! " + meilleur.Pseudo + " "));
 
@@ -255,7 +275,7 @@ namespace LanmeRex.Tests
             // Le Bonjour du jeu, dans une trame binaire masquée comme l'envoie un navigateur.
             byte[] bonjour = Protocole.Emballer(TypeMessage.Bonjour, w =>
             {
-                w.Write("Navigateur"); w.Write(Protocole.Version); w.Write(""); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0); w.Write(0); w.Write(0);
+                w.Write("Navigateur"); w.Write(Protocole.Version); w.Write(""); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0); w.Write(0); w.Write(0); w.Write("");
             });
             byte[] masque = { 1, 2, 3, 4 };
             byte[] trame = new byte[6 + bonjour.Length];
