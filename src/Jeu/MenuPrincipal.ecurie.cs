@@ -25,6 +25,7 @@ namespace LanmeRex.Jeu
                 { _statutEnLigne.text = s.Erreur; _statutEnLigne.color = Rouge; }
                 else if (s.ConnexionEnCours)
                 { _statutEnLigne.text = "Connexion au serveur…"; _statutEnLigne.color = Or; }
+                else if (_statutEnLigne.text == "Connexion au serveur…") _statutEnLigne.text = "";
                 return;
             }
             // Le salon se met à jour dans SessionEnLigne : sans nouveauté, on n'écrit rien,
