@@ -415,8 +415,9 @@ namespace ServeurCompte
                 default:
                     throw new Refus("Requête inconnue : " + action, 404);
             }
-            // L'appareil recopie le solde que le service lui rend.
-            if (a.Pieces != pieces && action != "carriere") a.PiecesVues = a.Pieces;
+            // L'appareil recopie le solde que le service lui rend : ses pièces sont dès lors celles
+            // du compte, il n'a plus rien à lui apporter.
+            if (a.Pieces != pieces && action != "carriere") (a.PiecesVues, a.Reprise) = (a.Pieces, true);
             if (action.StartsWith("ami")) Amis(a, r);
             if (action.StartsWith("ecurie-") || action == "mon-ecurie") r["MonEcurie"] = Fiche(a);
             if (action == "pass" || action == "palier") Pass(a, r);

@@ -398,6 +398,18 @@ namespace LanmeRex.Tests
             Attendre("[REGARDER UNE RÉCLAME  ·  +15 PIÈCES  (4 aujourd'hui)]");
             Assert.Contains("285 PIÈCES", Ecran());
             Assert.Equal(285, Carriere.Donnees.pieces);
+
+            // Un appareil sans pièce à lui : la pièce du jour prise avant la boutique n'y compte qu'une fois.
+            Compte("b", "Eve");
+            (Carriere.Donnees.pieces, Carriere.Donnees.achats, Carriere.Donnees.entrainement) = (0, new string[0], 0);
+            Sur("b", 5);
+            Clic("+20", 1);
+            Attendre("[20 PIÈCES]");
+            Clic("BOUTIQUE", 2);
+            Clic("REGARDER UNE RÉCLAME  ·  +15 PIÈCES  (5 aujourd'hui)", 1);
+            ecran = Attendre("[REGARDER UNE RÉCLAME  ·  +15 PIÈCES  (4 aujourd'hui)]");
+            Assert.Contains("35 PIÈCES", ecran);
+            Assert.Equal(35, Carriere.Donnees.pieces);
         }
 
         [Fact]
