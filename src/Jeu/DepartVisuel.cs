@@ -102,7 +102,7 @@ namespace LanmeRex.Jeu
         {
             if (_jeu == null) return;
 
-            // The tape drops on the first frame the phase is neither EnAttente nor Echauffement,
+            // The tape drops on the first frame the phase is neither MiseEnPlace nor Echauffement,
             // and the _lache flag keeps that latch to a single time. Any later phase counts as
             // started, so a new pre-start phase would have to be added to this test.
             if (!_lache && _jeu.Phase != PhaseCourse.MiseEnPlace && _jeu.Phase != PhaseCourse.Echauffement)

@@ -26,7 +26,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public virtual bool isPressed => _appui >= 0 && Time.frameCount >= _appui && !(_relache > _appui && Time.frameCount >= _relache);
         public virtual bool wasPressedThisFrame => _appui >= 0 && Time.frameCount == _appui;
-        public virtual bool wasReleasedThisFrame => _relache > _appui && Time.frameCount == _relache;
         public override float ReadValue() => isPressed ? 1f : 0f;
 
         internal void Appuyer(int trame)
@@ -56,7 +55,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public override bool isPressed => Un(b => b.isPressed);
         public override bool wasPressedThisFrame => Un(b => b.wasPressedThisFrame);
-        public override bool wasReleasedThisFrame => Un(b => b.wasReleasedThisFrame);
     }
 
     public class Vector2Control

@@ -122,7 +122,6 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => _valeurs[name] = value;
         public void SetTexture(string name, Texture value) => _valeurs[name] = value;
         public Color GetColor(string name) => _valeurs.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public Texture GetTexture(string name) => _valeurs.TryGetValue(name, out object v) ? v as Texture : null;
 
         internal Dictionary<string, object> Copie() => new Dictionary<string, object>(_valeurs);
         internal void Remplacer(Dictionary<string, object> valeurs) =>

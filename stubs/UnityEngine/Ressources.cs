@@ -1,6 +1,5 @@
-// Tient lieu du moteur Unity (stand-in) : les ressources, lues dans le dossier « Resources » à côté
-// du programme (un chemin sans extension : « Polices/Barlow-Medium » trouve Barlow-Medium.ttf).
-// Une ressource absente rend null. Les polices intégrées du moteur sont des polices nommées. Aussi
+// Tient lieu du moteur Unity (stand-in) : les ressources. Le projet n'en livre aucune : Load ne
+// trouve rien et rend null. Les polices intégrées du moteur sont des polices nommées. Aussi
 // le presse-papiers (gardé en mémoire) et l'écriture des couleurs en hexadécimal.
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,7 @@ namespace UnityEngine
 {
     public partial class TextAsset : Object
     {
-        public string text { get; internal set; } = "";
+        public string text { get; } = "";
     }
 
     public class ResourceRequest : AsyncOperation
@@ -23,46 +22,14 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> _integrees = new Dictionary<string, Object>();
         static readonly List<WeakReference<Object>> _ressources = new List<WeakReference<Object>>();
 
-        /// <summary>Le dossier des ressources, à côté du programme.</summary>
-        static string Dossier => Path.Combine(AppContext.BaseDirectory, "Resources");
-
         /// <summary>Garde trace d'une ressource créée (texture, sprite, police…), pour FindObjectsOfTypeAll.</summary>
         internal static void Inscrire(Object o)
         {
             lock (_ressources) _ressources.Add(new WeakReference<Object>(o));
         }
 
-        public static T Load<T>(string path) where T : Object
-        {
-            string fichier = Trouver(path);
-            if (fichier == null) return null;
-            Object o;
-            if (typeof(T) == typeof(TextAsset)) o = new TextAsset { text = File.ReadAllText(fichier) };
-            else if (typeof(T) == typeof(Font)) o = new Font();
-            else if (typeof(T) == typeof(Texture2D)) o = Texture2D.DepuisPng(File.ReadAllBytes(fichier));
-            else if (typeof(T) == typeof(Sprite))
-            {
-                Texture2D t = Texture2D.DepuisPng(File.ReadAllBytes(fichier));
-                o = Sprite.Create(t, new Rect(0f, 0f, t.width, t.height), new Vector2(0.5f, 0.5f));
-            }
-            else
-            {
-                Debug.LogWarning("Resources : le stand-in ne lit pas de " + typeof(T).Name + " (« " + path + " »).");
-                return null;
-            }
-            o.name = Path.GetFileNameWithoutExtension(fichier);
-            return (T)o;
-        }
-
-        /// <summary>Le fichier du chemin, quelle que soit son extension ; null s'il manque.</summary>
-        static string Trouver(string chemin)
-        {
-            string complet = Path.Combine(Dossier, chemin.Replace('/', Path.DirectorySeparatorChar));
-            string dossier = Path.GetDirectoryName(complet);
-            if (!Directory.Exists(dossier)) return null;
-            string[] trouves = Directory.GetFiles(dossier, Path.GetFileName(complet) + ".*");
-            return trouves.Length > 0 ? trouves[0] : null;
-        }
+        /// <summary>Aucune ressource livrée : rien ne se trouve.</summary>
+        public static T Load<T>(string path) where T : Object => null;
 
         /// <summary>Lue aussitôt : la requête est déjà faite.</summary>
         public static ResourceRequest LoadAsync<T>(string path) where T : Object

@@ -1,10 +1,7 @@
 // Tient lieu du moteur Unity (stand-in) : les sources de son, les clips (leurs échantillons et
-// leur durée), l'oreille de la scène et les clips téléchargés (MP3 décodé par NLayer). Rien ne
+// leur durée), l'oreille de la scène et les clips téléchargés (aucun ne se décode). Rien ne
 // sonne : une source suit la tête de lecture de son clip sur l'horloge du lecteur, et joue tant
 // que le clip sonnerait encore.
-using System.Collections.Generic;
-using System.IO;
-
 namespace UnityEngine
 {
     public enum AudioType { UNKNOWN, MPEG }
@@ -140,36 +137,12 @@ namespace UnityEngine.Networking
     {
         /// <summary>Une requête GET dont la réponse se lit comme un clip.</summary>
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
-            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip(uri) };
+            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip() };
     }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
-        readonly string _nom;
-        AudioClip _clip;
-        internal DownloadHandlerAudioClip(string uri) { _nom = Path.GetFileNameWithoutExtension(uri); }
-
-        /// <summary>Le clip de la réponse, décodé une fois ; null si elle n'est pas un MP3 lisible.</summary>
-        public static AudioClip GetContent(UnityWebRequest www) => ((DownloadHandlerAudioClip)www.downloadHandler).Decoder();
-
-        AudioClip Decoder()
-        {
-            if (_clip != null || Donnees == null) return _clip;
-            try
-            {
-                using var mp3 = new NLayer.MpegFile(new MemoryStream(Donnees));
-                var echantillons = new List<float>();
-                var tampon = new float[4096 * mp3.Channels];
-                for (int n; (n = mp3.ReadSamples(tampon, 0, tampon.Length)) > 0;)
-                    for (int i = 0; i < n; i++) echantillons.Add(tampon[i]);
-                _clip = AudioClip.Create(_nom, echantillons.Count / mp3.Channels, mp3.Channels, mp3.SampleRate, false);
-                _clip.SetData(echantillons.ToArray(), 0);
-            }
-            catch (System.Exception e)
-            {
-                Debug.LogError("Le clip « " + _nom + " » ne se décode pas : " + e.Message);
-            }
-            return _clip;
-        }
+        /// <summary>Aucun clip : le stand-in ne décode pas l'audio téléchargé.</summary>
+        public static AudioClip GetContent(UnityWebRequest www) => null;
     }
 }

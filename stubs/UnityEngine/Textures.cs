@@ -1,6 +1,6 @@
 // Tient lieu du moteur Unity (stand-in) : les textures et les sprites. Une texture garde ses pixels
-// (la première rangée en bas) ; EncodeToPNG en écrit un vrai PNG, et un PNG de Resources se relit
-// (8 bits par canal, sans entrelacement). Rien n'est envoyé à une carte graphique.
+// (la première rangée en bas) ; EncodeToPNG en écrit un vrai PNG. Rien n'est envoyé à une carte
+// graphique.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -58,14 +58,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         public byte[] EncodeToPNG() => Png.Ecrire(width, height, _pixels);
-
-        internal static Texture2D DepuisPng(byte[] octets)
-        {
-            Color32[] pixels = Png.Lire(octets, out int l, out int h);
-            var t = new Texture2D(l, h, TextureFormat.RGBA32, false);
-            t._pixels = pixels;
-            return t;
-        }
     }
 
     /// <summary>Un rectangle d'une texture, avec son pivot.</summary>
@@ -147,65 +139,6 @@ namespace UnityEngine
             Bloc(png, "IDAT", compresse.ToArray());
             Bloc(png, "IEND", new byte[0]);
             return png.ToArray();
-        }
-
-        /// <summary>Gris, gris et alpha, RGB ou RGBA en 8 bits, non entrelacé ; les filtres de rangée défaits.</summary>
-        internal static Color32[] Lire(byte[] o, out int l, out int h)
-        {
-            l = h = 0;
-            int couleur = 0, i = Signature.Length;
-            var idat = new MemoryStream();
-            while (i + 8 <= o.Length)
-            {
-                int n = (o[i] << 24) | (o[i + 1] << 16) | (o[i + 2] << 8) | o[i + 3];
-                string type = Encoding.ASCII.GetString(o, i + 4, 4);
-                if (type == "IHDR")
-                {
-                    l = (o[i + 8] << 24) | (o[i + 9] << 16) | (o[i + 10] << 8) | o[i + 11];
-                    h = (o[i + 12] << 24) | (o[i + 13] << 16) | (o[i + 14] << 8) | o[i + 15];
-                    couleur = o[i + 17];
-                    if (o[i + 16] != 8 || o[i + 20] != 0) throw new NotSupportedException("PNG : seuls les 8 bits par canal non entrelacés se lisent.");
-                }
-                else if (type == "IDAT") idat.Write(o, i + 8, n);
-                i += 12 + n;
-            }
-            int canaux = couleur == 0 ? 1 : couleur == 4 ? 2 : couleur == 2 ? 3 : couleur == 6 ? 4 : 0;
-            if (canaux == 0) throw new NotSupportedException("PNG : type de couleur " + couleur + " non lu.");
-            idat.Position = 0;
-            var brut = new MemoryStream();
-            using (var z = new ZLibStream(idat, CompressionMode.Decompress)) z.CopyTo(brut);
-            byte[] d = brut.ToArray();
-            int pas = l * canaux;
-            var avant = new byte[pas];
-            var pixels = new Color32[l * h];
-            for (int y = 0; y < h; y++)
-            {
-                int filtre = d[y * (pas + 1)];
-                var ligne = new byte[pas];
-                Array.Copy(d, y * (pas + 1) + 1, ligne, 0, pas);
-                for (int x = 0; x < pas; x++)
-                {
-                    int a = x >= canaux ? ligne[x - canaux] : 0, b = avant[x], c = x >= canaux ? avant[x - canaux] : 0;
-                    int pred = filtre == 1 ? a : filtre == 2 ? b : filtre == 3 ? (a + b) / 2 : filtre == 4 ? Paeth(a, b, c) : 0;
-                    ligne[x] = (byte)(ligne[x] + pred);
-                }
-                for (int x = 0; x < l; x++)
-                {
-                    int k = x * canaux;
-                    byte g = ligne[k];
-                    pixels[(h - 1 - y) * l + x] = canaux == 1 ? new Color32(g, g, g, 255)
-                        : canaux == 2 ? new Color32(g, g, g, ligne[k + 1])
-                        : new Color32(g, ligne[k + 1], ligne[k + 2], canaux == 4 ? ligne[k + 3] : (byte)255);
-                }
-                avant = ligne;
-            }
-            return pixels;
-        }
-
-        static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
         }
     }
 }

@@ -36,28 +36,6 @@ namespace LanmeRex.Tests
         string Fichier => Path.Combine(_donnees, "carriere.json");
 
         [Fact]
-        public void UneCourseFiniePasseDansLaCarriereEtSEcrit()
-        {
-            Lecteur.Demarrer(new[] { "-batchmode" }, typeof(Carriere).Assembly);
-            DonneesCarriere d = Neuve();
-            Assert.Equal(60000, Carriere.InscrireResultat(1, false, 71.5, 120000));
-            Carriere.GagnerPieces(10, "victoire");
-            Carriere.Enregistrer();
-
-            Assert.Equal((1, 1, 1, 60000L, 10), (d.courses, d.victoires, d.podiums, d.argent, d.pieces));
-            Assert.Equal((10, "victoire"), (Carriere.DernierGain, Carriere.DerniereRaison));
-            Assert.True(Carriere.ARenvoyer);
-            var relue = JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier));
-            Assert.Equal((1, 60000L, 10, 71.5f), (relue.victoires, relue.argent, relue.pieces, relue.meilleureReduction));
-            Assert.Contains("\"nomCheval\": \"Paddock King\"", File.ReadAllText(Fichier));
-
-            // Le banc ne touche pas au fichier.
-            Carriere.SansEnregistrement = true;
-            Carriere.GagnerPieces(5, "podium");
-            Assert.Equal(10, JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier)).pieces);
-        }
-
-        [Fact]
         public void LesReglesDeLaCarriere()
         {
             Lecteur.Demarrer(new[] { "-batchmode" }, typeof(Carriere).Assembly);

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LanmeRex.Tests.Aides;
 using Object = UnityEngine.Object;
 
 namespace LanmeRex.Tests
@@ -30,7 +31,7 @@ namespace LanmeRex.Tests
         }
 
         /// <summary>Les paramètres d'une course courte, posés comme le menu les pose, puis la scène derrière son voile.</summary>
-        static CourseJeu Partir(bool volte = false, bool spectateur = false, bool nocturne = false, string legende = "", int partant = 0)
+        static CourseJeu Partir(bool volte = false, bool spectateur = false, bool nocturne = false)
         {
             ParametresCourse.Definis = true;
             ParametresCourse.Hippodrome = "Grand-Bois";
@@ -43,8 +44,8 @@ namespace LanmeRex.Tests
             ParametresCourse.Echauffement = false;
             ParametresCourse.Spectateur = spectateur;
             ParametresCourse.Nocturne = nocturne;
-            ParametresCourse.Legende = legende;
-            ParametresCourse.PartantDuJoueur = partant;
+            ParametresCourse.Legende = "";
+            ParametresCourse.PartantDuJoueur = 0;
             AllerALaCourse.Partir("Course");
             Assert.Contains("EN PISTE…", Ecran());
             Lecteur.Trames(4);
@@ -52,23 +53,11 @@ namespace LanmeRex.Tests
             return Object.FindFirstObjectByType<CourseJeu>();
         }
 
-        static List<string> Ecran() =>
-            JeuDemarre.Console("ecran").Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-
-        static string Texte() => string.Join("\n", Ecran());
-
-        /// <summary>Des trames jusqu'à la condition, au plus tant de secondes de jeu.</summary>
-        static void Jusqua(Func<bool> condition, float secondes)
-        {
-            for (int i = 0; i < secondes * 60 && !condition(); i++) Lecteur.Trames(1);
-            Assert.True(condition());
-        }
-
         /// <summary>La présentation passée par son bouton, puis la mise en place jusqu'au lâcher.</summary>
         static void JusquAuLacher(CourseJeu course)
         {
             JeuDemarre.Console("clic COURIR MAINTENANT");
-            Jusqua(() => course.Phase == PhaseCourse.Course, 90);
+            Jouer(() => course.Phase == PhaseCourse.Course, 90);
         }
 
         static DonneesCarriere Fichier()
@@ -108,10 +97,10 @@ namespace LanmeRex.Tests
             if (volte) return;
 
             // La machine mène les autres : ils vont au bout, le joueur n'y touchant pas.
-            Jusqua(() => course.Phase == PhaseCourse.Arrivee, 120);
+            Jouer(() => course.Phase == PhaseCourse.Arrivee, 120);
             Assert.All(course.LaCourse.Coureurs.Where(r => r != course.Joueur && !r.Disqualifie), r => Assert.True(r.Fini > 0));
             Assert.Contains("ARRIVÉE", Ecran());
-            Jusqua(() => PodiumArrivee.EnCeremonie, 10);
+            Jouer(() => PodiumArrivee.EnCeremonie, 10);
             Lecteur.Trames(2);
             Assert.Contains("LE PODIUM", Ecran());
             Assert.Contains(PodiumArrivee.Legende, Ecran());
@@ -179,28 +168,40 @@ namespace LanmeRex.Tests
         {
             CourseJeu course = Partir();
             DonneesCarriere d = Carriere.Donnees;
-            int courses = d.courses, pieces = d.pieces;
+            int courses = d.courses, victoires = d.victoires, podiums = d.podiums, pieces = d.pieces;
             long argent = d.argent;
             // Le joueur posé à cinq mètres du poteau, loin devant les autres : il gagne.
             JusquAuLacher(course);
             course.Joueur.X = course.LaCourse.Distance - 5;
             course.SimulerJusquALArrivee();
             Lecteur.Trames(2);
-            Assert.Equal(courses + 1, d.courses);
+            Assert.Equal((courses + 1, victoires + 1, podiums + 1), (d.courses, d.victoires, d.podiums));
             Assert.Equal(argent + 20000, d.argent);
             Assert.Equal(pieces + 10, d.pieces);
-            Assert.Contains("GAIN  " + Carriere.Euros(20000), Ecran());
-            Assert.Contains("+10 PIÈCES  ·  victoire  (" + d.pieces + ")", Ecran());
-            Assert.Equal(d.courses, Fichier().courses);
-            Assert.Equal(d.pieces, Fichier().pieces);
+            Assert.True(d.meilleureReduction > 0);
+            List<string> ecran = Ecran();
+            Assert.Contains("GAIN  " + Carriere.Euros(20000), ecran);
+            Assert.Contains("+10 PIÈCES  ·  victoire  (" + d.pieces + ")", ecran);
+            // Le tableau d'arrivée : les trois premiers, la ligne du quatrième, la relance.
+            List<Coureur> ordre = course.LaCourse.Coureurs.OrderBy(r => r.Place).ToList();
+            Assert.Contains("ARRIVÉE", ecran);
+            for (int p = 0; p < 3; p++) Assert.Contains(ordre[p].Numero + "  " + ordre[p].Nom, ecran);
+            Assert.Contains("4.", ecran);
+            Assert.Contains("[COURIR UNE AUTRE COURSE]", ecran);
+            Assert.True(Carriere.ARenvoyer);
+            Assert.Equal((d.courses, d.pieces, d.meilleureReduction), (Fichier().courses, Fichier().pieces, Fichier().meilleureReduction));
+            // La cérémonie du podium : le tableau d'arrivée s'efface devant la légende.
             Lecteur.Secondes(2f);
+            Assert.True(PodiumArrivee.EnCeremonie);
+            Assert.DoesNotContain("ARRIVÉE", Ecran());
             Assert.Equal(courses + 1, Fichier().courses);
 
             // Les autres posés devant le poteau : hors des places, puis disqualifié, rien de gagné ; chaque course s'inscrit une fois.
             foreach (bool disqualifie in new[] { false, true })
             {
-                JeuDemarre.Console("touche r");
+                JeuDemarre.Console(disqualifie ? "touche r" : "clic COURIR UNE AUTRE COURSE");
                 Lecteur.Trames(2);
+                Assert.DoesNotContain("LE PODIUM", Ecran());
                 course.PasserPresentation();
                 course.SimulerJusquAuLacher();
                 foreach (Coureur r in course.LaCourse.Coureurs.Where(r => r != course.Joueur))
@@ -267,35 +268,28 @@ namespace LanmeRex.Tests
         }
 
         [Fact]
-        public void UneCourseDeLegendeCourtSonPlateauEtMontreSonRecordALArrivee()
-        {
-            CourseLegende legende = Legendes.Toutes[0];
-            CourseJeu course = Partir(legende: legende.Id, partant: legende.IndexVainqueur);
-            Assert.Same(legende, course.Legende);
-            Assert.Equal(legende.Partants.Select(p => p.Nom), course.LaCourse.Coureurs.Select(r => r.Nom));
-            Assert.Same(course.LaCourse.Coureurs[legende.IndexVainqueur], course.Joueur);
-
-            JusquAuLacher(course);
-            course.SimulerJusquALArrivee();
-            Lecteur.Trames(2);
-            Coureur j = course.Joueur;
-            Assert.Contains(Ecran(), l => l.Contains("Légende : " + Carriere.Reduction(legende.ReductionVainqueur) + "   ·   vous : "));
-            Assert.Contains(legende.Id, Carriere.Donnees.legendes);
-            Assert.Contains(legende.Id, Fichier().legendes);
-        }
-
-        [Fact]
         public void UneNocturneMetLaNuitEtUneCourseDeJourLaLaisse()
         {
             Partir(nocturne: true);
             Assert.True(AmbianceCourse.Nuit);
             Assert.True(RenderSettings.fog);
             Assert.Equal(AmbientMode.Trilight, RenderSettings.ambientMode);
+            // La nuit garde ses couleurs saturées ; le jour les désature.
+            Assert.False(Saturation().overrideState);
 
             JeuDemarre.Console("touche escape");
             Lecteur.Trames(2);
             Partir();
             Assert.False(AmbianceCourse.Nuit);
+            Assert.True(Saturation().overrideState);
+            Assert.Equal(-6f, Saturation().value);
+        }
+
+        static ClampedFloatParameter Saturation()
+        {
+            Volume v = Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Single(x => x.name == "Luminosité");
+            Assert.True(v.sharedProfile.TryGet(out UnityEngine.Rendering.Universal.ColorAdjustments reglages));
+            return reglages.saturation;
         }
 
         [Fact]

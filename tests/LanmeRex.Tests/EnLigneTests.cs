@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static LanmeRex.Tests.Aides;
 using Object = UnityEngine.Object;
 
 namespace LanmeRex.Tests
@@ -19,22 +20,15 @@ namespace LanmeRex.Tests
     /// <summary>Le jeu en ligne mené comme à l'écran : le lecteur joue ses trames pendant que le serveur court en temps réel.</summary>
     static class EnLigne
     {
-        public static string Ecran() => JeuDemarre.Console("ecran");
-
         /// <summary>Des lignes de la console, une trame après chacune, comme le programme les lit.</summary>
         public static void Commandes(params string[] lignes)
         {
             foreach (string ligne in lignes) { JeuDemarre.Console(ligne); Lecteur.Trames(1); }
         }
 
-        /// <summary>Joue des trames jusqu'à la condition ; avec un joueur d'essai, il lit aussi ce qu'il reçoit.</summary>
-        public static void Jouer(Func<bool> condition, double secondes = 10) => Jouer(null, condition, secondes);
-        public static void Jouer(JoueurEssai j, Func<bool> condition, double secondes = 10)
-        {
-            Func<bool> trame = () => { Lecteur.Trames(1); return condition(); };
-            try { if (j != null) j.Attendre(trame, secondes); else JoueurEssai.Jusqua(trame, secondes); }
-            catch (TimeoutException) { throw new TimeoutException("en vain, l'écran montre :\n" + Ecran()); }
-        }
+        /// <summary>Joue des trames jusqu'à la condition ; le joueur d'essai lit aussi ce qu'il reçoit.</summary>
+        public static void Jouer(JoueurEssai j, Func<bool> condition, double secondes = 20) =>
+            Aides.Jouer(() => { j.Lire(); return condition(); }, secondes);
 
         /// <summary>L'adresse du serveur posée avant que rien ne se connecte, et les conditions acceptées.</summary>
         public static void Preparer(string adresse)
@@ -43,15 +37,6 @@ namespace LanmeRex.Tests
             SessionEnLigne.PseudoMemorise = "Alice";
             Reglages.ConditionsAcceptees = true;
             Lecteur.Trames(2);
-        }
-
-        public static int PortLibre()
-        {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int port = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            return port;
         }
 
         /// <summary>La course en ligne de la scène « Course », une fois préparée et son voile de chargement tombé.</summary>
@@ -69,7 +54,7 @@ namespace LanmeRex.Tests
         {
             SessionEnLigne s = SessionEnLigne.Ouvrir("Alice", "127.0.0.1:" + port);
             s.Creer(4);
-            Jouer(() => s.Salon != null);
+            Aides.Jouer(() => s.Salon != null);
             bob.Client.Rejoindre(s.Salon.Code);
             bob.Client.Pret(true);
             Jouer(bob, () => s.Salon.Engages.Count == 2 && s.Salon.Engages[1].Pret);
@@ -101,21 +86,21 @@ namespace LanmeRex.Tests
             SessionEnLigne.AdresseMemorisee = "127.0.0.1:" + port;
             Lecteur.Trames(2);
             EnLigne.Commandes("clic JOUER EN LIGNE");
-            string ecran = EnLigne.Ecran();
+            string ecran = Texte();
             Assert.Contains("AVANT DE JOUER EN LIGNE", ecran);
             Assert.Contains("[J'ACCEPTE]", ecran);
             Assert.True(SessionEnLigne.Instance == null);
 
             EnLigne.Commandes("clic J'ACCEPTE");
-            EnLigne.Jouer(() => SessionEnLigne.Instance != null && SessionEnLigne.Instance.Connecte);
+            Jouer(() => SessionEnLigne.Instance != null && SessionEnLigne.Instance.Connecte);
             Lecteur.Trames(2);
-            ecran = EnLigne.Ecran();
+            ecran = Texte();
             Assert.Contains("CRÉER UNE PARTIE PRIVÉE", ecran);
             Assert.DoesNotContain("Connexion au serveur…", ecran);
             Assert.Contains("\"reglages.conditions\":\"i:", File.ReadAllText(Path.Combine(Application.persistentDataPath, "prefs")));
 
             EnLigne.Commandes("clic RETOUR", "clic JOUER EN LIGNE");
-            ecran = EnLigne.Ecran();
+            ecran = Texte();
             Assert.DoesNotContain("AVANT DE JOUER EN LIGNE", ecran);
             Assert.Contains("CRÉER UNE PARTIE PRIVÉE", ecran);
         }
@@ -123,33 +108,33 @@ namespace LanmeRex.Tests
         [Fact]
         public void LHoteOuvreIciUneReunionPriveeQuUnAmiRejointParSonCodePuisIlLaLance()
         {
-            int port = EnLigne.PortLibre();
+            int port = PortLibre();
             using var jeu = new JeuDemarre();
             EnLigne.Preparer("localhost:" + port);
             EnLigne.Commandes("clic JOUER EN LIGNE", "clic 2", "clic NOCTURNE", "clic ÉCHAUFFEMENT", "clic CRÉER LA PARTIE");
             SessionEnLigne s = null;
-            EnLigne.Jouer(() => (s = SessionEnLigne.Instance) != null && s.Salon != null);
+            Jouer(() => (s = SessionEnLigne.Instance) != null && s.Salon != null);
             InfoSalon salon = s.Salon;
             Assert.NotNull(s.ServeurLocal);
             Assert.Equal("Alice", s.Pseudo);
             Assert.True(salon.Privee && salon.Nocturne && salon.Echauffement && !salon.ArmesEgales);
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CODE DE LA PARTIE :  " + salon.Code));
-            string ecran = EnLigne.Ecran();
+            Jouer(() => Texte().Contains("CODE DE LA PARTIE :  " + salon.Code));
+            string ecran = Texte();
             Assert.Contains("Grand-Bois en nocturne  ·  privée  ·  2 courses", ecran);
 
             using var bob = new JoueurEssai(port, "Bob");
             bob.Client.Rejoindre(salon.Code);
-            EnLigne.Jouer(bob, () => EnLigne.Ecran().Contains("Bob<size=21>"));
+            EnLigne.Jouer(bob, () => Texte().Contains("Bob<size=21>"));
 
             EnLigne.Commandes("clic MON CHEVAL", "clic SPRINTERS", "clic Éclair de Mars  ·  niveau 78", "clic COURIR AVEC LUI");
             EnLigne.Jouer(bob, () => bob.Salon.Trouver(s.MonId).NomCheval == "Éclair de Mars");
             EnLigne.Commandes("clic MA TENUE", "clic MOTIF : UNIE   ›", "clic RETOUR");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CODE DE LA PARTIE"));
+            Jouer(() => Texte().Contains("CODE DE LA PARTIE"));
             EnLigne.Commandes("clic DÉF. ANT.");
-            EnLigne.Jouer(() => s.MaFerrure == 1 && EnLigne.Ecran().Contains("[DÉF. ANT. ✓]"));
+            Jouer(() => s.MaFerrure == 1 && Texte().Contains("[DÉF. ANT. ✓]"));
 
             bob.Client.Pret(true);
-            EnLigne.Jouer(bob, () => EnLigne.Ecran().Contains("<color=#57C27A>PRÊT</color>"));
+            EnLigne.Jouer(bob, () => Texte().Contains("<color=#57C27A>PRÊT</color>"));
             EnLigne.Commandes("clic LANCER LA RÉUNION");
             EnLigne.Jouer(bob, () => EnLigne.Course != null && bob.Instant != null);
             Assert.Equal("Course", SceneManager.GetActiveScene().name);
@@ -169,6 +154,9 @@ namespace LanmeRex.Tests
             Lecteur.Trames(2);
             using var bob = new JoueurEssai(port, "Bob");
             SessionEnLigne s = EnLigne.ReunionLancee(port, bob);
+            using var carl = new JoueurEssai(port, "Carl");
+            carl.Client.Regarder(s.Salon.Code);
+            carl.Attendre(() => carl.Salon != null);
             CourseJeu course = EnLigne.Course;
             int moi = bob.Course.Partants.FindIndex(p => p.JoueurId == s.MonId);
             int sien = bob.Course.Partants.FindIndex(p => p.JoueurId == bob.Id);
@@ -190,19 +178,22 @@ namespace LanmeRex.Tests
             EnLigne.Commandes("touche t", "saisir salut connard", "touche enter", "touche t", "clic Bravo !", "touche digit1");
             EnLigne.Jouer(bob, () => bob.Chat.Count == 3);
             Assert.Equal(new[] { "Alice : salut c******", "Alice : Bravo !", s.MonId + " Alice : émoji 0" }, bob.Chat);
+            // Le tchat va à toute la réunion, spectateurs compris.
+            carl.Attendre(() => carl.Chat.Count == 3);
+            Assert.Equal(bob.Chat, carl.Chat);
             bob.Client.EnvoyerChat("coucou");
             bob.Client.EnvoyerEmoji(2);
-            EnLigne.Jouer(() => s.Emojis.Any(e => e.Pseudo == "Bob"));
+            Jouer(() => s.Emojis.Any(e => e.Pseudo == "Bob"));
             Lecteur.Trames(2);
-            Assert.Contains("<b><color=#F2C24F>Bob</color></b> : coucou", EnLigne.Ecran());
+            Assert.Contains("<b><color=#F2C24F>Bob</color></b> : coucou", Texte());
             Assert.Contains(Object.FindObjectsByType<Text>(FindObjectsSortMode.None), t => t.text == "Bob" && t.transform.parent.name == "Réaction");
 
             EnLigne.Commandes("clic CHAT  (T)");
-            Assert.Contains("MASQUER OU SIGNALER UN JOUEUR", EnLigne.Ecran());
+            Assert.Contains("MASQUER OU SIGNALER UN JOUEUR", Texte());
             try
             {
                 EnLigne.Commandes("clic SIGNALER", "clic MASQUER");
-                EnLigne.Jouer(() => Note(journal, "signalement : « Bob », par Alice"));
+                Jouer(() => Note(journal, "signalement : « Bob », par Alice"));
                 bob.Client.EnvoyerChat("encore moi");
                 EnLigne.Jouer(bob, () => bob.Chat.Contains("Bob : encore moi"));
                 Lecteur.Trames(30);
@@ -213,8 +204,8 @@ namespace LanmeRex.Tests
             EnLigne.Commandes("clic CHAT  (T)");
 
             // L'arrivée, puis le classement de la réunion et le compte à rebours de la suivante.
-            EnLigne.Jouer(bob, () => EnLigne.Ecran().Contains("CHAMPIONNAT · APRÈS 1 COURSE SUR 4"), 40);
-            string ecran = EnLigne.Ecran();
+            EnLigne.Jouer(bob, () => Texte().Contains("CHAMPIONNAT · APRÈS 1 COURSE SUR 4"), 40);
+            string ecran = Texte();
             Assert.Matches("« Prix des Lanternes » dans \\d+ s", ecran);
             Assert.Contains("Alice", ecran);
             Assert.Contains("[JE SUIS PRÊT]", ecran);
@@ -228,51 +219,54 @@ namespace LanmeRex.Tests
         public void LaListePubliqueSeRejointEtSOuvreOnRegardeUneReunionJusquASonChampionPuisClassementEtRecords()
         {
             using ServeurReunion serveur = Serveur(out int port);
-            using JoueurEssai bob = new JoueurEssai(port, "Bob"), carl = new JoueurEssai(port, "Carl");
+            using JoueurEssai bob = new JoueurEssai(port, "Bob"), carl = new JoueurEssai(port, "Carl"), dan = new JoueurEssai(port, "Dan");
             bob.Client.Creer(1);
             bob.Attendre(() => bob.Salon != null);
             bob.Client.Lancer();
+            // Une réunion privée qui attend ne s'offre pas à la course rapide.
+            dan.Client.Creer(2, privee: true);
+            dan.Attendre(() => dan.Salon != null);
             carl.Client.Creer(4);
             carl.Attendre(() => carl.Salon != null);
 
             using var jeu = new JeuDemarre();
             EnLigne.Preparer("127.0.0.1:" + port);
             EnLigne.Commandes("clic JOUER EN LIGNE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("<b>Bob</b>   <color=#F2C24F>EN COURS</color>") && EnLigne.Ecran().Contains("<b>Carl</b> / "), 20);
+            Jouer(() => Texte().Contains("<b>Bob</b>   <color=#F2C24F>EN COURS</color>") && Texte().Contains("<b>Carl</b> / "), 20);
             // Course rapide : la réunion publique qui attend.
             EnLigne.Commandes("clic REJOINDRE UNE PARTIE PUBLIQUE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CODE DE LA PARTIE :  " + carl.Salon.Code));
+            Jouer(() => Texte().Contains("CODE DE LA PARTIE :  " + carl.Salon.Code));
             EnLigne.Commandes("clic QUITTER LA RÉUNION");
             carl.Client.Lancer();
             carl.Attendre(() => carl.Course != null);
             // Plus rien n'attend : la course rapide ouvre sa propre réunion publique.
             EnLigne.Commandes("clic REJOINDRE UNE PARTIE PUBLIQUE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CODE DE LA PARTIE :  "));
+            Jouer(() => Texte().Contains("CODE DE LA PARTIE :  "));
             SessionEnLigne s = SessionEnLigne.Instance;
             Assert.True(s.SuisHote);
             Assert.False(s.Salon.Privee);
             Assert.NotEqual(carl.Salon.Code, s.Salon.Code);
 
             EnLigne.Commandes("clic QUITTER LA RÉUNION");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("[REGARDER]"), 20);
+            Jouer(() => Texte().Contains("[REGARDER]"), 20);
             EnLigne.Commandes("clic REGARDER");
-            EnLigne.Jouer(() => EnLigne.Course != null);
+            Jouer(() => EnLigne.Course != null);
             Assert.True(EnLigne.Course.Spectateur);
             Assert.Equal(bob.Salon.Code, SessionEnLigne.Instance.Salon.Code);
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CHAMPION : BOB"), 60);
-            Assert.Contains("CHAMPIONNAT TERMINÉ", EnLigne.Ecran());
+            Jouer(() => Texte().Contains("CHAMPION : BOB"), 60);
+            Assert.Contains("CHAMPIONNAT TERMINÉ", Texte());
             bob.Attendre(() => bob.Salon.Etat == EtatReunion.Terminee);
             carl.Client.Rejoindre(bob.Salon.Code);
             carl.Attendre(() => carl.Erreurs.Contains("La réunion " + bob.Salon.Code + " est terminée."));
 
             EnLigne.Commandes("clic RETOUR AU MENU");
-            EnLigne.Jouer(() => SceneManager.GetActiveScene().name == "Menu");
+            Jouer(() => SceneManager.GetActiveScene().name == "Menu");
             EnLigne.Commandes("clic JOUER EN LIGNE", "clic CLASSEMENT ET RECORDS");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("1.  <b>Bob</b>   " + bob.Salon.Engages[0].Points + " pts   ·   0 titre   ·   "), 20);
+            Jouer(() => Texte().Contains("1.  <b>Bob</b>   " + bob.Salon.Engages[0].Points + " pts   ·   0 titre   ·   "), 20);
             LigneRecord record = SessionEnLigne.Instance.RecordsDeLaPiste.Single(r => r.Rang == 1);
             EnLigne.Commandes("clic LES RECORDS");
-            Assert.Contains("RECORDS DE LA PISTE", EnLigne.Ecran());
-            Assert.Contains("Grand-Bois, 20 m   <color=#F2C24F><b>" + Carriere.Reduction(record.Reduction) + "</b></color>   <b>" + record.Pseudo + "</b>", EnLigne.Ecran());
+            Assert.Contains("RECORDS DE LA PISTE", Texte());
+            Assert.Contains("Grand-Bois, 20 m   <color=#F2C24F><b>" + Carriere.Reduction(record.Reduction) + "</b></color>   <b>" + record.Pseudo + "</b>", Texte());
         }
 
         [Fact]
@@ -283,15 +277,15 @@ namespace LanmeRex.Tests
             using var jeu = new JeuDemarre();
             EnLigne.Preparer("127.0.0.1:" + port);
             EnLigne.Commandes("clic PARTIE CLASSÉE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("CODE DE LA PARTIE :  "));
+            Jouer(() => Texte().Contains("CODE DE LA PARTIE :  "));
             SessionEnLigne s = SessionEnLigne.Instance;
             Assert.True(s.Salon.Classee);
             using var bob = new JoueurEssai(port, "Bob");
             bob.Client.Classee();
             bob.Attendre(() => bob.Salon != null);
             Assert.Equal(s.Salon.Code, bob.Salon.Code);
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("2 joueurs sont là"));
-            string ecran = EnLigne.Ecran();
+            Jouer(() => Texte().Contains("2 joueurs sont là"));
+            string ecran = Texte();
             Assert.Matches("Partie classée : départ dans [1-3] s", ecran);
             Assert.Contains("VOTRE CHEVAL, TIRÉ AU SORT PAR LE SERVEUR", ecran);
             Assert.DoesNotContain("[LANCER LA RÉUNION]", ecran);
@@ -303,6 +297,16 @@ namespace LanmeRex.Tests
             Assert.Equal(16, info.Partants.Count);
             Assert.Equal(new[] { s.MonId, bob.Id }.OrderBy(i => i), info.Partants.Where(p => p.JoueurId > 0).Select(p => p.JoueurId).OrderBy(i => i));
             Assert.Equal(s.MonChevalTire.Nom, info.Partants.Single(p => p.JoueurId == s.MonId).Nom);
+
+            // Celui qui part reste au classement de la partie ; la partie classée note ses joueurs.
+            int parti = bob.Id;
+            bob.Dispose();
+            Jouer(() => s.Salon.Etat == EtatReunion.Terminee, 60);
+            Assert.False(s.Salon.Trouver(parti).Connecte);
+            Assert.InRange(s.Salon.Trouver(parti).DernierePlace, 1, 16);
+            s.DemanderListes();
+            Jouer(() => s.ClassementJoueurs.Count == 2);
+            Assert.All(s.ClassementJoueurs, c => Assert.True(c.Courses == 1 && c.Note >= 0 && c.Note <= 100));
         }
 
         [Fact]
@@ -319,36 +323,49 @@ namespace LanmeRex.Tests
             using (var ailleurs = new JoueurEssai(port, "Alice"))
             {
                 ailleurs.Client.Rejoindre(code);
-                EnLigne.Jouer(() => s.Perdue);
+                Jouer(() => s.Perdue);
             }
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("Connexion perdue. Reprise en cours… (essai 1)"));
+            Jouer(() => Texte().Contains("Connexion perdue. Reprise en cours… (essai 1)"));
             // Le retour dans l'application relance la reprise sans attendre.
             EnLigne.Commandes("pause", "reprise");
             Assert.Equal(2, s.EssaisReprise);
-            EnLigne.Jouer(() => Note(journal, "Alice reprend sa place dans " + code));
-            EnLigne.Jouer(() => !s.Perdue && EnLigne.Course != null && EnLigne.Course.Joueur.PiloteParLeJoueur);
-            Assert.DoesNotContain("Connexion perdue", EnLigne.Ecran());
+            Jouer(() => Note(journal, "Alice reprend sa place dans " + code));
+            Jouer(() => !s.Perdue && EnLigne.Course != null && EnLigne.Course.Joueur.PiloteParLeJoueur);
+            Assert.DoesNotContain("Connexion perdue", Texte());
+            Assert.Single(s.Salon.Engages, e => e.Pseudo == "Alice");
 
             int parti = bob.Id;
             bob.Dispose();
-            EnLigne.Jouer(() => !s.Salon.Trouver(parti).Connecte);
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("Bob  (parti)"), 40);
+            Jouer(() => !s.Salon.Trouver(parti).Connecte);
+            Jouer(() => Texte().Contains("Bob  (parti)"), 40);
         }
 
         [Fact]
         public void UnCodeFauxUneReunionCompleteEtUnServeurInjoignableDonnentLeurMessage()
         {
             using ServeurReunion serveur = Serveur(out int port);
-            int ferme = EnLigne.PortLibre();
+            // Un client d'une autre version du protocole est refusé, et sa liaison fermée.
+            var tcp = new TcpClient();
+            tcp.Connect(IPAddress.Loopback, port);
+            var ancienne = new Liaison(tcp);
+            ancienne.Demarrer();
+            ancienne.Envoyer(Protocole.Emballer(TypeMessage.Bonjour, w => { w.Write("Ancien"); w.Write(Protocole.Version - 1); }));
+            Message refus = default;
+            Jusqua(() => ancienne.Recus.TryDequeue(out refus));
+            Assert.Equal(TypeMessage.Erreur, refus.Type);
+            Assert.Contains("version", refus.Lecteur().ReadString(), StringComparison.OrdinalIgnoreCase);
+            Jusqua(() => ancienne.Fermee);
+
+            int ferme = PortLibre();
             using var jeu = new JeuDemarre();
             EnLigne.Preparer("127.0.0.2:" + ferme);
             EnLigne.Commandes("clic JOUER EN LIGNE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("Serveur injoignable (127.0.0.2:" + ferme + "). Vérifiez l'adresse et votre connexion."));
+            Jouer(() => Texte().Contains("Serveur injoignable (127.0.0.2:" + ferme + "). Vérifiez l'adresse et votre connexion."));
 
             EnLigne.Commandes("clic SERVEUR", "clic 127.0.0.2:" + ferme);
             EnLigne.Commandes(Enumerable.Repeat("touche backspace", 16).Append("saisir 127.0.0.1:" + port).Append("clic FERMER").ToArray());
             EnLigne.Commandes("clic CODE", "saisir zzzzz", "clic REJOINDRE");
-            EnLigne.Jouer(() => EnLigne.Ecran().Contains("Aucune réunion ne porte le code ZZZZZ."));
+            Jouer(() => Texte().Contains("Aucune réunion ne porte le code ZZZZZ."));
 
             var pleins = new List<JoueurEssai>();
             try
@@ -360,7 +377,7 @@ namespace LanmeRex.Tests
                 foreach (JoueurEssai j in pleins.Skip(1)) j.Client.Rejoindre(code);
                 pleins[0].Attendre(() => pleins[0].Salon.Engages.Count == Protocole.JoueursMax);
                 EnLigne.Commandes(new[] { "clic Champ CODE" }.Concat(Enumerable.Repeat("touche backspace", 5)).Append("saisir " + code).Append("clic REJOINDRE").ToArray());
-                EnLigne.Jouer(() => EnLigne.Ecran().Contains("La réunion " + code + " est complète : 16 joueurs au plus."));
+                Jouer(() => Texte().Contains("La réunion " + code + " est complète : 16 joueurs au plus."));
             }
             finally { foreach (JoueurEssai j in pleins) j.Dispose(); }
         }
@@ -386,7 +403,7 @@ namespace LanmeRex.Tests
         public Liaison Accueillir(int id)
         {
             var tcp = _ecoute.AcceptTcpClientAsync();
-            EnLigne.Jouer(() => tcp.IsCompleted);
+            Jouer(() => tcp.IsCompleted);
             var liaison = new Liaison(tcp.Result);
             liaison.Demarrer();
             Lire(liaison, TypeMessage.Bonjour);
@@ -397,7 +414,7 @@ namespace LanmeRex.Tests
         public static BinaryReader Lire(Liaison liaison, TypeMessage type)
         {
             Message m = default;
-            EnLigne.Jouer(() => liaison.Recus.TryDequeue(out m) && m.Type == type);
+            Jouer(() => liaison.Recus.TryDequeue(out m) && m.Type == type);
             return m.Lecteur();
         }
 
@@ -433,7 +450,7 @@ namespace LanmeRex.Tests
                 NombreCourses = 1, Nom = "Prix d'essai", Hippodrome = "Grand-Bois", Distance = 1000, Graine = 5,
                 Partants = { new PartantInfo { Numero = 1, Nom = "Un", JoueurId = 7 }, new PartantInfo { Numero = 2, Nom = "Deux" } },
             }.Ecrire);
-            EnLigne.Jouer(() => EnLigne.Course != null);
+            Jouer(() => EnLigne.Course != null);
             CourseJeu course = EnLigne.Course;
             Coureur un = course.LaCourse.Coureurs[0], deux = course.LaCourse.Coureurs[1];
             Assert.Same(un, course.Joueur);
@@ -441,12 +458,12 @@ namespace LanmeRex.Tests
             double avant = un.X;
             l.Envoyer(Instant(10.0, 100, 200).Concat(Instant(10.1, 101, 201)).Concat(Instant(10.2, 102, 202)).ToArray());
             Thread.Sleep(300);
-            EnLigne.Jouer(() => un.X != avant);
+            Jouer(() => un.X != avant);
             // 0,12 s derrière le plus récent : entre les deux premiers, aux huit dixièmes.
             Assert.Equal(100.8, un.X, 6);
             Assert.Equal(200.8, deux.X, 6);
             l.Envoyer(Instant(10.3, 103, 230));
-            EnLigne.Jouer(() => deux.X > 202);
+            Jouer(() => deux.X > 202);
             Assert.Equal(230, deux.X, 6);
             Assert.InRange(un.X, 102, 103);
         }
@@ -458,9 +475,9 @@ namespace LanmeRex.Tests
             using var jeu = new JeuDemarre();
             SessionEnLigne s = faux.Ouvrir(out Liaison l);
             ServeurFactice.Salon(l, "ABCDE", EtatReunion.Course, 0, Alice(7));
-            EnLigne.Jouer(() => s.Salon != null);
+            Jouer(() => s.Salon != null);
             l.Fermer();
-            EnLigne.Jouer(() => s.Perdue);
+            Jouer(() => s.Perdue);
             Assert.True(s.Reprise);
             Assert.Equal("Connexion perdue : reprise en cours…", s.Erreur);
             Lecteur.Secondes(1.4f);
@@ -471,15 +488,15 @@ namespace LanmeRex.Tests
             l = faux.Accueillir(9);
             Assert.Equal("ABCDE", ServeurFactice.Lire(l, TypeMessage.Rejoindre).ReadString());
             ServeurFactice.Salon(l, "ABCDE", EtatReunion.Course, 0, Alice(9));
-            EnLigne.Jouer(() => !s.Perdue);
+            Jouer(() => !s.Perdue);
             Assert.False(s.Reprise);
             Assert.Null(s.Erreur);
 
             // Le spectateur revient regarder ; sans réponse, la reprise renonce au bout de deux minutes.
             ServeurFactice.Salon(l, "ABCDE", EtatReunion.Course, 0, new Engage { Id = 3, Pseudo = "Bob" });
-            EnLigne.Jouer(() => s.Salon.Trouver(9) == null);
+            Jouer(() => s.Salon.Trouver(9) == null);
             l.Fermer();
-            EnLigne.Jouer(() => s.Perdue);
+            Jouer(() => s.Perdue);
             Lecteur.Secondes(1.6f);
             l = faux.Accueillir(10);
             Assert.Equal("ABCDE", ServeurFactice.Lire(l, TypeMessage.Regarder).ReadString());
@@ -504,7 +521,7 @@ namespace LanmeRex.Tests
             {
                 int pieces = Carriere.Donnees.pieces, version = s.VersionSalon;
                 ServeurFactice.Salon(l, code, etat, index, engages);
-                EnLigne.Jouer(() => s.VersionSalon != version);
+                Jouer(() => s.VersionSalon != version);
                 return Carriere.Donnees.pieces - pieces;
             }
             Assert.Equal(0, Gain("ABCDE", EtatReunion.Course, 0, Alice(7), bob));
@@ -521,7 +538,7 @@ namespace LanmeRex.Tests
             int avant = Carriere.Donnees.pieces;
             foreach (string pseudo in new[] { "Alicia", "Alice" })
                 ServeurFactice.Envoyer(l, TypeMessage.Annonce, w => { w.Write("Record de la piste ! " + pseudo + " et Crin en 1'12\"0 sur Grand-Bois, 20 m."); w.Write(false); });
-            EnLigne.Jouer(() => s.Annonces.Count == 2);
+            Jouer(() => s.Annonces.Count == 2);
             Assert.Equal(avant + 30, Carriere.Donnees.pieces);
         }
     }
@@ -532,14 +549,14 @@ namespace LanmeRex.Tests
         [Fact]
         public void LePiloteHebergeOuRejointParLeCodeJoueLaReunionEcritSonJournalEtSesCapturesPuisQuitte()
         {
-            int port = EnLigne.PortLibre();
+            int port = PortLibre();
             string suffixe = Guid.NewGuid().ToString("N").Substring(0, 6), a = "A" + suffixe, b = "B" + suffixe;
             string dossier = AppContext.BaseDirectory;
             try
             {
                 using var hote = new ProgrammeLance("-reunion-auto", "creer:1", "-pseudo", a, "-adresse", "localhost:" + port, "-distance-test", "10");
                 string code = null;
-                JoueurEssai.Jusqua(() => (code = hote.Lignes.Select(ligne => System.Text.RegularExpressions.Regex.Match(ligne, "réunion ([A-Z0-9]{5}) : Salon"))
+                Jusqua(() => (code = hote.Lignes.Select(ligne => System.Text.RegularExpressions.Regex.Match(ligne, "réunion ([A-Z0-9]{5}) : Salon"))
                     .Where(m => m.Success).Select(m => m.Groups[1].Value).FirstOrDefault()) != null || hote.Processus.HasExited, 30);
                 using var invite = new ProgrammeLance("-reunion-auto", code, "-pseudo", b, "-adresse", "127.0.0.1:" + port);
                 Assert.True(hote.Processus.WaitForExit(120000), string.Join("\n", hote.Lignes));

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using LanmeRex.Jeu;
 using LanmeRex.Lanceur;
@@ -11,6 +9,7 @@ using LanmeRex.Reseau;
 using ServeurCompte;
 using UnityEngine;
 using Xunit;
+using static LanmeRex.Tests.Aides;
 
 namespace LanmeRex.Tests
 {
@@ -43,15 +42,6 @@ namespace LanmeRex.Tests
             Directory.Delete(_donnees, true);
         }
 
-        static int PortLibre()
-        {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int port = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            return port;
-        }
-
         /// <summary>
         /// Joue l'action, puis les trames jusqu'à ce que le service ait rendu autant de réponses : plus
         /// rien d'ancien en route, qui reviendrait après la réponse suivante.
@@ -64,7 +54,7 @@ namespace LanmeRex.Tests
             try
             {
                 action();
-                Jusqua(() => recues >= nombre);
+                Jouer(() => recues >= nombre);
             }
             finally { CompteJoueur.Change -= compter; }
         }
@@ -90,10 +80,6 @@ namespace LanmeRex.Tests
         }
 
         static void Creer(string pseudo, string pays) => Reponses(2, () => CompteJoueur.Lancer(CompteJoueur.Creer(pseudo, pays, Assert.Null)));
-
-        /// <summary>Ce que « ecran » écrit, ligne par ligne.</summary>
-        static List<string> Ecran() =>
-            JeuDemarre.Console("ecran").Split('\n').Select(l => l.TrimEnd('\r')).ToList();
 
         /// <summary>Une commande de la console, qui ne doit rien refuser.</summary>
         static void Console(string ligne)
@@ -121,19 +107,8 @@ namespace LanmeRex.Tests
         static List<string> Attendre(string ligne)
         {
             List<string> ecran = null;
-            Jusqua(() => (ecran = Ecran()).Contains(ligne));
+            Jouer(() => (ecran = Ecran()).Contains(ligne));
             return ecran;
-        }
-
-        static void Jusqua(Func<bool> condition)
-        {
-            DateTime limite = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < limite, "rien à l'écran :\n" + string.Join("\n", Ecran()));
-                Lecteur.Trames(1);
-                Thread.Sleep(2);
-            }
         }
 
         /// <summary>Des courses solo gagnées, envoyées comme la fin d'une course les envoie.</summary>
@@ -210,7 +185,7 @@ namespace LanmeRex.Tests
             Saisir("Champ Votre pseudo", "Alice");
             Clic("CRÉER LA PARTIE");
             string code = "";
-            Jusqua(() => (code = Ecran().FirstOrDefault(l => l.StartsWith("CODE DE LA PARTIE :  ")) ?? "") != "");
+            Jouer(() => (code = Ecran().FirstOrDefault(l => l.StartsWith("CODE DE LA PARTIE :  ")) ?? "") != "");
             code = code.Substring("CODE DE LA PARTIE :  ".Length);
             Clic("INVITER DES AMIS", 1);
             Attendre("[INVITER]");
@@ -246,7 +221,7 @@ namespace LanmeRex.Tests
             Assert.DoesNotContain(ecran, l => l.StartsWith("SAISON 2025-03 TERMINÉE"));
 
             Clic("MON PAYS", 1);
-            Jusqua(() => !Ecran().Contains("Bruno"));
+            Jouer(() => !Ecran().Contains("Bruno"));
             Assert.Contains("Alice", Ecran());
             Clic("MES AMIS", 1);
             Attendre("Alice");
@@ -259,7 +234,7 @@ namespace LanmeRex.Tests
             Assert.Contains("1er avec 1050 points en 5 courses.   Vous montez : Placement → Argent.", ecran);
             Assert.Contains("Personne n'est encore classé cette saison : il faut cinq courses en réunion publique pour y entrer.", ecran);
             Clic("J'AI VU", 1);
-            Jusqua(() => !Ecran().Contains("SAISON 2025-03 TERMINÉE"));
+            Jouer(() => !Ecran().Contains("SAISON 2025-03 TERMINÉE"));
             Clic("ACTUALISER", 1);
             Lecteur.Trames(30);
             Assert.DoesNotContain("SAISON 2025-03 TERMINÉE", Ecran());
@@ -308,7 +283,7 @@ namespace LanmeRex.Tests
             Clic("RETIRER SECOND", 1);
             Attendre("Bruno     0 pts     niv. 1     en ligne");
             Clic("EXCLURE", 1);
-            Jusqua(() => Ecran().Contains("0 points  ·  1re écurie  ·  1 membre  ·  duels 0V 0D 0N  ·  entrée sur demande"));
+            Jouer(() => Ecran().Contains("0 points  ·  1re écurie  ·  1 membre  ·  duels 0V 0D 0N  ·  entrée sur demande"));
             Clic("QUITTER L'ÉCURIE", 3);
             Assert.Contains("Vous avez quitté l'écurie.", Attendre("[FONDER]"));
             Clic("RETOUR");
@@ -424,7 +399,7 @@ namespace LanmeRex.Tests
             Clic("COURIR");
             Clic("COURIR AVEC LUI");
             CourseJeu course = null;
-            Jusqua(() => (course = UnityEngine.Object.FindFirstObjectByType<CourseJeu>()) != null && course.LaCourse != null);
+            Jouer(() => (course = UnityEngine.Object.FindFirstObjectByType<CourseJeu>()) != null && course.LaCourse != null);
             // L'arrivée envoie la course ; vingt secondes plus tard, la vie de l'application envoie la carrière.
             Reponses(1, () => course.SimulerJusquALArrivee());
             Assert.True(Carriere.ARenvoyer);

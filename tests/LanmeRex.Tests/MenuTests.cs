@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using LanmeRex.Jeu;
 using LanmeRex.Simulation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LanmeRex.Tests.Aides;
 
 namespace LanmeRex.Tests
 {
@@ -36,16 +38,16 @@ namespace LanmeRex.Tests
         }
 
         /// <summary>L'écran une fois son apparition finie.</summary>
-        static string Ecran()
+        static string EcranApparu()
         {
             Lecteur.Secondes(0.3f);
-            return JeuDemarre.Console("ecran");
+            return Texte();
         }
 
         /// <summary>Clique une bascule, qu'elle soit déjà cochée ou non.</summary>
         static void Choisir(params string[] textes)
         {
-            foreach (string t in textes) Clic(Ecran().Contains("[" + t + " ✓]") ? t + " ✓" : t);
+            foreach (string t in textes) Clic(EcranApparu().Contains("[" + t + " ✓]") ? t + " ✓" : t);
         }
 
         static string Fichier => Path.Combine(Application.persistentDataPath, "carriere.json");
@@ -60,7 +62,7 @@ namespace LanmeRex.Tests
         [Fact]
         public void LeMenuSOuvreSurLAccueilEtQuitterFinitLeProgramme()
         {
-            string ecran = Ecran();
+            string ecran = EcranApparu();
             foreach (string tuile in new[] { "[JOUER EN LIGNE]", "[PARTIE RAPIDE]", "[MES CHEVAUX]", "[MON DRIVER]", "[BOUTIQUE]", "[PARTIE CLASSÉE]", "[PARAMÈTRES]", "[QUITTER]", "[0 PIÈCES]", "[CRÉER MON COMPTE]" })
                 Assert.Contains(tuile, ecran);
             Assert.DoesNotContain("COURSES DE LÉGENDE", ecran);
@@ -77,13 +79,13 @@ namespace LanmeRex.Tests
             Clic("PARTIE RAPIDE");
             Choisir("MONTÉ", "PETITE PISTE");
             Clic("2\u202f850 m / volté", "16", "SANS ÉCHAUFFEMENT", "CHAMPION");
-            if (Ecran().Contains("[COURSE EN NOCTURNE]")) Clic("COURSE EN NOCTURNE");
+            if (EcranApparu().Contains("[COURSE EN NOCTURNE]")) Clic("COURSE EN NOCTURNE");
             Clic("COURSE DE JOUR", "COURIR");
-            string avant = Ecran();
+            string avant = EcranApparu();
             Assert.Contains("AVANT LA COURSE", avant);
             Assert.Contains("[ÉCHAUFFEMENT ✓]", avant);
             Clic("SPRINTERS", "DÉFERRÉ DES 4");
-            string ecran = Ecran();
+            string ecran = EcranApparu();
             Clic("COURIR AVEC LUI");
 
             Assert.True(ParametresCourse.Definis);
@@ -106,7 +108,7 @@ namespace LanmeRex.Tests
             Choisir("ATTELÉ", "GRANDE PISTE");
             Clic("2\u202f700 m / volté", "8", "MONTÉ");
             // Le monté reprend sa première offre et ses partants ; seules ses distances restent.
-            Assert.DoesNotContain("[4\u202f150 m / volté]", Ecran());
+            Assert.DoesNotContain("[4\u202f150 m / volté]", EcranApparu());
             Clic("REGARDER CETTE COURSE");
             Assert.Equal(("Prix des Étriers", 12, true, "Grand-Bois", true, 0),
                 (ParametresCourse.NomCourse, ParametresCourse.Partants, ParametresCourse.Monte, ParametresCourse.Hippodrome, ParametresCourse.Spectateur, ParametresCourse.Ferrure));
@@ -118,7 +120,7 @@ namespace LanmeRex.Tests
         {
             CourseLegende l = Legendes.Toutes[0];
             UnityEngine.Object.FindFirstObjectByType<MenuPrincipal>().MontrerEcran(3);
-            Assert.Contains(l.Titre, Ecran());
+            Assert.Contains(l.Titre, EcranApparu());
             Clic("LE DÉFIER");
             Assert.Equal((l.Id, l.IndexDeuxieme, l.Partants.Length, (float)l.Distance, false),
                 (ParametresCourse.Legende, ParametresCourse.PartantDuJoueur, ParametresCourse.Partants, ParametresCourse.Distance, ParametresCourse.Spectateur));
@@ -130,23 +132,38 @@ namespace LanmeRex.Tests
             Clic("PILOTER LE CHAMPION");
             Assert.Equal((l.Id, l.IndexVainqueur), (ParametresCourse.Legende, ParametresCourse.PartantDuJoueur));
             VersLaCourse();
+            // Le plateau de la légende, le joueur sur son champion, le récit en ouverture.
+            CourseJeu course = UnityEngine.Object.FindFirstObjectByType<CourseJeu>();
+            Assert.Same(l, course.Legende);
+            Assert.Equal(l.Epoque + " — " + l.Accroche, course.Commentaire);
+            Assert.Equal(l.Partants.Select(p => p.Nom), course.LaCourse.Coureurs.Select(r => r.Nom));
+            Assert.Same(course.LaCourse.Coureurs[l.IndexVainqueur], course.Joueur);
+            Assert.Equal(l.Champion.Nom, course.Joueur.Nom);
+            // À l'arrivée, le chrono de la légende face au sien ; la légende courue entre dans la carrière.
+            course.PasserPresentation();
+            course.SimulerJusquAuLacher();
+            course.SimulerJusquALArrivee();
+            Lecteur.Trames(2);
+            Assert.Contains("Légende : " + Carriere.Reduction(l.ReductionVainqueur) + "   ·   vous : ", Texte());
+            Assert.Contains(l.Id, Carriere.Donnees.legendes);
+            Assert.Contains(l.Id, JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier)).legendes);
         }
 
         [Fact]
         public void MesChevauxChoisitEtRetireAuSortLeChevalDeLaCarriere()
         {
             Clic("MES CHEVAUX");
-            Assert.DoesNotContain("[ÉCHAUFFEMENT", Ecran());
+            Assert.DoesNotContain("[ÉCHAUFFEMENT", EcranApparu());
             Clic("MENEURS", "PRENDRE CE CHEVAL");
             int meneur = Ecurie.DeLaSpecialite(Ecurie.Specialites[4, 0])[0];
             Assert.Equal(meneur, Carriere.Donnees.cheval);
-            Assert.Contains("[VOTRE CHEVAL ✓]", Ecran());
+            Assert.Contains("[VOTRE CHEVAL ✓]", EcranApparu());
 
             Clic("TIRAGE AU SORT");
             int graine = Carriere.Donnees.graineTirage;
             Clic("RETIRER AU SORT");
             Assert.NotEqual(graine, Carriere.Donnees.graineTirage);
-            Assert.Contains(Ecurie.Tirer(Carriere.Donnees.graineTirage).Nom, Ecran());
+            Assert.Contains(Ecurie.Tirer(Carriere.Donnees.graineTirage).Nom, EcranApparu());
             Clic("PRENDRE CE CHEVAL");
             var relue = JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier));
             Assert.Equal((255, Carriere.Donnees.graineTirage), (relue.cheval, relue.graineTirage));
@@ -162,7 +179,7 @@ namespace LanmeRex.Tests
             Lecteur.Commander("saisir Éole");
             Clic("VALIDER");
             Clic("Couleur #16");
-            Assert.Contains("COULEURS PASTEL", Ecran());
+            Assert.Contains("COULEURS PASTEL", EcranApparu());
             Clic("RETOUR", "MON DRIVER", "ÉQUIPEMENT  ›", "Couleur #3", "Couleur #25", "SANS ŒILLÈRES   ›", "Couleur #48", "RETOUR");
 
             var relue = JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier));
@@ -170,7 +187,7 @@ namespace LanmeRex.Tests
             Assert.Equal((5, 10, "Éole"), (relue.casaque, relue.toque, relue.nomCheval));
             Assert.Equal((13, 11, 8, 1), (t.Casaque2, t.MotifCasaque, t.Toque2, t.MotifToque));
             Assert.Equal((3, 4, true, 6), (t.Bonnet, t.Guetres, t.Oeilleres, t.Sulky));
-            Assert.Contains("[PARTIE RAPIDE]", Ecran());
+            Assert.Contains("[PARTIE RAPIDE]", EcranApparu());
         }
 
         [Fact]
@@ -181,7 +198,7 @@ namespace LanmeRex.Tests
             Assert.Equal(140, Carriere.Donnees.pieces);
             Clic("ACHETÉ ✓", "120 PIÈCES", "90 PIÈCES");
             Assert.Equal(20, Carriere.Donnees.pieces);
-            Assert.Contains("Il vous manque 70 pièces.", Ecran());
+            Assert.Contains("Il vous manque 70 pièces.", EcranApparu());
             Assert.Equal(new[] { "couleurs-metal", "couleurs-nuit" }, JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(Fichier)).achats);
 
             // L'entraînement au maximum ne se vend plus, même avec de quoi payer.
@@ -211,11 +228,11 @@ namespace LanmeRex.Tests
             Assert.Equal(0, Reglages.NombreMasques);
 
             Clic("CRÉDITS");
-            Assert.Contains("Hippodrome, chevaux, courses et personnages : inventés.", Ecran());
+            Assert.Contains("Hippodrome, chevaux, courses et personnages : inventés.", EcranApparu());
             Clic("FERMER");
-            Assert.DoesNotContain("inventés", Ecran());
+            Assert.DoesNotContain("inventés", EcranApparu());
             Clic("CRÉDITS", "RETOUR");
-            string accueil = Ecran();
+            string accueil = EcranApparu();
             Assert.Contains("[PARTIE RAPIDE]", accueil);
             Assert.DoesNotContain("inventés", accueil);
             // Les réglages vivent dans des statiques : les essais suivants repartent des mêmes.

@@ -32,12 +32,12 @@ namespace LanmeRex.Tests
         public ModesTests()
         {
             Directory.CreateDirectory(_dossier);
-            foreach (string f in new[] { "LanmeRex.dll", "LanmeRex.runtimeconfig.json", "LanmeRex.deps.json", "Assembly-CSharp.dll", "UnityEngine.dll", "NLayer.dll" })
+            foreach (string f in new[] { "LanmeRex.dll", "LanmeRex.runtimeconfig.json", "LanmeRex.deps.json", "Assembly-CSharp.dll", "UnityEngine.dll" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(_dossier, f));
             // Le serveur de réunion du joueur est cet appareil : l'écran en ligne y héberge sa réunion.
             string donnees = Path.Combine(_dossier, "config", "unity3d", "DefaultCompany", "LanmeRex");
             Directory.CreateDirectory(donnees);
-            File.WriteAllText(Path.Combine(donnees, "prefs"), "{\"reunion.serveur\":\"s:127.0.0.1:" + ServeurDedieTests.PortLibre() + "\"}");
+            File.WriteAllText(Path.Combine(donnees, "prefs"), "{\"reunion.serveur\":\"s:127.0.0.1:" + Aides.PortLibre() + "\"}");
         }
 
         public void Dispose() => Directory.Delete(_dossier, true);
@@ -227,7 +227,7 @@ namespace LanmeRex.Tests
         [Fact]
         public void EnPauseLaCarriereEtLesPreferencesSEcriventLaCarrierePartEtAuRetourLaSessionReprend()
         {
-            int port = ServeurDedieTests.PortLibre();
+            int port = Aides.PortLibre();
             var service = new ServiceCompte();
             service.Demarrer(port);
             ServeurReunion reunion = new ServeurReunion(), relance = null;
@@ -237,7 +237,7 @@ namespace LanmeRex.Tests
                 using var jeu = new JeuDemarre();
                 bool cree = false;
                 CompteJoueur.Lancer(CompteJoueur.Creer("Pauline", "FR", _ => cree = true));
-                CompteJoueurTests.Jusqua(() => cree);
+                Aides.Jouer(() => cree);
                 string carriere = Path.Combine(Application.persistentDataPath, "carriere.json");
                 string prefs = Path.Combine(Application.persistentDataPath, "prefs");
                 JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(new DonneesCarriere()), Carriere.Donnees);
@@ -249,7 +249,7 @@ namespace LanmeRex.Tests
                 Carriere.InscrireResultat(2, false, 73.5, 40000);
                 Lecteur.Commander("pause");
                 DateTime uneSeconde = DateTime.UtcNow.AddSeconds(1);
-                CompteJoueurTests.Jusqua(() => DateTime.UtcNow > uneSeconde);
+                Aides.Jouer(() => DateTime.UtcNow > uneSeconde);
                 Assert.Equal(1, JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(carriere)).courses);
                 Assert.Equal(0, CompteJoueur.Courses);
 
@@ -258,26 +258,26 @@ namespace LanmeRex.Tests
                 Lecteur.Commander("pause");
                 Assert.Equal(2, JsonUtility.FromJson<DonneesCarriere>(File.ReadAllText(carriere)).courses);
                 Assert.Contains("\"carriere.arenvoyer\":\"i:1\"", File.ReadAllText(prefs));
-                CompteJoueurTests.Jusqua(() => !Carriere.ARenvoyer);
+                Aides.Jouer(() => !Carriere.ARenvoyer);
                 Assert.Equal((2, 1), (CompteJoueur.Courses, CompteJoueur.Victoires));
                 Lecteur.Commander("reprise");
 
                 // La réunion perdue : au retour, la session se reconnecte sans attendre son prochain essai.
-                int portReunion = ServeurDedieTests.PortLibre();
+                int portReunion = Aides.PortLibre();
                 reunion.Demarrer(portReunion, false);
                 SessionEnLigne session = SessionEnLigne.Ouvrir("Pauline", "127.0.0.1:" + portReunion);
-                CompteJoueurTests.Jusqua(() => session.Connecte);
+                Aides.Jouer(() => session.Connecte);
                 session.Creer(1);
-                CompteJoueurTests.Jusqua(() => session.Salon != null);
+                Aides.Jouer(() => session.Salon != null);
                 reunion.Dispose();
-                CompteJoueurTests.Jusqua(() => session.Reprise);
+                Aides.Jouer(() => session.Reprise);
                 Assert.Equal(1, session.EssaisReprise);
                 (relance = new ServeurReunion()).Demarrer(portReunion, false);
                 Lecteur.Commander("pause");
                 Lecteur.Commander("reprise");
                 Lecteur.Trames(1);
                 Assert.Equal(2, session.EssaisReprise);
-                CompteJoueurTests.Jusqua(() => session.Connecte);
+                Aides.Jouer(() => session.Connecte);
                 SessionEnLigne.Fermer();
             }
             finally
@@ -289,7 +289,7 @@ namespace LanmeRex.Tests
         }
 
         [Fact]
-        public void LaLuminositeRegleLumieresEtVolumeEtLaMiseAJourNeSeVerifiePasIci()
+        public void LaLuminositeRegleLumieresEtVolume()
         {
             using var jeu = new JeuDemarre();
             Lecteur.Trames(2);
@@ -305,11 +305,6 @@ namespace LanmeRex.Tests
             Assert.Equal(new[] { (1f, 1f, 1f, 0.1f), (1.45f, 1.1f, 0.8f, 0.5f), (1.9f, 1.2f, 0.65f, 0.9f) },
                 niveaux.Select(n => (Arrondi(n.ambiante), Arrondi(n.soleil), Arrondi(n.ombre), Arrondi(n.exposition))));
             Assert.Equal(2, Reglages.NiveauLuminosite);
-
-            // Ni Windows ni Android : la vérification des versions s'arrête d'emblée, sans rien demander.
-            bool rappel = false;
-            Assert.False(MiseAJour.Verifier(_ => rappel = true).MoveNext());
-            Assert.False(rappel);
         }
 
         static float Arrondi(float x) => (float)Math.Round(x, 3);

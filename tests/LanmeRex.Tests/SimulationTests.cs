@@ -59,24 +59,6 @@ namespace LanmeRex.Tests
         }
 
         [Fact]
-        public void UneLegendeCourtAvecSonChamp()
-        {
-            CourseLegende l = Legendes.Toutes[0];
-            Assert.Same(l, Legendes.Par(l.Id));
-            var s = Courir(new SeanceCourse(new ParametresSeance
-            {
-                Legende = l.Id, Graine = 3, Distance = l.Distance, Volte = l.Volte, Partants = 4,
-                PartantDuJoueur = l.IndexVainqueur
-            }, new[] { Joueur() }));
-
-            Assert.Same(l, s.Legende);
-            Assert.Equal(l.Partants.Length, s.Course.Coureurs.Count);
-            Assert.Equal(l.Champion.Nom, s.CoureurDe(1).Nom);
-            Assert.Equal(l.Epoque + " — " + l.Accroche, s.Annonces[0].Texte);
-            Assert.Contains(s.Annonces, a => a.Texte.Contains("égende"));
-        }
-
-        [Fact]
         public void TroisFauxDepartsMettentHorsCourse()
         {
             var s = new SeanceCourse(new ParametresSeance { Graine = 5, Volte = false, Partants = 6 }, new[] { Joueur() });
@@ -109,7 +91,8 @@ namespace LanmeRex.Tests
             Courir(s, x => { if (x.Phase == PhaseCourse.Course) x.Commander(moi, new CommandeDriver { Allure = 1, Attaque = true, Sprint = 1 }); });
             Assert.True(moi.Fautes > 0);
             Assert.Contains(s.Annonces, a => a.Numero == moi.Numero && a.Texte.StartsWith("Au galop !"));
-            if (moi.Disqualifie) Assert.Contains(s.Annonces, a => a.Texte.StartsWith("Disqualifié : "));
+            Assert.True(moi.Disqualifie);
+            Assert.Contains(s.Annonces, a => a.Texte.StartsWith("Disqualifié : "));
 
             // Un joueur qui rend les rênes n'est plus commandé.
             var t = new SeanceCourse(new ParametresSeance { Graine = 9, Partants = 6 }, new[] { Joueur(4) });

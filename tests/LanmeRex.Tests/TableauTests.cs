@@ -7,6 +7,7 @@ using LanmeRex.Simulation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LanmeRex.Tests.Aides;
 using Object = UnityEngine.Object;
 
 namespace LanmeRex.Tests
@@ -33,9 +34,6 @@ namespace LanmeRex.Tests
             Lecteur.Trames(1);
             return course;
         }
-
-        static List<string> Ecran() =>
-            JeuDemarre.Console("ecran").Split('\n').Select(l => l.TrimEnd('\r')).ToList();
 
         /// <summary>La course jusqu'au lâcher, la présentation passée par son bouton.</summary>
         static void JusquAuLacher(CourseJeu course)
@@ -97,38 +95,6 @@ namespace LanmeRex.Tests
             ecran = Ecran();
             Assert.Contains(radar ? "V : RADAR" : "V : PLAN", string.Join("\n", ecran));
             Assert.DoesNotContain(radar ? "V : PLAN" : "V : RADAR", string.Join("\n", ecran));
-        }
-
-        [Fact]
-        public void LArriveeMontreLePodiumPuisLaCeremonieEtRelanceUneCourse()
-        {
-            using var jeu = new JeuDemarre();
-            CourseJeu course = Courir();
-            course.PasserPresentation();
-            course.SimulerJusquALArrivee();
-            Lecteur.Trames(1);
-            List<string> ecran = Ecran();
-            List<Coureur> ordre = course.LaCourse.Coureurs.OrderBy(r => r.Place).ToList();
-            Assert.Contains("ARRIVÉE", ecran);
-            for (int p = 0; p < 3; p++) Assert.Contains(ordre[p].Numero + "  " + ordre[p].Nom, ecran);
-            Assert.Contains("4.", ecran);
-            Assert.Contains(ecran, l => l.StartsWith(ordre[3].Numero + "  " + ordre[3].Nom.Substring(0, 4)));
-            Assert.Contains("[COURIR UNE AUTRE COURSE]", ecran);
-
-            // La cérémonie du podium : le panneau s'efface devant la légende.
-            Lecteur.Secondes(2f);
-            ecran = Ecran();
-            Assert.True(PodiumArrivee.EnCeremonie);
-            Assert.DoesNotContain("ARRIVÉE", ecran);
-            Assert.Contains("LE PODIUM", ecran);
-            Assert.Contains(PodiumArrivee.Legende, ecran);
-
-            Course avant = course.LaCourse;
-            JeuDemarre.Console("clic COURIR UNE AUTRE COURSE");
-            Lecteur.Trames(2);
-            Assert.NotSame(avant, course.LaCourse);
-            Assert.Equal(PhaseCourse.MiseEnPlace, course.Phase);
-            Assert.DoesNotContain("LE PODIUM", Ecran());
         }
 
         [Fact]

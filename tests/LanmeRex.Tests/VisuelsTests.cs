@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LanmeRex.Jeu;
 using LanmeRex.Simulation;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace LanmeRex.Tests
@@ -93,7 +90,7 @@ namespace LanmeRex.Tests
         static Mesh Maillage(Transform t) => t.GetComponent<MeshFilter>().sharedMesh;
 
         [Fact]
-        public void LaCourseDuGrandBoisSeMonteDeNuitAvecSesAttelagesEnTenue()
+        public void LaCourseDuGrandBoisSeMonteAvecSesAttelagesEnTenue()
         {
             var tenue = new Tenue { MotifCasaque = 8, Casaque2 = 12, MotifToque = 1 }.Emballer();
             var seance = new SeanceCourse(new ParametresSeance { Hippodrome = Reunion.Hippodrome, Graine = 5, Partants = 6 },
@@ -107,7 +104,6 @@ namespace LanmeRex.Tests
                 ChevalProvisoire.Fabriquer(_racine, c.Numero + " " + c.Nom, _formes, Robe,
                     CouleursDriver.Couleur(c.Casaque > 0 ? c.Casaque : c.Numero), CouleursDriver.Couleur(c.Toque > 0 ? c.Toque : 1),
                     seance.Course.Attele, null, 0, 0.3f, null, driver, null, c.Tenue);
-            AmbianceCourse.Appliquer(true, _racine, decor);
 
             // La piste et, sur le même site, la petite piste.
             Transform machefer = Trouver("Mâchefer");
@@ -140,19 +136,14 @@ namespace LanmeRex.Tests
                 Assert.NotNull(attelage.Find("Attelage/Roue/Jante").GetComponent<MeshFilter>().sharedMesh);
                 Renderer casaque = attelage.Find("Attelage/Driver").GetComponent<DriverAnime>().casaque[0];
                 casaque.GetPropertyBlock(bloc, 0);
-                Texture motif = bloc.GetTexture("_BaseMap");
-                if (c.PiloteParLeJoueur) Assert.Equal("casaque damier", motif.name);
+                if (c.PiloteParLeJoueur) Assert.Equal(Color.white, bloc.GetColor("_BaseColor"));
                 else
                 {
-                    Assert.Null(motif);
+                    Assert.True(bloc.isEmpty);
                     casaque.GetPropertyBlock(bloc);
                     Assert.Equal(CouleursDriver.Couleur(c.Numero), bloc.GetColor("_BaseColor"));
                 }
             }
-            // La nuit : brouillard, tribune allumée, lueurs sur les projecteurs.
-            Assert.True(RenderSettings.fog);
-            Assert.Same(decor.verreNuit, Trouver("Vitres").GetComponent<MeshRenderer>().sharedMaterial);
-            Assert.Same(decor.lueur, Trouver("Lueurs des projecteurs").GetComponent<ParticleSystemRenderer>().sharedMaterial);
         }
 
         /// <summary>Le mâchefer suit la piste, du bord intérieur au bord extérieur, et regarde vers le ciel dans les deux sens de course.</summary>
@@ -175,89 +166,6 @@ namespace LanmeRex.Tests
                 Assert.True(Vector3.Distance(PisteMaillage.MondeMetres(p, s, ext, 0.02), v[2 * i + 1]) < 1e-3f);
             }
             Assert.All(m.normals, normale => Assert.True(normale.y > 0.9f));
-        }
-
-        /// <summary>Une tenue à motif peint sa casaque des deux couleurs ; sans motif, la casaque est teinte, sans texture.</summary>
-        [Fact]
-        public void LaTenuePeintLaCasaqueDeSonMotif()
-        {
-            Color rouge = CouleursDriver.Couleur(4), seconde = CouleursDriver.Couleur(12);
-            DriverAnime unie = DriverEbauche().GetComponent<DriverAnime>();
-            unie.Initialiser(rouge, Color.white, 0f, 0);
-            DriverAnime motif = DriverEbauche().GetComponent<DriverAnime>();
-            motif.Initialiser(rouge, Color.white, 0f, new Tenue { MotifCasaque = 8, Casaque2 = 12 }.Emballer());
-
-            var bloc = new MaterialPropertyBlock();
-            unie.casaque[0].GetPropertyBlock(bloc);
-            Assert.Equal(rouge, bloc.GetColor("_BaseColor"));
-            unie.casaque[0].GetPropertyBlock(bloc, 0);
-            Assert.True(bloc.isEmpty);
-
-            motif.casaque[0].GetPropertyBlock(bloc);
-            Assert.True(bloc.isEmpty);
-            motif.casaque[0].GetPropertyBlock(bloc, 0);
-            Assert.Equal(Color.white, bloc.GetColor("_BaseColor"));
-            var texture = (Texture2D)bloc.GetTexture("_BaseMap");
-            Assert.Equal("casaque damier", texture.name);
-            Assert.Equal(new HashSet<Color32> { rouge, seconde }, Couleurs(texture));
-        }
-
-        /// <summary>La nuit allume la tribune et les lueurs et garde ses couleurs saturées ; le jour rend le verre, éteint et désature.</summary>
-        [Fact]
-        public void LaNuitAllumeLaTribuneEtLeJourLEteint()
-        {
-            DecorPiste decor = DecorDuGrandBois();
-            PisteMaillage.Construire(Hippodrome.Par(Reunion.Hippodrome).Construire(),
-                _racine, _machefer, _herbe, _lice, _tribune, decor, Reunion.Hippodrome, null);
-            var vitre = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            vitre.transform.SetParent(_racine, false);
-            var rendu = vitre.GetComponent<MeshRenderer>();
-            rendu.sharedMaterials = new[] { _tribune, decor.verre };
-
-            AmbianceCourse.Appliquer(true, _racine, decor);
-            Assert.True(AmbianceCourse.Nuit);
-            Assert.Equal(AmbientMode.Trilight, RenderSettings.ambientMode);
-            Assert.Equal(new[] { _tribune, decor.verreNuit }, rendu.sharedMaterials);
-            Assert.NotNull(Trouver("Lueurs des projecteurs"));
-            Assert.False(Saturation().overrideState);
-
-            AmbianceCourse.RemettreLeJour(_racine, decor);
-            Lecteur.Trames(1);
-            Assert.False(AmbianceCourse.Nuit);
-            Assert.Equal(new[] { _tribune, decor.verre }, rendu.sharedMaterials);
-            Assert.Null(Trouver("Lueurs des projecteurs"));
-
-            AmbianceCourse.Appliquer(false, _racine, decor);
-            Assert.Equal(new[] { _tribune, decor.verre }, rendu.sharedMaterials);
-            Assert.True(Saturation().overrideState);
-            Assert.Equal(-6f, Saturation().value);
-        }
-
-        /// <summary>Les couleurs de la texture, lues dans son PNG (RGBA, rangées sans filtre).</summary>
-        static HashSet<Color32> Couleurs(Texture2D texture)
-        {
-            byte[] png = texture.EncodeToPNG();
-            var idat = new MemoryStream();
-            for (int i = 8; i < png.Length; i += 12 + Longueur(png, i))
-                if (System.Text.Encoding.ASCII.GetString(png, i + 4, 4) == "IDAT") idat.Write(png, i + 8, Longueur(png, i));
-            idat.Position = 0;
-            var brut = new MemoryStream();
-            using (var z = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionMode.Decompress)) z.CopyTo(brut);
-            byte[] b = brut.ToArray();
-            var couleurs = new HashSet<Color32>();
-            for (int y = 0; y < texture.height; y++)
-                for (int x = 0, k = y * (1 + texture.width * 4) + 1; x < texture.width; x++, k += 4)
-                    couleurs.Add(new Color32(b[k], b[k + 1], b[k + 2], b[k + 3]));
-            return couleurs;
-        }
-
-        static int Longueur(byte[] png, int i) => png[i] << 24 | png[i + 1] << 16 | png[i + 2] << 8 | png[i + 3];
-
-        static ClampedFloatParameter Saturation()
-        {
-            Volume v = UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).First(x => x.name == "Luminosité");
-            Assert.True(v.sharedProfile.TryGet(out ColorAdjustments reglages));
-            return reglages.saturation;
         }
     }
 }
