@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
 using LanmeRex.Jeu;
 using LanmeRex.Reseau;
 using ServeurCompte;
