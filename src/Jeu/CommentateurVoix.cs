@@ -191,6 +191,7 @@ namespace LanmeRex.Jeu
             if (_indexCharge) return;
             var local = Resources.Load<TextAsset>(Dossier + "index");
             if (local != null) { LireIndex(local.text); return; }
+            StartCoroutine(ChargerIndexDuSite());
         }
 
         static void LireIndex(string json)
