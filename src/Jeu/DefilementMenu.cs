@@ -132,9 +132,9 @@ namespace LanmeRex.Jeu
             if (_course <= 0f) return;
             // L'écran compte en pixels (qui tiennent compte du facteur d'échelle du Canvas).
             float unites = e.delta.y / Echelle();
-            // Dragging upward raises the content, so a positive delta lowers the offset that is
+            // Dragging upward raises the content, so a positive delta raises the offset that is
             // added to the rest position.
-            _decalage -= unites;
+            _decalage += unites;
             Appliquer();
         }
 
@@ -143,7 +143,7 @@ namespace LanmeRex.Jeu
             if (_course <= 0f) return;
             // The last frame's delta turned into a speed in units per second, scaled down to 12%;
             // the max keeps a zero frame time from dividing by zero.
-            _lance = -e.delta.y / Echelle() / Mathf.Max(0.0001f, Time.unscaledDeltaTime) * 0.12f;
+            _lance = e.delta.y / Echelle() / Mathf.Max(0.0001f, Time.unscaledDeltaTime) * 0.12f;
         }
 
         private float Echelle()
