@@ -351,6 +351,7 @@ namespace LanmeRex.Jeu
                 // of flipping up.
                 DeuxSegments(_bras[s], _avantBras[s], _main[s], cible, droite * (0.7f * cote) - haut * 0.5f - avant * 0.1f);
             }
+            PoserCravache(haut, avant, droite);
         }
 
         /// <summary>
