@@ -219,8 +219,9 @@ namespace LanmeRex.Jeu
                     pique.color = poussePar ? new Color(RougeVif.r, RougeVif.g, RougeVif.b, 0.55f) : new Color(1, 1, 1, 0.28f);
                 }
             }
-            // This alert is always hidden here, so it is never visible after a refresh.
-            if (_alerteExterieur.gameObject.activeSelf) _alerteExterieur.gameObject.SetActive(false);
+            // This alert is shown only while a rival is pushing from behind.
+            var alerte = pousse > double.MinValue;
+            if (_alerteExterieur.gameObject.activeSelf != alerte) _alerteExterieur.gameObject.SetActive(alerte);
         }
 
         /// <summary>

@@ -618,7 +618,7 @@ namespace LanmeRex.Jeu
                           new Vector2(0f, Ecran.Portrait ? -BasColonne : -116f), new Vector2(420f, 46f))
                 : Panneau(racine, "Arrive à l'extérieur", new Vector2(0f, 1f), new Vector2(0f, 1f),
                           new Vector2(RadarHaut, -576f), new Vector2(RadarLargeur, 42f));
-            _alerteExterieurTexte = Texte(_alerteExterieur, "", 18, FontStyle.Bold, TextAnchor.MiddleCenter, Orange);
+            _alerteExterieurTexte = Texte(_alerteExterieur, "ARRIVE À L'EXTÉRIEUR", 18, FontStyle.Bold, TextAnchor.MiddleCenter, Orange);
             Etirer(_alerteExterieurTexte.rectTransform);
             _alerteExterieur.gameObject.SetActive(false);
 
