@@ -214,16 +214,17 @@ namespace LanmeRex.Jeu
         }
 
         /// <summary>
-        /// Blends the first `fondu` samples into the last ones with a weight rising from 0 toward
-        /// 1. The blend is capped at half the clip so the two ranges never overlap.
+        /// Blends the first `fondu` samples, in reverse order, into the last ones with a weight
+        /// rising to 1, so the last sample equals the first. The blend is capped at half the clip
+        /// so the two ranges never overlap.
         /// </summary>
         static void Boucler(float[] e, int fondu)
         {
             for (int i = 0; i < fondu && i < e.Length / 2; i++)
             {
-                float m = i / (float)fondu;
+                float m = (i + 1) / (float)fondu;
                 int j = e.Length - fondu + i;
-                e[j] = e[j] * (1f - m) + e[i] * m;
+                e[j] = e[j] * (1f - m) + e[fondu - 1 - i] * m;
             }
         }
     }
