@@ -73,6 +73,11 @@ namespace LanmeRex.Jeu
                 foreach (Transform enfant in zone)
                 {
                     RectTransform r = enfant as RectTransform;
+                    if (r != null && r.name == "Panneau de l'écran" && _placesMenu.TryGetValue(r, out Vector3[] origine))
+                    {
+                        r.anchorMin = r.anchorMax = hg;
+                        r.pivot = origine[2];
+                    }
                     if (r == null || r == _ficheCheval || r.anchorMin != hg || r.anchorMax != hg)
                     {
                         continue;
@@ -83,7 +88,7 @@ namespace LanmeRex.Jeu
                         // forth never accumulates offsets.
                         if (!_placesMenu.ContainsKey(r))
                         {
-                            _placesMenu[r] = new[] { (Vector3)r.anchoredPosition, r.localScale };
+                            _placesMenu[r] = new[] { (Vector3)r.anchoredPosition, r.localScale, (Vector3)r.pivot };
                         }
                         boites.Add(r);
                     }
