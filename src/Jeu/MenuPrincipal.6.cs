@@ -230,10 +230,11 @@ namespace LanmeRex.Jeu
         {
             CompteJoueur.Lancer(CompteJoueur.ChargerEvenements(delegate(string erreur)
             {
-                // A load error is written to the status line. It stays visible only if the refill
-                // that follows finds no rows, because a filled list hides the status.
-                if (erreur != null) _evenementStatut.text = erreur;
+                // A load error is written to the status line after the refill, so the empty-state
+                // text cannot overwrite it. It stays visible only when no row is, because a filled
+                // list hides the status.
                 RemplirEvenements();
+                if (erreur != null) _evenementStatut.text = erreur;
             }));
         }
 
