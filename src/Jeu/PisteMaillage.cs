@@ -541,6 +541,11 @@ namespace LanmeRex.Jeu
                     res.Add((i - 10, j + 10));
                 }
             }
+            // When every index is apart no run has a start, so the whole lap is one run.
+            if (res.Count == 0 && n > 0 && Array.TrueForAll(horsPelouse, h => h))
+            {
+                res.Add((0, n));
+            }
             return res;
         }
 
