@@ -47,7 +47,7 @@ namespace LanmeRex.Jeu
                     new Vector3(Mathf.Cos(ang) * Rayon, HauteurSol, Mathf.Sin(ang) * Rayon),
                     new Vector3(2f * Rayon * Mathf.PI / Segments * 0.62f, 0.02f, Epaisseur));
                 // Turns each segment so its long side lies along the circle.
-                seg.localEulerAngles = new Vector3(0f, -ang * Mathf.Rad2Deg, 0f);
+                seg.localEulerAngles = new Vector3(0f, -ang * Mathf.Rad2Deg - 90f, 0f);
             }
 
             // Chevron : deux branches inclinées.
