@@ -91,6 +91,8 @@ namespace LanmeRex.Jeu
             // One source carries every one-off sound (bells, ovations, whips, cheers), so they can
             // overlap without taking a loop away.
             _ponctuel = Source("Cloche et ovation", null, boucle: false);
+            // Only PlayOneShot is used here, so the source itself stays at full volume.
+            _ponctuel.volume = 1f;
             _souffle = Source("Souffle", souffle, boucle: true);
             _cliquetis = Source("Cliquetis de l'attelage", cliquetis, boucle: true);
             _clameurFinale = Source("Clameur de la ligne droite",
