@@ -210,7 +210,8 @@ namespace LanmeRex.Jeu
 
         void OnEnable()
         {
-            if (_groupe == null) _groupe = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            if (_groupe == null) _groupe = GetComponent<CanvasGroup>();
+            if (_groupe == null) _groupe = gameObject.AddComponent<CanvasGroup>();
             // Outside play mode the panel is shown fully opaque and in place, with no animation.
             _t = Application.isPlaying ? 0f : Duree;
             Poser();
