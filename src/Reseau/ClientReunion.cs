@@ -21,6 +21,7 @@ namespace LanmeRex.Reseau
         private volatile Liaison _liaison;
         private volatile bool _enCours;
         private volatile string _erreur;
+        private volatile bool _libere;
 
         /// <summary>Vrai tant que la connexion est établie et ouverte.</summary>
         public bool Connecte
@@ -58,6 +59,7 @@ namespace LanmeRex.Reseau
             // thread runs at a time.
             if (_enCours || Connecte) return;
             _enCours = true;
+            _libere = false;
             _erreur = null;
 
             // Le message de bienvenue est prêt avant même que la connexion existe.
@@ -81,7 +83,13 @@ namespace LanmeRex.Reseau
                     liaison.Envoyer(bonjour);
                     // Published last: Connecte only turns true once the reader and writer threads
                     // run and the hello is queued.
-                    _liaison = liaison;
+                    Interlocked.Exchange(ref _liaison, liaison);
+                    // A Dispose that ran while connecting found nothing to close; close it here.
+                    if (_libere)
+                    {
+                        Liaison abandonnee = Interlocked.Exchange(ref _liaison, null);
+                        if (abandonnee != null) abandonnee.Fermer();
+                    }
                 }
                 catch (System.Exception)
                 {
@@ -135,7 +143,8 @@ namespace LanmeRex.Reseau
 
         public void Dispose()
         {
-            Liaison l = _liaison;
+            _libere = true;
+            Liaison l = Interlocked.Exchange(ref _liaison, null);
             if (l == null) return;
             // Quitter is queued, then the close waits 300 ms on a background thread so the writer
             // can flush it without freezing the caller.
