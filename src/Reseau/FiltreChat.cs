@@ -96,10 +96,10 @@ namespace LanmeRex.Reseau
             // « connasssse » est volontaire : on ramène d'abord les répétitions à deux lettres,
             // puis à une seule.
             string a = Raccourcir(mot, 2);
-            // No letter repeats more than twice, so the single-letter form cannot differ from a
-            // word already tested.
-            if (a == mot) return false;
             string b = Raccourcir(mot, 1);
+            // No letter repeats at all, so neither reduced form can differ from the word already
+            // tested.
+            if (a == mot && b == mot) return false;
             return Mots.Contains(a) || Mots.Contains(b) || Pluriel(a) || Pluriel(b);
         }
 

@@ -175,9 +175,9 @@ namespace LanmeRex.Tests
             EnLigne.Jouer(bob, () => autre.X != x);
             Assert.InRange(autre.X, bob.Instant.Coureurs[sien].X - 5, bob.Instant.Coureurs[sien].X + 5);
 
-            EnLigne.Commandes("touche t", "saisir salut connard", "touche enter", "touche t", "clic Bravo !", "touche digit1");
+            EnLigne.Commandes("touche t", "saisir salut connard puttain", "touche enter", "touche t", "clic Bravo !", "touche digit1");
             EnLigne.Jouer(bob, () => bob.Chat.Count == 3);
-            Assert.Equal(new[] { "Alice : salut c******", "Alice : Bravo !", s.MonId + " Alice : émoji 0" }, bob.Chat);
+            Assert.Equal(new[] { "Alice : salut c****** p******", "Alice : Bravo !", s.MonId + " Alice : émoji 0" }, bob.Chat);
             // Le tchat va à toute la réunion, spectateurs compris.
             carl.Attendre(() => carl.Chat.Count == 3);
             Assert.Equal(bob.Chat, carl.Chat);
