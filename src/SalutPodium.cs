@@ -77,8 +77,8 @@ namespace LanmeRex
                 float rene = Mathf.Abs(Mathf.Sin(t * 1.6f));
                 Muscle("Left Arm Down-Up", -0.15f);
                 Muscle("Right Arm Down-Up", -0.15f);
-                Muscle("Left Arm In-Out", -0.30f - 0.28f * rene);
-                Muscle("Right Arm In-Out", -0.30f - 0.28f * rene);
+                Muscle("Left Arm Front-Back", 0.30f + 0.28f * rene);
+                Muscle("Right Arm Front-Back", 0.30f + 0.28f * rene);
                 Muscle("Left Forearm Stretch", 0.55f);
                 Muscle("Right Forearm Stretch", 0.55f);
             }
@@ -86,7 +86,7 @@ namespace LanmeRex
             float respire = Mathf.Sin(t * 0.45f);
             Muscle("Spine Left-Right", respire * 0.10f);
             Muscle("Chest Left-Right", respire * 0.08f);
-            Muscle("Head Left-Right", respire * 0.18f);
+            Muscle("Head Tilt Left-Right", respire * 0.18f);
             Muscle("Head Nod Down-Up", Mathf.Sin(t * 0.8f) * 0.10f);
 
             // The body rotation is forced to identity so the pose never tilts the whole character;

@@ -81,9 +81,9 @@ namespace UnityEngine
         /// <summary>Les muscles que le jeu nomme, dans l'ordre de la pose.</summary>
         public static string[] MuscleName { get; } =
         {
-            "Spine Left-Right", "Chest Left-Right", "Head Nod Down-Up", "Head Left-Right",
-            "Left Arm Down-Up", "Left Arm In-Out", "Left Forearm Stretch",
-            "Right Arm Down-Up", "Right Arm In-Out", "Right Forearm Stretch",
+            "Spine Left-Right", "Chest Left-Right", "Head Nod Down-Up", "Head Tilt Left-Right",
+            "Left Arm Down-Up", "Left Arm Front-Back", "Left Forearm Stretch",
+            "Right Arm Down-Up", "Right Arm Front-Back", "Right Forearm Stretch",
         };
     }
 
