@@ -134,6 +134,9 @@ namespace LanmeRex.Tests
             VersLaCourse();
             // Le plateau de la légende, le joueur sur son champion, le récit en ouverture.
             CourseJeu course = UnityEngine.Object.FindFirstObjectByType<CourseJeu>();
+            // Une graine fixée : le champion, mené sans consigne, va au poteau sans être disqualifié.
+            course.graine = 1;
+            course.Preparer();
             Assert.Same(l, course.Legende);
             Assert.Equal(l.Epoque + " — " + l.Accroche, course.Commentaire);
             Assert.Equal(l.Partants.Select(p => p.Nom), course.LaCourse.Coureurs.Select(r => r.Nom));
