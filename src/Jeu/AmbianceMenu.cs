@@ -131,8 +131,8 @@ namespace LanmeRex.Jeu
                         cloche = Mathf.Sin(ouv * 13230f / rate * fc * 2f * Mathf.PI) * Mathf.Exp(-ouv * 9f) * 0.42f;
                     }
 
-                    float triolet = accords[m][(mesure * 2 + pile) % 4];
-                    float phaseNote = t * triolet % 1f;
+                    float frequenceNote = accords[m][(mesure * 2 + pile) % 4];
+                    float phaseNote = t * frequenceNote % 1f;
                     float s = 4f * Mathf.Abs(phaseNote - 0.5f) - 1f;
                     float forme = Mathf.Exp(-ouv2 * 5.2f) * (1f - Mathf.Exp(-ouv2 * 120f));
                     // La mélodie enfle et retombe sur les 32 mesures de la boucle.

@@ -68,10 +68,10 @@ namespace LanmeRex.Jeu
             // le champ horizontal est conservé et le vertical grandit.
             const float rapport = 16f / 9f;
             if (aspect <= 0f || aspect >= rapport * 0.98f) return champ;
-            float tanV = Mathf.Atan(Mathf.Tan(champ * 0.5f * Mathf.Deg2Rad) * rapport);
+            float demiHorizontal = Mathf.Atan(Mathf.Tan(champ * 0.5f * Mathf.Deg2Rad) * rapport);
             // The 100° cap stops very tall portrait screens from producing an extreme vertical
             // angle.
-            float v = Mathf.Min(2f * Mathf.Atan(Mathf.Tan(tanV) / aspect) * Mathf.Rad2Deg, 100f);
+            float v = Mathf.Min(2f * Mathf.Atan(Mathf.Tan(demiHorizontal) / aspect) * Mathf.Rad2Deg, 100f);
             return v;
         }
 
@@ -251,14 +251,14 @@ namespace LanmeRex.Jeu
             // pousse rises from 0 at 78% speed to 1 at 94% speed.
             float pousse = Mathf.Clamp01((vitesse - 0.78f) / 0.16f);          // vrai galop lancé
             bool attaque = cible.ModeCourse == Mode.Attaque && course.Phase == PhaseCourse.Course;
-            var courseLigne = course.LaCourse;
+            var laCourse = course.LaCourse;
             float approche = 0f;
-            if (courseLigne != null && course.Phase == PhaseCourse.Course && cible.Fini < 0 && !cible.Disqualifie)
+            if (laCourse != null && course.Phase == PhaseCourse.Course && cible.Fini < 0 && !cible.Disqualifie)
             {
                 // The straight factor ramps in over the last 500 to 350 metres. For example, 425 m
                 // from the finish gives 0.5, before it is multiplied by pousse and endurance. Both
                 // of those must be non-zero for any tightening to happen.
-                approche = Mathf.Clamp01((float)((500d - (courseLigne.Distance - x)) / 150d)) * pousse * endurance;
+                approche = Mathf.Clamp01((float)((500d - (laCourse.Distance - x)) / 150d)) * pousse * endurance;
                 if (attaque) approche = Mathf.Max(approche, 0.55f * pousse * endurance);
             }
             _ligneDroite = immediat ? approche
@@ -324,14 +324,14 @@ namespace LanmeRex.Jeu
                                 _yeuxPrets = false;
                                 pos = yeuxMonde;
                             }
-                            Vector3 flanAdroit = Vector3.Cross(Vector3.up, avantPlat);
+                            Vector3 flancDroit = Vector3.Cross(Vector3.up, avantPlat);
                             // The 15° term tilts the default gaze downward. Free-look pitch
                             // reduces that tilt.
-                            Vector3 visee = Quaternion.AngleAxis(_lacet, Vector3.up) * (Quaternion.AngleAxis(15f - _tangage, flanAdroit) * avantPlat);
+                            Vector3 visee = Quaternion.AngleAxis(_lacet, Vector3.up) * (Quaternion.AngleAxis(15f - _tangage, flancDroit) * avantPlat);
                             vise = pos + visee * 10f;
                             // Léger tremblement selon la vitesse.
-                            float tEy = Time.time * 17f;
-                            pos += new Vector3(Mathf.PerlinNoise(tEy, 0.3f) - 0.5f, Mathf.PerlinNoise(0.7f, tEy) - 0.5f, 0) * (0.02f * vitesse);
+                            float tTremblement = Time.time * 17f;
+                            pos += new Vector3(Mathf.PerlinNoise(tTremblement, 0.3f) - 0.5f, Mathf.PerlinNoise(0.7f, tTremblement) - 0.5f, 0) * (0.02f * vitesse);
                             // The output is not smoothed again, because the eye position is
                             // already smoothed above.
                             douceur = 0f;
@@ -550,9 +550,9 @@ namespace LanmeRex.Jeu
                         out Vector3 pos, out Vector3 vise)
         {
             double baseM = PisteMaillage.BordExterieur(p);
-            Vector3 latte = PisteMaillage.MondeMetres(p, s - 4, -19.2, 0);
+            Vector3 aplomb = PisteMaillage.MondeMetres(p, s - 4, -19.2, 0);
             // The height follows the horse's elevation, not the ground under the camera.
-            pos = new Vector3(latte.x, cheval.y + 12, latte.z);
+            pos = new Vector3(aplomb.x, cheval.y + 12, aplomb.z);
 
             // Visée devant le cheval.
             vise = cheval + Vector3.up * 1.2f + avant * 6;

@@ -319,7 +319,7 @@ namespace LanmeRex.Jeu
         private void ConstruireFormes(Material mat, Color robe, Color casaque)
         {
             // Canons et crins plus sombres que la robe
-            Color ventre = robe * 0.72f; ventre.a = 1f;
+            Color canons = robe * 0.72f; canons.a = 1f;
             Color crins = robe * 0.45f; crins.a = 1f;
 
             _corps = new GameObject("Corps").transform;
@@ -363,7 +363,7 @@ namespace LanmeRex.Jeu
                 genou.SetParent(hanche, false);
                 genou.localPosition = new Vector3(0, -0.52f, 0);
                 Forme(PrimitiveType.Cylinder, genou, "Canon", new Vector3(0, -0.24f, 0), Vector3.zero,
-                      new Vector3(0.085f, 0.24f, 0.085f), mat, ventre);
+                      new Vector3(0.085f, 0.24f, 0.085f), mat, canons);
                 Forme(PrimitiveType.Cube, genou, "Sabot", new Vector3(0, -0.52f, 0.03f), Vector3.zero,
                       new Vector3(0.12f, 0.07f, 0.15f), mat, Noir);
                 _hanches[i] = hanche;
@@ -461,11 +461,11 @@ namespace LanmeRex.Jeu
                     // If the hitch point and the axle coincide, the pull falls back to the horse's
                     // forward direction so that normalizing it cannot give NaN.
                     if (tire.sqrMagnitude < 1e-6f) tire = _cap * Vector3.forward;
-                    var piste = _cap * Vector3.forward; piste.y = 0f;
+                    var avantCheval = _cap * Vector3.forward; avantCheval.y = 0f;
                     // The pull is limited to 60° off the horse's heading so the shafts never fold
                     // sideways in tight turns or on sudden heading changes.
-                    if (piste.sqrMagnitude > 1e-6f && Vector3.Angle(piste, tire) > 60f)
-                        tire = Vector3.RotateTowards(piste.normalized, tire.normalized, 60f * Mathf.Deg2Rad, 0f);
+                    if (avantCheval.sqrMagnitude > 1e-6f && Vector3.Angle(avantCheval, tire) > 60f)
+                        tire = Vector3.RotateTowards(avantCheval.normalized, tire.normalized, 60f * Mathf.Deg2Rad, 0f);
                     // The axle is kept exactly 2.7 m from the hitch point along the pull, so it
                     // trails like a towed cart instead of following rigidly.
                     _essieu = attache - tire.normalized * empattement;
@@ -591,7 +591,7 @@ namespace LanmeRex.Jeu
                 float tendu = _pilote != null ? _pilote.Tension(s)
                     : Mathf.Clamp01(0.55f + 0.45f * Mathf.Max(_retenue, Mathf.Clamp01(s * _direction)) - 0.5f * _rendue);
                 var anneau = _anime == null ? null : (g == 0 ? _anime.anneauGauche : _anime.anneauDroit);
-                var mil = anneau != null ? anneau.position : transform.TransformPoint(AnneauxSimples[g]);
+                var pointAnneau = anneau != null ? anneau.position : transform.TransformPoint(AnneauxSimples[g]);
                 // La rêne passe par la croupe, décalée sur son côté, puis par l'anneau jusqu'au mors ;
                 // entre la main et la croupe, elle pend selon sa tension.
                 var point = _anime == null || _anime.croupe == null
@@ -605,8 +605,8 @@ namespace LanmeRex.Jeu
                 var inflexion = Vector3.Lerp(de, croupe, 0.5f) - Vector3.up * (largeur * 0.08f * (1f - tendu));
                 Laniere(_renes[4 * g], de, inflexion);
                 Laniere(_renes[4 * g + 1], inflexion, croupe);
-                Laniere(_renes[4 * g + 2], croupe, mil);
-                Laniere(_renes[4 * g + 3], mil, a);
+                Laniere(_renes[4 * g + 2], croupe, pointAnneau);
+                Laniere(_renes[4 * g + 3], pointAnneau, a);
             }
         }
 

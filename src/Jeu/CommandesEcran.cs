@@ -198,19 +198,19 @@ namespace LanmeRex.Jeu
             if (_modeEmploi != null) _modeEmploi.gameObject.SetActive(false);
             if (_mainG != null) _mainG.gameObject.SetActive(false);
             if (_mainD != null) _mainD.gameObject.SetActive(false);
-            foreach (var pole in new[] { _plus, _moins })
+            foreach (var bouton in new[] { _plus, _moins })
             {
-                if (pole == null || pole.fond == null) continue;
+                if (bouton == null || bouton.fond == null) continue;
                 // The help buttons turn fully transparent but remain raycast targets, so + and −
                 // still work once their look is gone.
-                pole.repos = new Color(0, 0, 0, 0);
-                pole.fond.sprite = null;
-                pole.fond.color = pole.repos;
-                pole.fond.raycastTarget = true; // le bouton reste cliquable même invisible.
-                foreach (var img in pole.fond.GetComponentsInChildren<Image>(true))
-                    if (img != pole.fond) img.enabled = false;
-                foreach (var txt in pole.fond.GetComponentsInChildren<Text>(true)) txt.enabled = false;
-                if (pole.texte != null) pole.texte.enabled = false;
+                bouton.repos = new Color(0, 0, 0, 0);
+                bouton.fond.sprite = null;
+                bouton.fond.color = bouton.repos;
+                bouton.fond.raycastTarget = true; // le bouton reste cliquable même invisible.
+                foreach (var img in bouton.fond.GetComponentsInChildren<Image>(true))
+                    if (img != bouton.fond) img.enabled = false;
+                foreach (var txt in bouton.fond.GetComponentsInChildren<Text>(true)) txt.enabled = false;
+                if (bouton.texte != null) bouton.texte.enabled = false;
             }
         }
 

@@ -329,12 +329,12 @@ namespace LanmeRex.Jeu
             _genere.SetParent(transform, false);
             var hip = Hippodrome.Par(nomHippodrome);
             // La géométrie de la piste et l'habillage : l'habillage peut venir d'un autre hippodrome
-            string habitue = hip != null ? hip.Decor : nomHippodrome;
+            string habillage = hip != null ? hip.Decor : nomHippodrome;
             // A second hippodrome is built only when the dressing differs from the track itself.
             // The finish podium then stands on that dressing track.
-            var hipHabit = habitue != nomHippodrome ? Hippodrome.Par(habitue) : null;
-            var piste = hipHabit != null ? hipHabit.Construire() : null;
-            PisteMaillage.Construire(LaPiste, _genere, MacheferDuJour(), herbe, lice, tribune, decor, habitue, piste);
+            var hipHabillage = habillage != nomHippodrome ? Hippodrome.Par(habillage) : null;
+            var piste = hipHabillage != null ? hipHabillage.Construire() : null;
+            PisteMaillage.Construire(LaPiste, _genere, MacheferDuJour(), herbe, lice, tribune, decor, habillage, piste);
             // L'arrivée, posée sur la piste de l'habillage s'il y en a une
             PodiumArrivee.Poser(_genere, piste ?? LaPiste, this, lice);
             AmbianceCourse.Appliquer(EnLigne ? (InfoEnLigne != null && InfoEnLigne.Nocturne) : nocturne, _genere, decor);
@@ -365,12 +365,12 @@ namespace LanmeRex.Jeu
                 // 4 stands.
                 if (c.Robe >= 0 && c.Robe < PelagesDesRobes.Length)
                     pelage = PelagesDesRobes[c.Robe];
-                var chBox = ChevalProvisoire.Fabriquer(_genere, c.Numero + " " + c.Nom, formes, robeJour, casaque, toque,
+                var cheval = ChevalProvisoire.Fabriquer(_genere, c.Numero + " " + c.Nom, formes, robeJour, casaque, toque,
                     LaCourse.Attele, trotteur, pelage, (float)_rnd.NextDouble(), sulky, driver, jockey, c.Tenue);
-                _chevaux.Add(chBox);
+                _chevaux.Add(cheval);
                 // Horses are added in runner order. AttelageDe and PoserChevaux rely on index i
                 // meaning the same runner in both lists.
-                chBox.Numeroter(c.Numero);
+                cheval.Numeroter(c.Numero);
             }
             // Les phrases du commentateur pour ces partants
             CommentateurVoix.Preparer(LaCourse.Coureurs);
@@ -724,15 +724,15 @@ namespace LanmeRex.Jeu
                 retenir |= manette.leftTrigger.ReadValue() > 0.5f;
                 oreilles |= manette.buttonWest.wasPressedThisFrame;
             }
-            var pont = BlocRenes.Instance;                         // les commandes du Bloc-Rênes, s'il est là
-            if (pont != null)
+            var renes = BlocRenes.Instance;                         // les commandes du Bloc-Rênes, s'il est là
+            if (renes != null)
             {
-                impulsion += pont.PrendreImpulsion();
-                gauche |= pont.TireGauche; droite |= pont.TireDroite;
-                attaquer |= pont.Attaque;
-                attaque += pont.PrendreCoupsAttaque();             // les coups de fouet
-                retenir |= pont.Retient;
-                oreilles |= pont.PrendreOreilles();
+                impulsion += renes.PrendreImpulsion();
+                gauche |= renes.TireGauche; droite |= renes.TireDroite;
+                attaquer |= renes.Attaque;
+                attaque += renes.PrendreCoupsAttaque();             // les coups de fouet
+                retenir |= renes.Retient;
+                oreilles |= renes.PrendreOreilles();
             }
             var boutons = CommandesEcran.Instance;                 // les boutons de l'écran
             if (boutons != null)
@@ -765,10 +765,10 @@ namespace LanmeRex.Jeu
                 if (sens < 0) gauche = true; else if (sens > 0) droite = true;
             }
             // Le pilote automatique de la session, sinon le fouet du joueur
-            var serveur = SessionEnLigne.Instance;
-            bool auto = serveur != null && serveur.PiloteAuto;
+            var session = SessionEnLigne.Instance;
+            bool auto = session != null && session.PiloteAuto;
             if (auto)
-                serveur.PiloterAuto(j, Phase, LaCourse.Distance, ref impulsion, ref gauche, ref droite, ref attaquer);
+                session.PiloterAuto(j, Phase, LaCourse.Distance, ref impulsion, ref gauche, ref droite, ref attaquer);
             else
                 attaquer = Marteler(attaque);
             _commande = new CommandeDriver
@@ -790,11 +790,11 @@ namespace LanmeRex.Jeu
                 boutons.MontrerReserve((float)(j.Reserve / 100), j.Fini < 0 && !j.Disqualifie
                     && j.ModeCourse != Mode.Attaque && j.Reserve > 15 && LaCourse.Distance - j.X <= j.DistanceAttaque);
             }
-            if (pont != null)
+            if (renes != null)
             {
-                pont.Montrer(_commande.Direction, retenir, attaquer, j.Allure);
-                pont.MontrerOreilles(j.Bouchons, Phase == PhaseCourse.Course && j.Fini < 0 && !j.Disqualifie);
-                pont.MontrerReserve((float)(j.Reserve / 100), j.Fini < 0 && !j.Disqualifie
+                renes.Montrer(_commande.Direction, retenir, attaquer, j.Allure);
+                renes.MontrerOreilles(j.Bouchons, Phase == PhaseCourse.Course && j.Fini < 0 && !j.Disqualifie);
+                renes.MontrerReserve((float)(j.Reserve / 100), j.Fini < 0 && !j.Disqualifie
                     && j.ModeCourse != Mode.Attaque && j.Reserve > 15 && LaCourse.Distance - j.X <= j.DistanceAttaque);
             }
             if (Spectateur) return;                 // le spectateur : pas de commandes
@@ -806,9 +806,9 @@ namespace LanmeRex.Jeu
                 // second, so the server keeps receiving it even when nothing changes.
                 if ((_commande.Allure != 0 || _commande.Oreilles || _commande.Direction != _envoyee.Direction
                      || _commande.Attaque != _envoyee.Attaque || _commande.Retenir != _envoyee.Retenir
-                     || _depuisEnvoi > 0.25f) && serveur != null)
+                     || _depuisEnvoi > 0.25f) && session != null)
                 {                                  // envoyé au changement, ou renvoyé tous les quarts de seconde
-                    serveur.Commander(_commande);
+                    session.Commander(_commande);
                     _envoyee = _commande; _depuisEnvoi = 0;
                 }
             }

@@ -145,13 +145,13 @@ namespace LanmeRex.Jeu
             if (d.panneaux != null && d.rectJuges.width > 0f)
             {
                 Quads montants = new Quads();
-                Vector3 mJuges = Vector3.Cross(Vector3.up, -nPoteau);
-                Vector3 facJuges = piedJuges + Vector3.up * 9.95f + nPoteau * 0.1f;
-                montants.Ajouter(facJuges - mJuges * 1.6f - Vector3.up * 0.4f, facJuges + mJuges * 1.6f - Vector3.up * 0.4f, Vector3.up * 0.8f, d.rectJuges, nPoteau);
+                Vector3 traverseJuges = Vector3.Cross(Vector3.up, -nPoteau);
+                Vector3 faceJuges = piedJuges + Vector3.up * 9.95f + nPoteau * 0.1f;
+                montants.Ajouter(faceJuges - traverseJuges * 1.6f - Vector3.up * 0.4f, faceJuges + traverseJuges * 1.6f - Vector3.up * 0.4f, Vector3.up * 0.8f, d.rectJuges, nPoteau);
                 // The back face sits 0.2 m behind the front, with its corners swapped and the
                 // normal reversed, so each side winds towards its own viewer.
-                Vector3 dosJuges = facJuges - nPoteau * 0.2f;
-                montants.Ajouter(dosJuges + mJuges * 1.6f - Vector3.up * 0.4f, dosJuges - mJuges * 1.6f - Vector3.up * 0.4f, Vector3.up * 0.8f, d.rectJuges, -nPoteau);
+                Vector3 dosJuges = faceJuges - nPoteau * 0.2f;
+                montants.Ajouter(dosJuges + traverseJuges * 1.6f - Vector3.up * 0.4f, dosJuges - traverseJuges * 1.6f - Vector3.up * 0.4f, Vector3.up * 0.8f, d.rectJuges, -nPoteau);
                 Objet(g, "Panneau des juges", montants.Maillage("Juges"), d.panneaux, false);
             }
 

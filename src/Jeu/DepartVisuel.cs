@@ -46,19 +46,19 @@ namespace LanmeRex.Jeu
 
             // Sur la ligne où les chevaux sont lâchés.
             double s = piste.S0 + (dep.LigneANePasFranchir - dep.CarX);
-            double ladDedans = -1.2;                          // sur la corde (-RL)
-            double ladDehors = PisteMaillage.BordExterieur(piste);
+            double latDedans = -1.2;                          // sur la corde (-RL)
+            double latDehors = PisteMaillage.BordExterieur(piste);
             Quaternion tourne = PisteMaillage.Orientation(piste, s, 0.0);
 
             // The tape is placed at the centre of the width and scaled to the full inner-to-outer
             // span, so its two ends reach the lines where the posts stand.
-            double ladMilieu = (ladDedans + ladDehors) * 0.5;
-            _rubanHaut = PisteMaillage.MondeMetres(piste, s, ladMilieu, HauteurRuban);
-            _rubanBas = PisteMaillage.MondeMetres(piste, s, ladMilieu, 0.02);
+            double latMilieu = (latDedans + latDehors) * 0.5;
+            _rubanHaut = PisteMaillage.MondeMetres(piste, s, latMilieu, HauteurRuban);
+            _rubanBas = PisteMaillage.MondeMetres(piste, s, latMilieu, 0.02);
 
             // Le ruban, tendu sur toute la largeur de la piste.
             GameObject ruban = Boite("Élastique", rouge, _rubanHaut,
-                                     new Vector3((float)(ladDehors - ladDedans), 0.05f, 0.025f),
+                                     new Vector3((float)(latDehors - latDedans), 0.05f, 0.025f),
                                      tourne);
             // A property block sets the red on this renderer alone, so the shared rouge material
             // is left unchanged.
@@ -68,9 +68,9 @@ namespace LanmeRex.Jeu
             _ruban = ruban.transform;
 
             // Les piquets qui tiennent les deux bouts du ruban.
-            Boite("Piquet intérieur", blanc, PisteMaillage.MondeMetres(piste, s, ladDedans - 0.15, 0.65),
+            Boite("Piquet intérieur", blanc, PisteMaillage.MondeMetres(piste, s, latDedans - 0.15, 0.65),
                   new Vector3(0.06f, 1.3f, 0.06f), tourne);
-            Boite("Piquet extérieur", blanc, PisteMaillage.MondeMetres(piste, s, ladDehors + 0.15, 0.65),
+            Boite("Piquet extérieur", blanc, PisteMaillage.MondeMetres(piste, s, latDehors + 0.15, 0.65),
                   new Vector3(0.06f, 1.3f, 0.06f), tourne);
 
             if (starter != null)
@@ -78,11 +78,11 @@ namespace LanmeRex.Jeu
                 GameObject sv = Instantiate(starter, transform, false);
                 sv.name = "Starter";
                 // Au bord intérieur, juste après la ligne, tourné vers l'arrière.
-                Vector3 la = PisteMaillage.MondeMetres(piste, s + 3.0, ladDedans - 3.2, 0.0);
+                Vector3 la = PisteMaillage.MondeMetres(piste, s + 3.0, latDedans - 3.2, 0.0);
                 // The starter faces back toward the oncoming field. He looks 25 m behind the line
                 // and 6 m in from the inner edge, and y is zeroed so he stays upright even if the
                 // track slopes.
-                Vector3 dos = PisteMaillage.MondeMetres(piste, s - 25.0, ladDedans + 6.0, 0.0) - la;
+                Vector3 dos = PisteMaillage.MondeMetres(piste, s - 25.0, latDedans + 6.0, 0.0) - la;
                 dos.y = 0f;
                 sv.transform.SetPositionAndRotation(la, Quaternion.LookRotation(dos.normalized, Vector3.up));
                 _starter = sv.GetComponent<StarterAnime>();

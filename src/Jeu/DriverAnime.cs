@@ -188,12 +188,12 @@ namespace LanmeRex.Jeu
                     if (r == null) continue;
                     // la figure se peint sur le matériau du casque ; à défaut, sur le premier
                     int index = 0;
-                    var liens = r.sharedMaterials;
-                    for (int i = 0; i < liens.Length; i++)
-                        if (liens[i] != null && liens[i].name.StartsWith("Driver Casque")) { index = i; break; }
-                    var locaux = r.transform.InverseTransformDirection(transform.up);
+                    var materiaux = r.sharedMaterials;
+                    for (int i = 0; i < materiaux.Length; i++)
+                        if (materiaux[i] != null && materiaux[i].name.StartsWith("Driver Casque")) { index = i; break; }
+                    var haut = r.transform.InverseTransformDirection(transform.up);
                     var droite = r.transform.InverseTransformDirection(transform.right);
-                    Texturer(r, index, MotifsTenue.Toque(r, index, locaux, droite, couleurCasque,
+                    Texturer(r, index, MotifsTenue.Toque(r, index, haut, droite, couleurCasque,
                         second, tenue.MotifToque));
                 }
             }

@@ -82,10 +82,10 @@ namespace LanmeRex.Jeu
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Sort order 5 draws these labels above overlay canvases with a lower order.
             canvas.sortingOrder = 5;
-            var ecran = racine.AddComponent<CanvasScaler>();
-            ecran.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            ecran.referenceResolution = new Vector2(1920, 1080);
-            ecran.matchWidthOrHeight = 0.5f;
+            var echelle = racine.AddComponent<CanvasScaler>();
+            echelle.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            echelle.referenceResolution = new Vector2(1920, 1080);
+            echelle.matchWidthOrHeight = 0.5f;
             _racine = (RectTransform)racine.transform;
         }
 

@@ -367,7 +367,7 @@ namespace LanmeRex.Jeu
         }
 
         /// <summary>L'aide au doigt des contrôles tactiles, tant qu'elle est voulue (<see cref="AideAuDoigtVisible"/>).</summary>
-        void RendreLeDoigt(Transform racine)
+        void ConstruireAideDoigt(Transform racine)
         {
             if (!AideAuDoigtVisible) return;
             RectTransform panneau = Panneau(racine, "Aide au doigt", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),

@@ -73,13 +73,13 @@ namespace LanmeRex.Jeu
             // In compact mode the rating width is 0, so x equals droite and the ratings take no
             // space.
             x = droite - 4 * qualitesLargeur;
-            float coteL = 110f;
-            // Example, non-compact: x = 1154 − 96 − 280 = 778, fermL = max(92, 668×0.28) = 187.04,
-            // ferrL = 590.96, driveL = max(120, 480.96×0.42) ≈ 202, chevL ≈ 389.
-            float fermL = Mathf.Max(92f, (x - coteL) * 0.28f);
-            float ferrL = x - fermL;
-            float driveL = Mathf.Max(120f, (ferrL - coteL) * 0.42f);
-            float chevL = ferrL - driveL;
+            float chevalX = 110f;
+            // Example, non-compact: x = 1154 − 96 − 280 = 778, ferrureL = max(92, 668×0.28) = 187.04,
+            // ferrureX = 590.96, driveL = max(120, 480.96×0.42) ≈ 202, chevL ≈ 389.
+            float ferrureL = Mathf.Max(92f, (x - chevalX) * 0.28f);
+            float ferrureX = x - ferrureL;
+            float driveL = Mathf.Max(120f, (ferrureX - chevalX) * 0.42f);
+            float chevL = ferrureX - driveL;
             _qualitesColonnes = new[] { x, x + qualitesLargeur, x + 2 * qualitesLargeur, x + 3 * qualitesLargeur };
             _qualitesLargeur = qualitesLargeur;
             int titreTaille = _compact ? 26 : 16;
@@ -90,9 +90,9 @@ namespace LanmeRex.Jeu
             int coteT = _compact ? 30 : 21;
             float titreH = _compact ? 36f : 24f;
             Placer(Texte(panneau, "N°", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(30, -64), new Vector2(60, titreH));
-            Placer(Texte(panneau, "CHEVAL", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(coteL, -64), new Vector2(chevL - coteL - 10, titreH));
+            Placer(Texte(panneau, "CHEVAL", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(chevalX, -64), new Vector2(chevL - chevalX - 10, titreH));
             Placer(Texte(panneau, "MENÉ PAR", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(chevL, -64), new Vector2(driveL - 10, titreH));
-            Placer(Texte(panneau, "PIEDS", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(ferrL, -64), new Vector2(fermL - 10, titreH));
+            Placer(Texte(panneau, "PIEDS", titreTaille, FontStyle.Bold, TextAnchor.MiddleLeft, Pale).rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(ferrureX, -64), new Vector2(ferrureL - 10, titreH));
             string[] titresQualites = { "VIT", "SOUF", "ACC", "MENT" };
             if (qualitesPresentes)
             {
@@ -122,11 +122,11 @@ namespace LanmeRex.Jeu
                 ligne.cheval = Texte(lr.transform, "", chevalT, FontStyle.Bold, TextAnchor.MiddleLeft, Encre);
                 // Cells use the row's left edge as origin, while the column positions are measured
                 // from the panel, and the row is placed 18 inside the panel, hence the −18.
-                Placer(ligne.cheval.rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(coteL - 18, 0), new Vector2(chevL - coteL - 10, 0));
+                Placer(ligne.cheval.rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(chevalX - 18, 0), new Vector2(chevL - chevalX - 10, 0));
                 ligne.driver = Texte(lr.transform, "", donneeT, FontStyle.Normal, TextAnchor.MiddleLeft, Pale);
                 Placer(ligne.driver.rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(chevL - 18, 0), new Vector2(driveL - 10, 0));
                 ligne.ferrure = Texte(lr.transform, "", statsT, FontStyle.Normal, TextAnchor.MiddleLeft, Pale);
-                Placer(ligne.ferrure.rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(ferrL - 18, 0), new Vector2(fermL - 10, 0));
+                Placer(ligne.ferrure.rectTransform, new Vector2(0, 0), new Vector2(0, 1), new Vector2(ferrureX - 18, 0), new Vector2(ferrureL - 10, 0));
                 for (int q = 0; q < 4; q++)
                 {
                     ligne.qualites[q] = Texte(lr.transform, "", 20, FontStyle.Bold, TextAnchor.MiddleCenter, Encre);
@@ -330,16 +330,16 @@ namespace LanmeRex.Jeu
             float margeL = _echelle.referenceResolution.x - 40;
             float margeH = _echelle.referenceResolution.y - 40;
             float larg = _programmePanneau.sizeDelta.x;
-            float haut_p = _programmePanneau.sizeDelta.y;
+            float haut = _programmePanneau.sizeDelta.y;
             // Zero sizes would make the ratios divide by zero or give a scale of zero.
-            if (larg < 1 || haut_p < 1 || margeL < 1 || margeH < 1)
+            if (larg < 1 || haut < 1 || margeL < 1 || margeH < 1)
             {
                 return;
             }
             // The scale never goes above 1, so the panel only shrinks. Example: with an 1800×1000
             // reference and a 1180×1000 panel, margins are 1760×960, ideal = min(1, 1.49, 0.96) =
             // 0.96.
-            float ideal = Mathf.Min(1f, Mathf.Min(margeL / larg, margeH / haut_p));
+            float ideal = Mathf.Min(1f, Mathf.Min(margeL / larg, margeH / haut));
             // The 0.001 tolerance avoids writing the scale again every frame for tiny float
             // differences.
             if (Mathf.Abs(_programmePanneau.localScale.x - ideal) > .001f)
@@ -392,26 +392,26 @@ namespace LanmeRex.Jeu
                 ligne.ferrure.color = f == 0 ? Pale : Or;
                 // A speed of zero or less is read as having no ratings, and all four cells show a
                 // dash; ratings of 80 or more are shown in gold.
-                bool luCommeCheval = r.Stats.Vitesse > 0;
+                bool aDesQualites = r.Stats.Vitesse > 0;
                 double[] statsLisibles = { r.Stats.Vitesse, r.Stats.Endurance, r.Stats.Acceleration, r.Stats.Mental };
                 for (int q = 0; q < 4; q++)
                 {
-                    ligne.qualites[q].text = luCommeCheval
+                    ligne.qualites[q].text = aDesQualites
                         ? Mathf.RoundToInt((float)statsLisibles[q]).ToString()
                         : "—";
-                    ligne.qualites[q].color = luCommeCheval && statsLisibles[q] >= 80 ? Or : Encre;
+                    ligne.qualites[q].color = aDesQualites && statsLisibles[q] >= 80 ? Or : Encre;
                 }
                 // A favourite of 0 or less means none, so no row gets highlighted.
-                bool favoriNum = favori > 0 && r.Numero == favori;
+                bool estFavori = favori > 0 && r.Numero == favori;
                 ligne.cote.text = Cotes.Texte(r.Cote);
                 // Odds of zero or less are shown pale; the favourite's odds are in gold and bold,
                 // and its row gets a gold tint instead of the alternating stripes.
                 ligne.cote.color = r.Cote <= 0 ? Pale
-                                               : favoriNum ? Or
+                                               : estFavori ? Or
                                                : Encre;
-                ligne.cote.fontStyle = favoriNum ? FontStyle.Bold : FontStyle.Normal;
+                ligne.cote.fontStyle = estFavori ? FontStyle.Bold : FontStyle.Normal;
                 if (ligne.fond != null)
-                    ligne.fond.color = favoriNum
+                    ligne.fond.color = estFavori
                         ? new Color(Or.r, Or.g, Or.b, 0.14f)
                         : new Color(1, 1, 1, i % 2 == 0 ? 0.035f : 0f);
             }

@@ -50,11 +50,11 @@ namespace LanmeRex.Jeu
             Trait(_radarPiste, PositionRadar(0, 4.5f).x, 2f, new Color(1, 1, 1, 0.35f));
             foreach (var (repere, lat) in new[] { ("CORDE", 0f), ("EXTÉRIEUR", 4f) })
             {
-                var nx = Texte(_radarPiste, repere, 12, FontStyle.Bold, TextAnchor.MiddleCenter, Pale);
+                var etiquette = Texte(_radarPiste, repere, 12, FontStyle.Bold, TextAnchor.MiddleCenter, Pale);
                 // Each label is centred on its lateral position and then clamped so its 90 px
                 // width never goes past the edges of the radar.
                 var x = Mathf.Clamp(PositionRadar(0, lat).x - 45f, 2, RadarLargeur - 2 - 90f);
-                Placer(nx.rectTransform, Vector2.zero, Vector2.zero, new Vector2(x, 4), new Vector2(90, 16));
+                Placer(etiquette.rectTransform, Vector2.zero, Vector2.zero, new Vector2(x, 4), new Vector2(90, 16));
             }
             // Attelages : disque coloré, halo quand ça pousse fort dans son dos, traînée pour la vitesse relative
             RectTransform joueurRt = null;
@@ -86,10 +86,10 @@ namespace LanmeRex.Jeu
                 var casaque = Boite(i, "Casaque", estJoueur ? Or : CourseJeu.CouleurCasaque(c2));
                 Etirer(casaque.rectTransform);
                 if (!estJoueur) casaque.gameObject.AddComponent<Outline>().effectColor = new Color(1, 1, 1, 0.35f);
-                var c3 = casaque.color;
+                var couleur = casaque.color;
                 // Weighted luminance of the colour, used to choose dark digits on light silks and
                 // light digits on dark silks.
-                var clair = c3.r * 0.3f + c3.g * 0.59f + c3.b * 0.11f > 0.55f;
+                var clair = couleur.r * 0.3f + couleur.g * 0.59f + couleur.b * 0.11f > 0.55f;
                 Etirer(Texte(i, c2.Numero.ToString(), 16, FontStyle.Bold, TextAnchor.MiddleCenter, clair ? new Color(0.05f, 0.06f, 0.08f) : Encre).rectTransform);
                 // Hidden until RafraichirRadar places it.
                 i.gameObject.SetActive(false);
@@ -183,14 +183,14 @@ namespace LanmeRex.Jeu
                 if (!montrer) continue;
                 var rt = _radarAttelages[i];
                 course.Affiche(c2, out var avant2, out var lat2, out _);
-                var douze = (float)(avant2 - joueurAvant);
+                var ecartAvant = (float)(avant2 - joueurAvant);
                 // Horses slightly beyond the window (28 m behind, 20 m ahead) stay shown at the
                 // edge, faded and smaller, instead of vanishing abruptly.
-                var visible = !c2.Disqualifie && douze > -RadarDerriere - 28f && douze < RadarDevant + 20f;
+                var visible = !c2.Disqualifie && ecartAvant > -RadarDerriere - 28f && ecartAvant < RadarDevant + 20f;
                 if (rt.gameObject.activeSelf != visible) rt.gameObject.SetActive(visible);
                 if (!visible) continue;
-                var horsRadar = douze < -RadarDerriere || douze > RadarDevant;
-                rt.anchoredPosition = PositionRadar(douze, (float)lat2);
+                var horsRadar = ecartAvant < -RadarDerriere || ecartAvant > RadarDevant;
+                rt.anchoredPosition = PositionRadar(ecartAvant, (float)lat2);
                 _radarGroupes[i].alpha = horsRadar ? 0.5f : 1f;
                 var echelle = horsRadar ? 0.75f : 1f;
                 rt.localScale = new Vector3(echelle, echelle, 1);
@@ -203,12 +203,12 @@ namespace LanmeRex.Jeu
                 else if (faute) halo.color = new Color(Orange.r, Orange.g, Orange.b, 0.85f);
                 // La traînée : sa longueur dit l'écart de vitesse avec vous
                 var delta = estJoueur ? 0f : (float)(c2.V - j.V);
-                var trainfe = pousseVeut && !horsRadar && c2.Fini < 0 && Mathf.Abs(delta) > 0.25f;
-                var pique = _radarTrainees[i];
-                if (pique.gameObject.activeSelf != trainfe) pique.gameObject.SetActive(trainfe);
-                if (trainfe)
+                var montrerTrainee = pousseVeut && !horsRadar && c2.Fini < 0 && Mathf.Abs(delta) > 0.25f;
+                var trainee = _radarTrainees[i];
+                if (trainee.gameObject.activeSelf != montrerTrainee) trainee.gameObject.SetActive(montrerTrainee);
+                if (montrerTrainee)
                 {
-                    var prt = pique.rectTransform;
+                    var prt = trainee.rectTransform;
                     // The pivot is flipped so the trail grows downward behind a faster horse and
                     // upward ahead of a slower one.
                     prt.pivot = new Vector2(0.5f, delta > 0 ? 1f : 0f);
@@ -216,7 +216,7 @@ namespace LanmeRex.Jeu
                     // The length is 18 px per unit of speed difference, capped at 46 px; for
                     // example, a difference of 2 gives 36 px, and 3 or more reaches the cap.
                     prt.sizeDelta = new Vector2(8f, Mathf.Min(46f, Mathf.Abs(delta) * 18f));
-                    pique.color = poussePar ? new Color(RougeVif.r, RougeVif.g, RougeVif.b, 0.55f) : new Color(1, 1, 1, 0.28f);
+                    trainee.color = poussePar ? new Color(RougeVif.r, RougeVif.g, RougeVif.b, 0.55f) : new Color(1, 1, 1, 0.28f);
                 }
             }
             // This alert is shown only while a rival is pushing from behind.

@@ -61,8 +61,8 @@ namespace LanmeRex.Jeu
             if (Time.unscaledTime >= _prochainChrono)
             {
                 string zone = c.Piste != null ? ZonesPiste.Nom(ZonesPiste.Zone(c.Piste, c.Piste.S0 + j.X, aParcourir, j.X)) : "";
-                string crans = zone.Length > 0 ? " · " + zone : " à parcourir";
-                _distance.text = miseEssai ? "Échauffement" : miseEnPlace ? "Mise en ligne" : j.Fini >= 0 ? "Arrivé" : ((int)aParcourir).ToString("N0") + " m" + crans;
+                string suffixe = zone.Length > 0 ? " · " + zone : " à parcourir";
+                _distance.text = miseEssai ? "Échauffement" : miseEnPlace ? "Mise en ligne" : j.Fini >= 0 ? "Arrivé" : ((int)aParcourir).ToString("N0") + " m" + suffixe;
             }
 
             // j.X over the distance; a zero distance gives infinity or NaN as a double, so the
@@ -230,9 +230,9 @@ namespace LanmeRex.Jeu
                 _miseEtat.text = essai > 1 ? "SURCHAUFFE" : essai > 0 ? "PRÊT À COURIR" : "ENCORE FROID";
                 _miseEtat.color = essai > 1 ? Rouge : essai > 0 ? Vert : Or;
                 _miseDetail.text = "chaleur " + Mathf.RoundToInt(Convert.ToSingle(chaleur)) + " %  ·  idéal entre " + 55 + " et " + 85 + " %";
-                float raf = Mathf.Clamp01(Convert.ToSingle(chaleur / 100));
-                _miseJauge.anchorMin = new Vector2(raf, 0f);
-                _miseJauge.anchorMax = new Vector2(raf, 1f);
+                float partChaleur = Mathf.Clamp01(Convert.ToSingle(chaleur / 100));
+                _miseJauge.anchorMin = new Vector2(partChaleur, 0f);
+                _miseJauge.anchorMax = new Vector2(partChaleur, 1f);
                 _miseJauge.anchoredPosition = Vector2.zero;
             }
             else if (miseEnPlace && course.LeDepart != null)
@@ -333,8 +333,8 @@ namespace LanmeRex.Jeu
 
             // Chrono et passages : une seule passe sur la course donne le temps, la tête et le dernier 500 m,
             // au rythme du chrono plutôt qu'à chaque image.
-            bool idParcours = !ReferenceEquals(_coursePassages, c) || Time.unscaledTime >= _prochainChrono;
-            if (!miseEnPlace && idParcours)
+            bool majChrono = !ReferenceEquals(_coursePassages, c) || Time.unscaledTime >= _prochainChrono;
+            if (!miseEnPlace && majChrono)
             {
                 // Splits belong to one race only; a new race empties them so the first split is
                 // never taken from the previous race's times.
@@ -424,8 +424,8 @@ namespace LanmeRex.Jeu
             _frottementValeur.text = frottement > 0.85f ? "ÇA VA CASSER" : Pourcent(frottement);
 
             // Le classement se retrie à intervalles courts, pas à chaque image ; à l'arrivée, à chaque image.
-            bool idTableau = Time.unscaledTime >= _prochainClassement || arrivee;
-            if (idTableau)
+            bool majClassement = Time.unscaledTime >= _prochainClassement || arrivee;
+            if (majClassement)
             {
                 _ordre.Clear();
                 _ordre.AddRange(c.Coureurs);
@@ -451,7 +451,7 @@ namespace LanmeRex.Jeu
                         : "   ·   TAB cheval suivant   ·   L leader" + (course.Spectateur ? "" : "   ·   J le vôtre") + "   ·   C caméra");
             }
 
-            if (!miseEnPlace && !arrivee && idTableau) RemplirClassement(ordre, j, c);
+            if (!miseEnPlace && !arrivee && majClassement) RemplirClassement(ordre, j, c);
 
             // Le "/ N" suit la largeur de la place, recalculée seulement quand son texte change.
             if (_place.text != _placeMesuree)
@@ -461,23 +461,23 @@ namespace LanmeRex.Jeu
             }
 
             // Arrivée : pendant la cérémonie du podium, le panneau d'arrivée et la vue de course s'effacent.
-            bool podiumTof = arrivee && PodiumArrivee.EnCeremonie;
-            _arrivee.SetActive(arrivee && !podiumTof);
+            bool enCeremonie = arrivee && PodiumArrivee.EnCeremonie;
+            _arrivee.SetActive(arrivee && !enCeremonie);
             GameObject vueNormale = _place.transform.parent.gameObject;
             // Compared before setting so SetActive is not called each frame.
-            if (vueNormale.activeSelf == podiumTof) vueNormale.SetActive(!podiumTof);
+            if (vueNormale.activeSelf == enCeremonie) vueNormale.SetActive(!enCeremonie);
             // La légende du podium n'est visible que pendant la cérémonie.
             if (_legendePodium != null)
             {
-                if (_legendePodium.gameObject.activeSelf != podiumTof) _legendePodium.gameObject.SetActive(podiumTof);
+                if (_legendePodium.gameObject.activeSelf != enCeremonie) _legendePodium.gameObject.SetActive(enCeremonie);
                 if (_relancePodium != null && _relancePodium.activeSelf != !_enLigne) _relancePodium.SetActive(!_enLigne);
-                if (podiumTof && _legendeNoms.text != PodiumArrivee.Legende) _legendeNoms.text = PodiumArrivee.Legende;
+                if (enCeremonie && _legendeNoms.text != PodiumArrivee.Legende) _legendeNoms.text = PodiumArrivee.Legende;
             }
 
             if (arrivee) RemplirArrivee(ordre, c);
             // Advanced last so every block gated on _prochainChrono above sees the same tick in
             // this frame.
-            if (idParcours) _prochainChrono = Time.unscaledTime + 0.1f;
+            if (majChrono) _prochainChrono = Time.unscaledTime + 0.1f;
         }
 
         /// <summary>Les lignes du tableau du classement, selon les places. `c` sert à la réduction du moment.</summary>

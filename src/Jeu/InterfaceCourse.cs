@@ -269,7 +269,7 @@ namespace LanmeRex.Jeu
             ConstruireSpectateur(racine);
             ConstruireArrivee(racine);
 
-            RendreLeDoigt(racine);
+            ConstruireAideDoigt(racine);
             if (tactile)
                 _commandes = CommandesEcran.Construire(racine);
             else

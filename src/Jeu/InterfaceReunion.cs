@@ -260,10 +260,10 @@ namespace LanmeRex.Jeu
                 return;
             }
             _champion.text = "";
-            Engage amoi = s.Moi;
-            bool pret = amoi != null && amoi.Pret;
+            Engage monEngage = s.Moi;
+            bool pret = monEngage != null && monEngage.Pret;
             // A player not found among the entries gets no ready button.
-            _bouton.gameObject.SetActive(amoi != null);
+            _bouton.gameObject.SetActive(monEngage != null);
             _boutonTexte.text = pret ? "PRÊT ✓" : "JE SUIS PRÊT";
             _bouton.color = pret ? Vert : Or;
         }

@@ -92,7 +92,7 @@ namespace LanmeRex.Jeu
 
             // On touch screens the divisions ladder is never built, so _nomsDivisions stays null.
             // RemplirDivisions skips those null slots.
-            if (!Ecran.Tactile) Etiquette2(t, "LES DIVISIONS", 1040f, -512f);
+            if (!Ecran.Tactile) EtiquetteEn(t, "LES DIVISIONS", 1040f, -512f);
             for (var k = 0; k < _lignesDivisions.Length; k++)
             {
                 if (Ecran.Tactile) break;
@@ -108,7 +108,7 @@ namespace LanmeRex.Jeu
             }
         }
 
-        private void Etiquette2(Transform parent, string texte, float x, float y)
+        private void EtiquetteEn(Transform parent, string texte, float x, float y)
         {
             Placer(Texte(parent, texte, 22, FontStyle.Bold, TextAnchor.UpperLeft, Pale).rectTransform, new Vector2(0f, 1f), new Vector2(x, y), new Vector2(470f, 30f));
             var filet = Boite(parent, "Filet de section", new Color(Or.r, Or.g, Or.b, 0.45f));

@@ -103,12 +103,12 @@ namespace LanmeRex.Jeu
             contourLogo.effectColor = new Color(0.30f, 0.19f, 0.02f, 0.85f);
             contourLogo.effectDistance = new Vector2(2f, -2f);
 
-            var sousTitre = Ecran.Tactile;
-            _sousTitre = Texte(canvas, sousTitre ? "HIPPODROME DU GRAND-BOIS" : "TROT ATTELÉ  ·  HIPPODROME DU GRAND-BOIS", sousTitre ? 46 : 26,
+            var tactile = Ecran.Tactile;
+            _sousTitre = Texte(canvas, tactile ? "HIPPODROME DU GRAND-BOIS" : "TROT ATTELÉ  ·  HIPPODROME DU GRAND-BOIS", tactile ? 46 : 26,
                 FontStyle.Bold, TextAnchor.MiddleCenter, Pale);
             // On non-touch screens the subtitle is only as tall as PlancherDuDoigt, in keeping
             // with its smaller 26-point text.
-            Centrer(_sousTitre.rectTransform, new Vector2(0f, -262f), new Vector2(sousTitre ? 1060 : 760, sousTitre ? 62 : PlancherDuDoigt));
+            Centrer(_sousTitre.rectTransform, new Vector2(0f, -262f), new Vector2(tactile ? 1060 : 760, tactile ? 62 : PlancherDuDoigt));
 
             var filetGauche = Boite(canvas, "Filet gauche", StyleJeu.Filet);
             filetGauche.sprite = null;

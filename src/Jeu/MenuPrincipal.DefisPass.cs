@@ -48,10 +48,10 @@ namespace LanmeRex.Jeu
             // are harmless.
             if (_ecuries == null) return;
             CompteJoueur.FicheEcurie mon = CompteJoueur.MonEcurie;
-            bool aDesEcuries = mon != null;
-            _sansEcurie.SetActive(!aDesEcuries);
-            _monEcurie.SetActive(aDesEcuries);
-            if (!aDesEcuries)
+            bool dansUneEcurie = mon != null;
+            _sansEcurie.SetActive(!dansUneEcurie);
+            _monEcurie.SetActive(dansUneEcurie);
+            if (!dansUneEcurie)
             {
                 List<CompteJoueur.LigneEcurie> lignes = CompteJoueur.Ecuries;
                 for (int l = 0; l < _lignesEcuries.Length; l++)

@@ -269,9 +269,9 @@ namespace LanmeRex.Jeu
             y -= 122f;
             // When the return button is hidden, the watch button is centred at full strip width
             // instead of taking the right half.
-            bool revanche = _retourChoix.activeSelf;
+            bool retourVisible = _retourChoix.activeSelf;
             CentrerEcurie((RectTransform)_retourChoix.transform, -cote, y, demi, 108f);
-            CentrerEcurie((RectTransform)_boutonRegarder.transform, revanche ? cote : 0f, y, revanche ? demi : BandeTelephone, 108f);
+            CentrerEcurie((RectTransform)_boutonRegarder.transform, retourVisible ? cote : 0f, y, retourVisible ? demi : BandeTelephone, 108f);
         }
 
         /// <summary>L'écurie, le cheval choisi et les ferrures : trois lieux empilés sur le téléphone.</summary>

@@ -32,11 +32,11 @@ namespace LanmeRex.Jeu
                 // A session counts as busy when it is driven automatically, sits in a room, is
                 // connecting or is resuming; a busy session is never replaced here, even if the
                 // address field has changed.
-                bool pret = session != null && (session.PiloteAuto || session.Salon != null ||
+                bool occupee = session != null && (session.PiloteAuto || session.Salon != null ||
                                                 session.ConnexionEnCours || session.Reprise);
                 // A new session opens only when none is busy and there is none, the last one was
                 // lost, or the server address differs from the field.
-                if (!pret && (session == null || session.Perdue || session.Adresse != adresse))
+                if (!occupee && (session == null || session.Perdue || session.Adresse != adresse))
                 {
                     // A blank nickname is sent as "Visiteur".
                     string pseudo = (_champPseudo.Valeur ?? "").Trim();

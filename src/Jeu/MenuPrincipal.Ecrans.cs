@@ -182,17 +182,17 @@ namespace LanmeRex.Jeu
                         // A left-column box on the same row as a neighbour that runs past x 1160
                         // is shifted left by the overflow. Boxes that start before x 300 are never
                         // moved.
-                        float ombre = 0f;
+                        float debordement = 0f;
                         foreach (RectTransform voisine in boites)
                         {
                             Vector2 place = (Vector2)_placesMenu[voisine][0];
                             if (Mathf.Abs(place.y - position.y) < 1f && !ADroite(place, voisine.sizeDelta))
                             {
-                                ombre = Mathf.Max(ombre, place.x + voisine.sizeDelta.x - 1160f);
+                                debordement = Mathf.Max(debordement, place.x + voisine.sizeDelta.x - 1160f);
                             }
                         }
-                        r.anchoredPosition = ombre > 0f && position.x >= 300f
-                            ? new Vector2(position.x - ombre, position.y)
+                        r.anchoredPosition = debordement > 0f && position.x >= 300f
+                            ? new Vector2(position.x - debordement, position.y)
                             : position;
                     }
                 }
@@ -245,7 +245,7 @@ namespace LanmeRex.Jeu
             bool compacte = Ecran.Tactile && Ecran.Portrait;
             // The expected height depends on whether the detail section is shown and on whether
             // the fiche is the compact touch-portrait variant.
-            Vector2 taillePrevue = new Vector2(820f, _ficheMontre ? (compacte ? 850f : 868f) : 690f);
+            Vector2 taillePrevue = new Vector2(820f, _ferrureMontree ? (compacte ? 850f : 868f) : 690f);
             if (Ecran.Portrait && Ecran.Tactile)
             {
                 _ficheCheval.localScale = Vector3.one;
@@ -279,7 +279,7 @@ namespace LanmeRex.Jeu
             Placer(
                 _ficheCheval,
                 new Vector2(0f, 1f),
-                new Vector2(960f, _ficheMontre ? -196f : -300f),
+                new Vector2(960f, _ferrureMontree ? -196f : -300f),
                 taillePrevue);
         }
 

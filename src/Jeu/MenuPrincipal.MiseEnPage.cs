@@ -47,15 +47,15 @@ namespace LanmeRex.Jeu
             float g = 30f;
             // This returns the top of the element being placed, then moves down by its height plus
             // a 12 gap for the next one.
-            float Pose(float h) { float y = g; g += h + 12f; return y; }
-            PoserEcurie(_chevalProfil.rectTransform, 34f, -Pose(52f), colonne, 52f);
-            PoserEcurie(_chevalNom.rectTransform, 34f, -Pose(76f), colonne, 76f);
-            PoserEcurie(_chevalDescription.rectTransform, 34f, -Pose(140f), colonne, 140f);
+            float PoseAGauche(float h) { float y = g; g += h + 12f; return y; }
+            PoserEcurie(_chevalProfil.rectTransform, 34f, -PoseAGauche(52f), colonne, 52f);
+            PoserEcurie(_chevalNom.rectTransform, 34f, -PoseAGauche(76f), colonne, 76f);
+            PoserEcurie(_chevalDescription.rectTransform, 34f, -PoseAGauche(140f), colonne, 140f);
 
             // Jauges, sous l'identité : le nom, la glissière, puis la valeur.
             for (int j = 0; j < NomsJauges.Length && j < _jauges.Length; j++)
             {
-                float y = Pose(64f);
+                float y = PoseAGauche(64f);
                 Text nom = _nomsJauges != null && j < _nomsJauges.Length ? _nomsJauges[j] : null;
                 if (nom != null) PoserEcurie(nom.rectTransform, 34f, -y, 268f, 64f);
                 RectTransform piste = _jauges[j] != null ? (RectTransform)_jauges[j].transform.parent : null;
@@ -66,18 +66,18 @@ namespace LanmeRex.Jeu
             // Colonne de droite, de haut en bas : le détail des qualités, puis les données d'écurie ou
             // la ferrure à sa place, puis les trois boutons sur une rangée.
             float d = 30f;
-            float Posed(float h) { float y = d; d += h + 12f; return y; }
-            PoserEcurie(_chevalDetails.rectTransform, droite, -Posed(110f), colonne, 110f);
+            float PoseADroite(float h) { float y = d; d += h + 12f; return y; }
+            PoserEcurie(_chevalDetails.rectTransform, droite, -PoseADroite(110f), colonne, 110f);
             if (_statistiques != null)
             {
                 // The statistics and the shoeing share the same place in the right column, so only
                 // one of them is shown.
                 _statistiques.gameObject.SetActive(!ferrurePosee);
-                if (!ferrurePosee) PoserEcurie(_statistiques.rectTransform, droite, -Posed(140f), colonne, 140f);
+                if (!ferrurePosee) PoserEcurie(_statistiques.rectTransform, droite, -PoseADroite(140f), colonne, 140f);
             }
             if (ferrurePosee)
             {
-                PoserEcurie(_ferrureTitre.rectTransform, droite, -Posed(60f), colonne, 60f);
+                PoserEcurie(_ferrureTitre.rectTransform, droite, -PoseADroite(60f), colonne, 60f);
                 // Les ferrures deux par rangée : une rangée entière serait trop étroite dans la colonne.
                 float hauteur = HauteurAuDoigt;
                 float pose = d;
@@ -90,10 +90,10 @@ namespace LanmeRex.Jeu
                 if (_ferrureConseil != null)
                 {
                     _ferrureConseil.gameObject.SetActive(true);
-                    PoserEcurie(_ferrureConseil.rectTransform, droite, -Posed(150f), colonne, 150f);
+                    PoserEcurie(_ferrureConseil.rectTransform, droite, -PoseADroite(150f), colonne, 150f);
                 }
             }
-            float ligne = Posed(104f);
+            float ligne = PoseADroite(104f);
             if (_boutonChoisirCheval != null) PoserEcurie((RectTransform)_boutonChoisirCheval.transform, droite, -ligne, 256f, 104f);
             if (_boutonRetirer != null) PoserEcurie((RectTransform)_boutonRetirer.transform, droite + 272f, -ligne, 256f, 104f);
             if (_fermerFiche != null) PoserEcurie((RectTransform)_fermerFiche.transform, droite + 544f, -ligne, 256f, 104f);
@@ -245,7 +245,7 @@ namespace LanmeRex.Jeu
             // La position prime dans l'ordre de la pile : <i>SetParent</i> a pu laisser les fils dans un autre ordre.
             fils.Sort((a, b) => b.anchoredPosition.y.CompareTo(a.anchoredPosition.y));
 
-            float a_memoriser = 0f;
+            float decalageCumule = 0f;
             float mesure = 0f;
             float ligne_en_cours = float.MaxValue, sur_la_ligne = 0f;
             foreach (RectTransform fiche in fils)
@@ -263,13 +263,13 @@ namespace LanmeRex.Jeu
                 // the rows below, not its neighbours.
                 if (orig.x < ligne_en_cours - 1f)
                 {
-                    a_memoriser += sur_la_ligne;
+                    decalageCumule += sur_la_ligne;
                     sur_la_ligne = 0f;
                     ligne_en_cours = orig.x;
                 }
                 // The new top is the original top raised by the growth of all the rows above. Y
                 // grows upward and tops are negative, so subtracting moves the child down.
-                fiche.anchoredPosition = new Vector2(fiche.anchoredPosition.x, orig.x - a_memoriser);
+                fiche.anchoredPosition = new Vector2(fiche.anchoredPosition.x, orig.x - decalageCumule);
                 fiche.sizeDelta = new Vector2(fiche.sizeDelta.x, orig.y);
                 // Les fils du fil s'aèrent d'abord, et rapportent leur mesure.
                 float realise = AererBloc(fiche);

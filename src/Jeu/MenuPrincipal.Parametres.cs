@@ -85,7 +85,7 @@ namespace LanmeRex.Jeu
             TitreDeGroupe(_colonneDroite, "EN LIGNE", ref gy);
             Choix(_colonneDroite, "CHAT DES RÉUNIONS", ref gy, new string[] { "OUI", "NON" }, () => Reglages.ChatActif ? 0 : 1, (int i) => Reglages.ChatActif = i == 0);
             Bouton(_colonneDroite, "RÉAFFICHER LES JOUEURS MASQUÉS", new Vector2(0f, gy), false,
-                () => { CloturerReunion(true); ToutAfficher(); }, new Vector2(742f, 62f), 24);
+                () => { AppliquerMasquesReunion(true); ToutAfficher(); }, new Vector2(742f, 62f), 24);
             // This leaves 80 units for the 62-unit button above, so the column height includes it.
             gy = gy - 80f;
             _hauteurColonneDroite = -gy;
@@ -99,7 +99,7 @@ namespace LanmeRex.Jeu
             _noteParametres = note.rectTransform;
             _carteCredits = Boite(p, "Crédits", Fond).rectTransform;
             Centrer(_carteCredits, new Vector2(0f, -260f), new Vector2(LargeLigne, BandeEcran));
-            string crediText = "<b>CRÉDITS</b>\n\n"
+            string contenuCredits = "<b>CRÉDITS</b>\n\n"
                 + "Relief et bâtiments du site : © IGN, données ouvertes, licence Etalab 2.0.\n\n"
                 + "Tracé des pistes : © les contributeurs d'OpenStreetMap, licence ODbL "
                 + "(tracés dérivés sur studio.example/donnees).\n\n"
@@ -108,7 +108,7 @@ namespace LanmeRex.Jeu
                 + "Main des commandes à l'écran : photo libre de droit (CC0, rawpixel via Openverse).\n\n"
                 + "Hippodrome, chevaux, courses et personnages : inventés.\n\n"
                 + "Conditions d'utilisation et confidentialité : studio.example";
-            Text texteCredits = Texte(_carteCredits.transform, crediText, 24, FontStyle.Normal, TextAnchor.UpperLeft, Encre);
+            Text texteCredits = Texte(_carteCredits.transform, contenuCredits, 24, FontStyle.Normal, TextAnchor.UpperLeft, Encre);
             texteCredits.horizontalOverflow = HorizontalWrapMode.Wrap;
             texteCredits.lineSpacing = 1.1f;
             Ancrer(texteCredits.rectTransform, Vector2.zero, Vector2.one, new Vector2(36f, 86f), new Vector2(-36f, -28f));
@@ -135,7 +135,7 @@ namespace LanmeRex.Jeu
         private void ToutAfficher() => Reglages.ToutReafficher();
 
         /// <summary>La réunion en cours reprend les masques du poste : son chat se redessine.</summary>
-        private void CloturerReunion(bool masques)
+        private void AppliquerMasquesReunion(bool masques)
         {
             SessionEnLigne s = SessionEnLigne.Instance;
             if (masques && s != null) s.AppliquerMasques();

@@ -211,7 +211,7 @@ namespace LanmeRex.Jeu
             // La moitié de droite remonte à la hauteur du sommet de la colonne de gauche.
             float colonneTop = boites[0].anchoredPosition.y;
             float colonneBas = boites[coupure].anchoredPosition.y;
-            float largeurGauche = 0f, largeurDroite = 0f;
+            float hauteurGauche = 0f, hauteurDroite = 0f;
             for (int i = 0; i < boites.Count; i++)
             {
                 var rt = boites[i];
@@ -220,12 +220,12 @@ namespace LanmeRex.Jeu
                 // top.
                 if (i >= coupure) rt.anchoredPosition = new Vector2(rt.anchoredPosition.x + colonne, rt.anchoredPosition.y - colonneBas + colonneTop);
                 float bas = -rt.anchoredPosition.y + rt.sizeDelta.y;
-                if (i < coupure) largeurGauche = Mathf.Max(largeurGauche, bas);
-                else largeurDroite = Mathf.Max(largeurDroite, bas);
+                if (i < coupure) hauteurGauche = Mathf.Max(hauteurGauche, bas);
+                else hauteurDroite = Mathf.Max(hauteurDroite, bas);
             }
             // La moitié de droite peut encore dépasser le pied du tapis : on compacte
             // ses espaces entre rangées, proportionnellement au dépassement.
-            if (largeurDroite > 900f)
+            if (hauteurDroite > 900f)
             {
                 var moitie = new List<List<RectTransform>>();
                 for (int i = coupure; i < boites.Count; i++)
@@ -236,7 +236,7 @@ namespace LanmeRex.Jeu
                         moitie[moitie.Count - 1].Add(boites[i]);
                     else moitie.Add(new List<RectTransform> { boites[i] });
                 }
-                float depasse = largeurDroite - 900f;
+                float depasse = hauteurDroite - 900f;
                 float espaceTotal = 0f;
                 var espace = new float[moitie.Count];
                 for (int i = 1; i < moitie.Count; i++)
@@ -255,8 +255,8 @@ namespace LanmeRex.Jeu
                 // moves.
                 float poids = espaceTotal > 1f ? Mathf.Clamp01(depasse / espaceTotal) : 0f;
                 float y = moitie[0][0].anchoredPosition.y;
-                largeurDroite = 0f;
-                foreach (var a in moitie[0]) largeurDroite = Mathf.Max(largeurDroite, -a.anchoredPosition.y + a.sizeDelta.y);
+                hauteurDroite = 0f;
+                foreach (var a in moitie[0]) hauteurDroite = Mathf.Max(hauteurDroite, -a.anchoredPosition.y + a.sizeDelta.y);
                 for (int i = 1; i < moitie.Count; i++)
                 {
                     float hauteurPrev = 0f;
@@ -266,14 +266,14 @@ namespace LanmeRex.Jeu
                     foreach (var a in moitie[i])
                     {
                         a.anchoredPosition = new Vector2(a.anchoredPosition.x, y);
-                        largeurDroite = Mathf.Max(largeurDroite, -y + a.sizeDelta.y);
+                        hauteurDroite = Mathf.Max(hauteurDroite, -y + a.sizeDelta.y);
                     }
                 }
             }
             if (support != null)
-                support.sizeDelta = new Vector2(Mathf.Min(support.sizeDelta.x + colonne, Utile - 176f), Mathf.Max(Mathf.Max(largeurGauche, largeurDroite) - -support.anchoredPosition.y + 40f, 200f));
+                support.sizeDelta = new Vector2(Mathf.Min(support.sizeDelta.x + colonne, Utile - 176f), Mathf.Max(Mathf.Max(hauteurGauche, hauteurDroite) - -support.anchoredPosition.y + 40f, 200f));
             // Les sorties (RETOUR, FERMER) se rangent sous le bas des deux colonnes.
-            float basGauche = Mathf.Max(largeurGauche, largeurDroite);
+            float basGauche = Mathf.Max(hauteurGauche, hauteurDroite);
             for (int i = 0; i < sorties.Count; i++)
                 sorties[i].anchoredPosition = new Vector2(112f + i * (sorties[i].sizeDelta.x + 16f), -basGauche - 20f);
             // The split positions would be changed by the later spacing pass, so that spacing is

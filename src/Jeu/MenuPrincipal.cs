@@ -67,7 +67,7 @@ namespace LanmeRex.Jeu
         private int _ongletReunion;
         // Le sens du menu (null avant la première bascule).
         private bool? _portraitMenu;
-        private bool _ficheMontre;
+        private bool _ferrureMontree;
         private GameObject _conditions;
         private RectTransform _ficheCheval;
         private Text _ferrureTitre;
@@ -268,10 +268,10 @@ namespace LanmeRex.Jeu
             // open.
             _temps += Time.unscaledDeltaTime;
             PlacerCamera(_temps);
-            var ambassadeur = SessionEnLigne.Instance;
+            var session = SessionEnLigne.Instance;
             // In automatic pilot mode the session leaves the home screen for the online screen by
             // itself, one frame after home appears.
-            if (ambassadeur != null && ambassadeur.PiloteAuto
+            if (session != null && session.PiloteAuto
                 && _accueil != null && _accueil.activeSelf) Afficher(_enLigne);
             if (_enLigne != null)
             {

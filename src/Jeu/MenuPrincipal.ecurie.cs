@@ -76,18 +76,18 @@ namespace LanmeRex.Jeu
             Simulation.Engage moi = s.Moi;
             // A missing own entry means the host is only watching: the host has no seat, so the
             // ready button and horse card are hidden and the help text changes.
-            bool assis = moi == null; // hôte qui regarde : il n'a pas de place
+            bool spectateur = moi == null; // hôte qui regarde : il n'a pas de place
             // The host never gets a ready button in the lobby, since the host starts the meeting;
             // between races the host needs one like everyone else. Ranked games hide it
             // completely.
-            _boutonPret.SetActive(!assis && !p.Classee && (!s.SuisHote || p.Etat == Simulation.EtatReunion.EntreCourses));
+            _boutonPret.SetActive(!spectateur && !p.Classee && (!s.SuisHote || p.Etat == Simulation.EtatReunion.EntreCourses));
             // The card is toggled only when its state is wrong, so a frame with nothing new does
             // not redo the layout.
-            if (_carteCheval != null && _carteCheval.activeSelf == assis) _carteCheval.SetActive(!assis);
+            if (_carteCheval != null && _carteCheval.activeSelf == spectateur) _carteCheval.SetActive(!spectateur);
             _textePret.text = moi != null && moi.Pret ? "PRÊT ✓" : "JE SUIS PRÊT";
             int connectes = 0;
             foreach (Simulation.Engage e in p.Engages) if (e.Connecte) connectes++;
-            _salonAide.text = assis
+            _salonAide.text = spectateur
                 ? "Vous regardez cette réunion : chaque course s'affiche à son départ."
                 : p.Classee && avant
                     ? "Partie classée : départ dans " + Mathf.CeilToInt(Mathf.Max(0f, p.Compte)) + " s.  "
@@ -374,8 +374,8 @@ namespace LanmeRex.Jeu
                 bool aleatoire = i >= Ecurie.NombreSpecialites;
                 // The check mark goes on the random button when the player's horse is 255, and
                 // otherwise on the specialty of the saved horse.
-                bool doVotre = aleatoire ? votre == 255 : votre != 255 && Ecurie.IndexSpecialite(votre) == i;
-                _boutonsSpecialites[i].GetComponentInChildren<Text>().text = (doVotre ? "✓  " : "") + (aleatoire ? "TIRAGE AU SORT" : Ecurie.Specialites[i, 1]);
+                bool contientVotre = aleatoire ? votre == 255 : votre != 255 && Ecurie.IndexSpecialite(votre) == i;
+                _boutonsSpecialites[i].GetComponentInChildren<Text>().text = (contientVotre ? "✓  " : "") + (aleatoire ? "TIRAGE AU SORT" : Ecurie.Specialites[i, 1]);
                 _boutonsSpecialites[i].GetComponent<Image>().color = aleatoire
                     ? new Color(0.95f, 0.76f, 0.31f, i == _specialiteRegardee ? 0.45f : 0.22f)
                     : new Color(0.96f, 0.95f, 0.91f, i == _specialiteRegardee ? 0.32f : 0.14f);
@@ -456,7 +456,7 @@ namespace LanmeRex.Jeu
             _ferrureConseil.gameObject.SetActive(voir);
             foreach (GameObject go in _boutonsFerrure)
                 if (go != null && go.activeSelf != voir) go.SetActive(voir);
-            _ficheMontre = voir;
+            _ferrureMontree = voir;
             // The sheet is placed again on every call, because its size depends on whether the
             // shoeing rows are showing.
             PlacerFiche(); // les boutons de ferrure appartiennent à la fiche : ils s'y logent quand c'est nécessaire

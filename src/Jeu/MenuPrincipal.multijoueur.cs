@@ -48,10 +48,10 @@ namespace LanmeRex.Jeu
                 () => { _reunionEgale = !_reunionEgale; MontrerOptionsReunion(); }, tailleOption, 18);
             _boutonReunionEchauffement = Bouton(carte, "", tactile ? new Vector2(28f, -678f) : new Vector2(344f, -276f), false,
                 () => { _reunionEchauffement = !_reunionEchauffement; MontrerOptionsReunion(); }, tailleOption, 18);
-            Text anz = Texte(carte, "Nocturne : sous les projecteurs.   Armes égales : tout le monde sur le même cheval.   Échauffement : une minute avant chaque course.", 18, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
-            anz.horizontalOverflow = HorizontalWrapMode.Wrap;
-            ((Component)anz).gameObject.SetActive(!Ecran.Tactile);
-            Placer(anz.rectTransform, new Vector2(0f, 1f), new Vector2(28f, -340f), new Vector2(466f, 80f));
+            Text aideOptions = Texte(carte, "Nocturne : sous les projecteurs.   Armes égales : tout le monde sur le même cheval.   Échauffement : une minute avant chaque course.", 18, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
+            aideOptions.horizontalOverflow = HorizontalWrapMode.Wrap;
+            ((Component)aideOptions).gameObject.SetActive(!Ecran.Tactile);
+            Placer(aideOptions.rectTransform, new Vector2(0f, 1f), new Vector2(28f, -340f), new Vector2(466f, 80f));
             _boutonCreerPartie = Bouton(carte, "CRÉER LA PARTIE", Ecran.Tactile ? new Vector2(28f, -790f) : new Vector2(28f, -448f), true, () => Creer(_nombreCoursesChoisi, true),
                 new Vector2(Ecran.Tactile ? 940f : 466f, Ecran.Tactile ? 104f : 84f), 34);
             // The option buttons were created with empty labels. This call gives them their text

@@ -123,7 +123,7 @@ namespace LanmeRex.Jeu
             _bilan.AppendLine();
             _bilan.AppendLine($"{nombre} courses d'affilée — ce que la mémoire devient");
             _bilan.AppendLine("course  mémoire gérée  textures  maillages  matières  images/s");
-            for (int n2 = 1; n2 <= nombre; n2++)
+            for (int numero = 1; numero <= nombre; numero++)
             {
                 SceneManager.LoadScene("Course");
                 yield return null;
@@ -154,7 +154,7 @@ namespace LanmeRex.Jeu
                 int mats = Resources.FindObjectsOfTypeAll<Material>().Length;
                 // 1048576 bytes make one Mo, so 52428800 bytes read as 50.0 Mo; the Max keeps the
                 // rate finite if no time was counted.
-                _bilan.AppendLine($"{n2,6}{mem / 1048576.0,15:0.0} Mo{texs,8}{maillages,11}{mats,10}{images / Mathf.Max(0.001f, cumul),10:0.0}");
+                _bilan.AppendLine($"{numero,6}{mem / 1048576.0,15:0.0} Mo{texs,8}{maillages,11}{mats,10}{images / Mathf.Max(0.001f, cumul),10:0.0}");
             }
         }
 

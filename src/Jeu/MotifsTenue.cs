@@ -56,7 +56,7 @@ namespace LanmeRex.Jeu
         {
             // Pattern 0, the plain one, returns no texture, so the caller keeps the plain colour.
             if (rendu == null || motif <= 0) return null;
-            Geometrie g = Geometrie_(rendu, 0, animateur, Vector3.up, Vector3.right);
+            Geometrie g = LireGeometrie(rendu, 0, animateur, Vector3.up, Vector3.right);
             if (g == null) return null;
             return Texture("casaque", g, rendu, 0, c1, c2, motif, MotifCasaque(g, motif));
         }
@@ -66,7 +66,7 @@ namespace LanmeRex.Jeu
         public static Texture2D Toque(Renderer rendu, int sousMaillage, Vector3 haut, Vector3 droite, Color c1, Color c2, int motif)
         {
             if (rendu == null || motif <= 0) return null;
-            Geometrie g = Geometrie_(rendu, sousMaillage, null, haut, droite);
+            Geometrie g = LireGeometrie(rendu, sousMaillage, null, haut, droite);
             if (g == null) return null;
             return Texture("toque", g, rendu, sousMaillage, c1, c2, motif, MotifToque(g, motif));
         }
@@ -126,7 +126,7 @@ namespace LanmeRex.Jeu
         // les os du bras — haut du bras, avant-bras, main — pour le poids de bras, l'os
         // d'épaule pour le poids d'épaule. Ces poids sont mis en cache AVEC la
         // géométrie — sous le seuil 0.5, le sommet reste du torse.
-        private static Geometrie Geometrie_(Renderer rendu, int sousMaillage, Animator animateur, Vector3 hautLocal, Vector3 droiteLocale)
+        private static Geometrie LireGeometrie(Renderer rendu, int sousMaillage, Animator animateur, Vector3 hautLocal, Vector3 droiteLocale)
         {
             Mesh maillage = Maillage(rendu);
             // The vertex and UV arrays can only be read from a mesh marked readable, so any other
@@ -189,15 +189,15 @@ namespace LanmeRex.Jeu
                 }
 
                 // Os « de bras » — du haut du bras à la main, deux côtés — et os d'épaule.
-                var sansBras = new bool[os.Length];
+                var estOsDuBras = new bool[os.Length];
                 var avecEpaule = new bool[os.Length];
-                HumanBodyBones[] enfants = { HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand,
+                HumanBodyBones[] osDesBras = { HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand,
                                              HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, HumanBodyBones.RightHand };
                 HumanBodyBones[] epaules = { HumanBodyBones.LeftShoulder, HumanBodyBones.RightShoulder };
-                foreach (HumanBodyBones b in enfants)
+                foreach (HumanBodyBones b in osDesBras)
                 {
                     int i = ou(b);
-                    if (i >= 0) sansBras[i] = true;
+                    if (i >= 0) estOsDuBras[i] = true;
                 }
                 foreach (HumanBodyBones b in epaules)
                 {
@@ -214,8 +214,8 @@ namespace LanmeRex.Jeu
                         BoneWeight p = poids[i];
                         // A vertex weighted 0.7 on an upper arm and 0.3 on the spine gets an arm
                         // weight of 0.7.
-                        g.bras[i] = Part(sansBras, p.boneIndex0, p.weight0) + Part(sansBras, p.boneIndex1, p.weight1)
-                                  + Part(sansBras, p.boneIndex2, p.weight2) + Part(sansBras, p.boneIndex3, p.weight3);
+                        g.bras[i] = Part(estOsDuBras, p.boneIndex0, p.weight0) + Part(estOsDuBras, p.boneIndex1, p.weight1)
+                                  + Part(estOsDuBras, p.boneIndex2, p.weight2) + Part(estOsDuBras, p.boneIndex3, p.weight3);
                         g.epaule[i] = Part(avecEpaule, p.boneIndex0, p.weight0) + Part(avecEpaule, p.boneIndex1, p.weight1)
                                     + Part(avecEpaule, p.boneIndex2, p.weight2) + Part(avecEpaule, p.boneIndex3, p.weight3);
                     }

@@ -123,8 +123,8 @@ namespace LanmeRex.Jeu
             {
                 // The site prefab is instantiated after the rails so the rail, mast and flag
                 // meshes exist under parent alongside it.
-                var site2 = UnityEngine.Object.Instantiate(decor.site, parent);
-                site2.name = "Site";
+                var copieSite = UnityEngine.Object.Instantiate(decor.site, parent);
+                copieSite.name = "Site";
                 var annexes = Annexes(hippodrome);
                 if (decor.acier != null)
                 {
@@ -136,7 +136,7 @@ namespace LanmeRex.Jeu
                 PistesAnnexes(p, parent, machefer, lice, decor.acier, hippodrome);
                 // On the site only the prefab copy is tuned; off site the whole parent is,
                 // including the generated meshes.
-                QualiteAdaptative.AjusterDecor(site2.transform);
+                QualiteAdaptative.AjusterDecor(copieSite.transform);
             }
             else
             {
@@ -374,7 +374,7 @@ namespace LanmeRex.Jeu
             for (int i = 0; i < n; i++)
             {
                 annexe.PosSur(i * 2.0, metres / annexe.LargeurLigne, out double x, out double z);
-                int juste = 0;
+                int plusProche = 0;
                 double d2min = double.MaxValue;
                 for (int j = 0; j < grande.Table.Length; j++)
                 {
@@ -383,10 +383,10 @@ namespace LanmeRex.Jeu
                     if (d2 < d2min)
                     {
                         d2min = d2;
-                        juste = j;
+                        plusProche = j;
                     }
                 }
-                var p = grande.Table[juste];
+                var p = grande.Table[plusProche];
                 // The signed distance uses the nearest Table point's normal, so it is reliable
                 // only near the main track, not across the far side of the infield.
                 double dNormal = (x - p.X) * p.Nx + (z - p.Y) * p.Ny;
@@ -419,7 +419,7 @@ namespace LanmeRex.Jeu
                 grande.PosSur(i * 2.0, metres / grande.LargeurLigne, out double x, out double z);
                 foreach (var anx in annexes)
                 {
-                    int juste = 0;
+                    int plusProche = 0;
                     double d2min = double.MaxValue;
                     for (int j = 0; j < anx.Table.Length; j++)
                     {
@@ -428,10 +428,10 @@ namespace LanmeRex.Jeu
                         if (d2 < d2min)
                         {
                             d2min = d2;
-                            juste = j;
+                            plusProche = j;
                         }
                     }
-                    var p = anx.Table[juste];
+                    var p = anx.Table[plusProche];
                     double d = (x - p.X) * p.Nx + (z - p.Y) * p.Ny;
                     // Sur la piste de l'annexe, et là où l'annexe ne se confond
                     // pas avec la grande piste.
@@ -1088,15 +1088,15 @@ namespace LanmeRex.Jeu
         {
             foreach (var anx in annexes)
             {
-                int juste = 0;
+                int plusProche = 0;
                 double d2min = double.MaxValue;
                 for (int j = 0; j < anx.Table.Length; j++)
                 {
                     double dx = pied.x - anx.Table[j].X, dz = pied.z - anx.Table[j].Y;
                     double d2 = dx * dx + dz * dz;
-                    if (d2 < d2min) { d2min = d2; juste = j; }
+                    if (d2 < d2min) { d2min = d2; plusProche = j; }
                 }
-                var p = anx.Table[juste];
+                var p = anx.Table[plusProche];
                 double dNormal = (pied.x - p.X) * p.Nx + (pied.z - p.Y) * p.Ny;
                 // From 1.5 m inside the annex's inner edge to 2.5 m beyond its outer edge counts
                 // as on the annex.

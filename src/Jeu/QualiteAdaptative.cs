@@ -256,10 +256,10 @@ namespace LanmeRex.Jeu {
       // push the level.
       if (dt <= 0f || dt > 0.5f) return;
 
-      const float Meme = 1.5f; // s
+      const float Lissage = 1.5f; // s
       // Time-based smoothing weight, so the average responds at the same rate whatever the frame
       // rate; with dt of 0.02 the weight is about 0.03.
-      float poids = 1f - Mathf.Exp(-dt * Meme);
+      float poids = 1f - Mathf.Exp(-dt * Lissage);
       _moyenne = Mathf.Lerp(_moyenne, dt, poids);
 
       // Le coût de l'image, par les temps juste passés (le dernier cadre terminé) : côté

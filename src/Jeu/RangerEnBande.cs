@@ -45,7 +45,7 @@ namespace LanmeRex.Jeu
         /// Ramène les boutons dans la largeur disponible quand ils la débordent.
         void Resserrer()
         {
-            var bas = new Vector2(0f, 1f);
+            var hautGauche = new Vector2(0f, 1f);
             float bande = _rt.rect.width;
             if (bande <= 1f) return;
             float dispo = bande / Rapport;
@@ -58,7 +58,7 @@ namespace LanmeRex.Jeu
                 if (enfant == null || !enfant.gameObject.activeSelf) continue;
                 // Only children anchored at the top-left corner (0,1) are moved; other anchors are
                 // left alone.
-                if (enfant.anchorMin != bas || enfant.anchorMax != bas) continue;
+                if (enfant.anchorMin != hautGauche || enfant.anchorMax != hautGauche) continue;
                 if (enfant.sizeDelta.x <= 1f) continue;
                 // Originals are captured only the first time a child is seen, so a child enabled
                 // later is measured in its current state.

@@ -183,14 +183,14 @@ namespace LanmeRex.Jeu
         {
             hote = (adresse ?? "").Trim();
             port = 7777;
-            int deux = hote.LastIndexOf(':');
+            int deuxPoints = hote.LastIndexOf(':');
             // The port is split off only when there is exactly one colon after the first
             // character, so an IPv6 address is left whole. A missing, invalid or out-of-range port
             // leaves 7777.
-            if (deux > 0 && hote.IndexOf(':') == deux)
+            if (deuxPoints > 0 && hote.IndexOf(':') == deuxPoints)
             {
-                if (int.TryParse(hote.Substring(deux + 1), out int p) && p > 0 && p < 65536) port = p;
-                hote = hote.Substring(0, deux);
+                if (int.TryParse(hote.Substring(deuxPoints + 1), out int p) && p > 0 && p < 65536) port = p;
+                hote = hote.Substring(0, deuxPoints);
             }
             // An empty host, including ":8000", becomes this computer.
             if (hote.Length == 0) hote = AdresseLocale;
@@ -543,12 +543,12 @@ namespace LanmeRex.Jeu
             if (mode == null || ServeurDedie.Actif || Instance != null) return;
             SessionEnLigne s = Ouvrir(Argument(args, "-pseudo") ?? "Robot", Argument(args, "-adresse") ?? AdresseLocale);
             s._auto = true;
-            string[] mode2 = mode.Split(':');
-            s._autoCreer = mode2[0] == "creer";
+            string[] parties = mode.Split(':');
+            s._autoCreer = parties[0] == "creer";
             // "creer:N" sets the race count; any other mode uses the part after the colon as the
             // meeting code, and "*" is kept when there is none. A failed parse sets the value to
             // 0.
-            if (mode2.Length > 1) { if (s._autoCreer) int.TryParse(mode2[1], out s._autoCourses); else s._autoCode = mode2[1]; }
+            if (parties.Length > 1) { if (s._autoCreer) int.TryParse(parties[1], out s._autoCourses); else s._autoCode = parties[1]; }
             int.TryParse(Argument(args, "-joueurs") ?? "2", out s._autoJoueurs);
             if (s.ServeurLocal != null)
             {

@@ -233,8 +233,8 @@ namespace LanmeRex.Jeu
             // Vent et sabots du joueur au rythme de l'allure
             Viser(_vent, (0.35f * allure * allure + 0.3f * ligneDroite) * Volume, dt, 3f);
             _vent.pitch = 0.9f + 0.25f * allure;
-            bool battues_ = battues != null && battues.Length > 0;
-            if (battues_)
+            bool avecBattues = battues != null && battues.Length > 0;
+            if (avecBattues)
             {
                 // Les siens, comme tous les autres, sonnent battue par battue.
                 Viser(_sabotsJoueur, 0f, dt, 4f);
@@ -263,8 +263,8 @@ namespace LanmeRex.Jeu
             }
             // At most 8 nearby horses count; with real hoof beats already playing, the loop is
             // kept lower.
-            Viser(_peloton, (battues_ ? 0.22f : 0.4f) * Mathf.Clamp01(autour / 8f) * allure * Volume, dt, 2f);
-            _peloton.pitch = battues_ ? Mathf.Clamp(0.8f + vitesse / 55f, 0.8f, 1.1f) : Mathf.Clamp(0.55f + vitesse / 15f, 0.55f, 1.5f);
+            Viser(_peloton, (avecBattues ? 0.22f : 0.4f) * Mathf.Clamp01(autour / 8f) * allure * Volume, dt, 2f);
+            _peloton.pitch = avecBattues ? Mathf.Clamp(0.8f + vitesse / 55f, 0.8f, 1.1f) : Mathf.Clamp(0.55f + vitesse / 15f, 0.55f, 1.5f);
 
             // Le souffle monte avec la fatigue ; il se charge à l'attaque
             bool attaque = moi.ModeCourse == Mode.Attaque && _jeu.Phase == PhaseCourse.Course;
@@ -293,14 +293,14 @@ namespace LanmeRex.Jeu
             _prochainEbrouement -= dt;
             if (_prochainEbrouement <= 0f)
             {
-                bool pau = _jeu.Phase != PhaseCourse.Course || vitesse < 5f;
-                if (pau)
+                bool auPas = _jeu.Phase != PhaseCourse.Course || vitesse < 5f;
+                if (auPas)
                 {
                     JouerUnParmi(ebrouements, 0.35f);
                 }
                 // At the gallop the horse is checked again every 2 s, so the snorting comes back
                 // quickly once it slows down.
-                _prochainEbrouement = pau ? Random.Range(3f, 7f) : 2f;
+                _prochainEbrouement = auPas ? Random.Range(3f, 7f) : 2f;
             }
         }
 
@@ -358,8 +358,8 @@ namespace LanmeRex.Jeu
                     {
                         continue; // trop loin pour que ses battues arrivent jusqu'à moi
                     }
-                    _jeu.Affiche(c, out double sOeil, out double yOeil, out _);
-                    Vector3 pSon = PisteMaillage.Monde(piste, piste.S0 + sOeil, yOeil) - pos;
+                    _jeu.Affiche(c, out double sAutre, out double yAutre, out _);
+                    Vector3 pSon = PisteMaillage.Monde(piste, piste.S0 + sAutre, yAutre) - pos;
                     dist = pSon.magnitude;
                     if (dist > 45f)
                     {
@@ -569,7 +569,7 @@ namespace LanmeRex.Jeu
                 return;
             }
             // Le leader et son second parmi les chevaux non disqualifiés.
-            double xPilote = double.MinValue;
+            double xPremier = double.MinValue;
             double xSecond = double.MinValue;
             bool gagnantNet = false;
             foreach (var c2 in c.Coureurs)
@@ -582,10 +582,10 @@ namespace LanmeRex.Jeu
                 {
                     gagnantNet = true;
                 }
-                if (c2.X > xPilote)
+                if (c2.X > xPremier)
                 {
-                    xSecond = xPilote;
-                    xPilote = c2.X;
+                    xSecond = xPremier;
+                    xPremier = c2.X;
                 }
                 else if (c2.X > xSecond)
                 {
@@ -605,13 +605,13 @@ namespace LanmeRex.Jeu
                 serre = 0.8f;
                 return;
             }
-            if (xPilote == double.MinValue)
+            if (xPremier == double.MinValue)
             {
                 return;
             }
             // Example: leader 375 m from the post gives (600 − 375) / 450 = 0.5.
-            finale = Mathf.Clamp01((float)((600d - (c.Distance - xPilote)) / 450d));
-            serre = xSecond > double.MinValue ? Mathf.Clamp01(1f - (float)(xPilote - xSecond) / 15f) : 0f;
+            finale = Mathf.Clamp01((float)((600d - (c.Distance - xPremier)) / 450d));
+            serre = xSecond > double.MinValue ? Mathf.Clamp01(1f - (float)(xPremier - xSecond) / 15f) : 0f;
         }
 
         private void Jouer(AudioClip clip, float volume)

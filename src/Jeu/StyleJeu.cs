@@ -120,10 +120,10 @@ namespace LanmeRex.Jeu
             var filet = Enfant(fond.transform, "Filet", Contour,
                                 principal ? new Color(1f, 0.93f, 0.7f, 0.9f) : Filet);
             filet.type = Image.Type.Sliced;
-            var tiret = filet.rectTransform;
-            tiret.anchorMin = Vector2.zero;
-            tiret.anchorMax = Vector2.one;
-            tiret.offsetMin = tiret.offsetMax = Vector2.zero;
+            var cadreFilet = filet.rectTransform;
+            cadreFilet.anchorMin = Vector2.zero;
+            cadreFilet.anchorMax = Vector2.one;
+            cadreFilet.offsetMin = cadreFilet.offsetMax = Vector2.zero;
 
             var ombre = fond.gameObject.AddComponent<Shadow>();
             ombre.effectColor = new Color(0f, 0f, 0f, panneau ? 0.45f : 0.5f);
@@ -370,11 +370,11 @@ namespace LanmeRex.Jeu
                            new Vector2(30f, -74f), new Vector2(700f, 40f));
 
             var bouton = Boite(_panneau.transform, SceneMenu, new Color(0.96f, 0.95f, 0.91f, 0.92f));
-            var rt2 = bouton.GetComponent<RectTransform>();
-            rt2.anchorMin = rt2.anchorMax = new Vector2(1f, 0.5f);
-            rt2.pivot = new Vector2(1f, 0.5f);
-            rt2.anchoredPosition = new Vector2(-24f, 0f);
-            rt2.sizeDelta = new Vector2(200f, 72f);
+            var rtBouton = bouton.GetComponent<RectTransform>();
+            rtBouton.anchorMin = rtBouton.anchorMax = new Vector2(1f, 0.5f);
+            rtBouton.pivot = new Vector2(1f, 0.5f);
+            rtBouton.anchoredPosition = new Vector2(-24f, 0f);
+            rtBouton.sizeDelta = new Vector2(200f, 72f);
             var txt = Texte(bouton.transform, police, 28, new Color(0.08f, 0.08f, 0.1f), TextAnchor.MiddleCenter, Vector2.zero, Vector2.zero);
             txt.text = "MENU";
             var rtT = txt.rectTransform;

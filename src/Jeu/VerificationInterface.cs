@@ -310,10 +310,10 @@ namespace LanmeRex.Jeu
         void BoutonsAtteignables(Canvas canvas, RectTransform racine, Transform modale, List<string> trouves)
         {
             Rect cadre = racine.rect;
-            float hauteurPt = cadre.height;
+            float hauteurCadre = cadre.height;
             // The canvas height is the divisor of the touch-size conversion; a height of zero
             // would make it meaningless.
-            if (hauteurPt <= 0f) return;
+            if (hauteurCadre <= 0f) return;
 
             // Deux boutons l'un sur l'autre : on le signale.
             var vus = new List<KeyValuePair<Button, Rect>>();
@@ -350,11 +350,11 @@ namespace LanmeRex.Jeu
                         Mathf.Min(boite.xMax, vu.Value.xMax), Mathf.Min(boite.yMax, vu.Value.yMax));
                     if (croisement.width <= 2f || croisement.height <= 2f) continue;
                     float surface = croisement.width * croisement.height;
-                    float plus = Mathf.Min(boite.width * boite.height, vu.Value.width * vu.Value.height);
+                    float plusPetiteAire = Mathf.Min(boite.width * boite.height, vu.Value.width * vu.Value.height);
                     // A button pair is reported only when the shared area is at least a quarter of
                     // the smaller button. For example, 100 × 40 and 80 × 40 sharing 20 × 40 gives
                     // 800 against 0.25 × 3200 = 800, so it is reported.
-                    if (plus <= 1f || surface < plus * 0.25f) continue;
+                    if (plusPetiteAire <= 1f || surface < plusPetiteAire * 0.25f) continue;
                     trouves.Add("BOUTONS l'un sur l'autre (" + Mathf.RoundToInt(croisement.width) + " × "
                         + Mathf.RoundToInt(croisement.height) + ") : « " + Court(Intitule(bouton)) + " » et « "
                         + Court(Intitule(vu.Key)) + " »  [" + Chemin(t.transform) + "]");
@@ -369,7 +369,7 @@ namespace LanmeRex.Jeu
                     // The height is converted to iPhone points through the root canvas height. A
                     // 60 px button on a 1080 px tall canvas in portrait gives 60 / 1080 × 844 ≈
                     // 46.9 pt, which passes; anything under 30 pt is reported.
-                    float hauteur = boite.height / hauteurPt * HauteurEnPoints;
+                    float hauteur = boite.height / hauteurCadre * HauteurEnPoints;
                     if (hauteur < 30f)
                         trouves.Add("BOUTON trop petit pour le doigt (" + hauteur.ToString("0") + " pt) : « "
                             + Court(Intitule(bouton)) + " » (" + Chemin(t.transform) + ")");
@@ -479,7 +479,7 @@ namespace LanmeRex.Jeu
         static string QuiForce()
         {
             string quoi = "?";
-            float sepasses = float.MinValue;
+            float plusGrandDepassement = float.MinValue;
             foreach (AjusterEcran a in FindObjectsByType<AjusterEcran>(FindObjectsSortMode.None))
             {
                 if (!a.isActiveAndEnabled) continue;
@@ -496,11 +496,11 @@ namespace LanmeRex.Jeu
                         // of 1.2.
                         float gauche = page.rect.width * (1f - page.pivot.x);
                         float droite = page.rect.width * page.pivot.x;
-                        float sepasse = Mathf.Max(gauche > 0.001f ? b.max.x / gauche : 0f,
+                        float depassement = Mathf.Max(gauche > 0.001f ? b.max.x / gauche : 0f,
                                                   droite > 0.001f ? -b.min.x / droite : 0f);
-                        if (sepasse > sepasses)
+                        if (depassement > plusGrandDepassement)
                         {
-                            sepasses = sepasse;
+                            plusGrandDepassement = depassement;
                             quoi = enfant.name + " (" + Mathf.RoundToInt(b.min.x) + " à " + Mathf.RoundToInt(b.max.x) + ", bords ±" + Mathf.RoundToInt(gauche) + ")";
                         }
                     }

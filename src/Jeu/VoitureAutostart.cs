@@ -36,7 +36,7 @@ namespace LanmeRex.Jeu
         /// <summary>
         /// The value runs from 0 to 1 and scales an 82° turn of each wing.
         /// </summary>
-        private float _repli;            // 0 : ailes le long du corps · 1 : dépliées
+        private float _deploiement;            // 0 : ailes le long du corps · 1 : dépliées
         private bool _pret;
         private bool _lachee;
 
@@ -123,17 +123,17 @@ namespace LanmeRex.Jeu
             return aile;
         }
 
-        private void PoserAiles(float repli)
+        private void PoserAiles(float deploiement)
         {
             if (_aileGauche != null)
             {
                 // The two wings turn in opposite directions so that both open outward, each up to
                 // 82°.
-                _aileGauche.localRotation = Quaternion.Euler(0f, repli * 82f, 0f);
+                _aileGauche.localRotation = Quaternion.Euler(0f, deploiement * 82f, 0f);
             }
             if (_aileDroite != null)
             {
-                _aileDroite.localRotation = Quaternion.Euler(0f, -repli * 82f, 0f);
+                _aileDroite.localRotation = Quaternion.Euler(0f, -deploiement * 82f, 0f);
             }
         }
 
@@ -156,7 +156,7 @@ namespace LanmeRex.Jeu
                 _course = course;
                 _pret = false;
                 _lachee = false;
-                _repli = 0f;
+                _deploiement = 0f;
             }
 
             // MinValue marks that no runner is left in the race. It is tested below so the car
@@ -246,10 +246,10 @@ namespace LanmeRex.Jeu
             }
 
             // Les ailes se déplient une fois la course lancée.
-            float cibleRepli = _lachee ? 1f : 0f;
+            float cibleDeploiement = _lachee ? 1f : 0f;
             // At 1 unit per second, the wings take one second to fully open.
-            _repli = dt <= 0f ? cibleRepli : Mathf.MoveTowards(_repli, cibleRepli, dt);
-            PoserAiles(_repli);
+            _deploiement = dt <= 0f ? cibleDeploiement : Mathf.MoveTowards(_deploiement, cibleDeploiement, dt);
+            PoserAiles(_deploiement);
 
             transform.SetPositionAndRotation(
                 PisteMaillage.Monde(piste, _s, _lat, 0.02),

@@ -71,8 +71,8 @@ namespace LanmeRex.Jeu
             }
 
             // le cheval encore en course le plus loin sur la piste
-            double derriere = double.MinValue;
-            double vDerriere = 0;
+            double tete = double.MinValue;
+            double vTete = 0;
             foreach (Coureur c in course.Coureurs)
             {
                 if (c.Disqualifie)
@@ -81,16 +81,16 @@ namespace LanmeRex.Jeu
                 }
                 double dc; double lc; double angc;
                 _jeu.Affiche(c, out dc, out lc, out angc);
-                if (dc > derriere)
+                if (dc > tete)
                 {
-                    derriere = dc;
-                    vDerriere = c.V;
+                    tete = dc;
+                    vTete = c.V;
                 }
             }
             double cible;
             double allureCible;
             if (_jeu.Phase == PhaseCourse.MiseEnPlace ||
-                _jeu.Phase == PhaseCourse.Echauffement || derriere == double.MinValue)
+                _jeu.Phase == PhaseCourse.Echauffement || tete == double.MinValue)
             {
                 // avant le départ : à l'arrêt près du départ
                 cible = piste.S0 + 30;
@@ -100,9 +100,9 @@ namespace LanmeRex.Jeu
             {
                 // The car follows 4 m behind the front of the field, capped at 150 m past the
                 // finish line. At the cap, its target speed is 0.
-                cible = System.Math.Min(piste.S0 + derriere + 4,
+                cible = System.Math.Min(piste.S0 + tete + 4,
                     piste.S0 + course.Distance + 150);
-                allureCible = cible >= piste.S0 + course.Distance + 150 ? 0 : vDerriere;
+                allureCible = cible >= piste.S0 + course.Distance + 150 ? 0 : vTete;
             }
 
             if (!_pret || dt <= 0f)

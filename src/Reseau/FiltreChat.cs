@@ -128,13 +128,13 @@ namespace LanmeRex.Reseau
         private static void Masquer(StringBuilder sortie, int debut, int fin)
         {
             // La première lettre de chaque mot reste visible.
-            bool carte = true;
+            bool debutMot = true;
             for (int i = debut; i < fin && i < sortie.Length; i++)
             {
                 // '@' and '$' count as letters here because the original text still holds them
                 // where g holds 'a' or 's'.
-                if (!char.IsLetterOrDigit(sortie[i]) && sortie[i] != '@' && sortie[i] != '$') carte = true;
-                else if (carte) carte = false;
+                if (!char.IsLetterOrDigit(sortie[i]) && sortie[i] != '@' && sortie[i] != '$') debutMot = true;
+                else if (debutMot) debutMot = false;
                 else sortie[i] = '*';
             }
         }

@@ -300,14 +300,14 @@ namespace LanmeRex.Simulation
                 // L'IA se cale derrière le cheval qui la précède, sinon sur le train de course.
                 if (!r.PiloteParLeJoueur && !attaque && Lancee && r.Faute <= 0 && Math.Abs(r.Lat - r.LatCible) < 0.05)
                 {
-                    Coureur devantAx = null; double devantDX = 1e9;
+                    Coureur devant = null; double devantDX = 1e9;
                     foreach (var o in Coureurs)
                     {
                         if (o == r || o.Disqualifie || o.Fini >= 0) continue;
                         var dx = o.X - r.X;
-                        if (dx > 0 && dx < 22 && Math.Abs(o.Lat - r.Lat) < 0.6 && dx < devantDX) { devantDX = dx; devantAx = o; }
+                        if (dx > 0 && dx < 22 && Math.Abs(o.Lat - r.Lat) < 0.6 && dx < devantDX) { devantDX = dx; devant = o; }
                     }
-                    if (devantAx != null) vitesse = Math.Min(vitesse, devantAx.V + (devantDX - 6) * 0.3);
+                    if (devant != null) vitesse = Math.Min(vitesse, devant.V + (devantDX - 6) * 0.3);
                     else if (r.X < Distance * 0.75) vitesse = Math.Min(vitesse, TrainDeCourse * (r.X < 300 ? 1.03 : 1) * Math.Min(1, a.Vit));
                 }
 
@@ -333,12 +333,12 @@ namespace LanmeRex.Simulation
                 if (Lancee && ratio > 1.3)
                     r.Fatigue = Math.Min(1.0, r.Fatigue + (ratio - 1.3) * dt * 0.006);
 
-                double plancher = r.PlafondSouffle;
+                double plafond = r.PlafondSouffle;
                 double delta = (reco - drain) * dt;
                 // Recovery can raise stamina only up to PlafondSouffle and never lowers a value
                 // already above it. Drain floors stamina at zero.
-                r.Stamina = delta > 0 ? Math.Min(r.Stamina + delta, Math.Max(r.Stamina, plancher)) : Math.Max(0, r.Stamina + delta);
-                r.Recupere = reco > drain * 1.05 && r.Stamina < plancher;
+                r.Stamina = delta > 0 ? Math.Min(r.Stamina + delta, Math.Max(r.Stamina, plafond)) : Math.Max(0, r.Stamina + delta);
+                r.Recupere = reco > drain * 1.05 && r.Stamina < plafond;
 
                 if (attaque)
                     r.Reserve = Math.Max(0, r.Reserve - (100.0 / Math.Max(5, r.DureeAttaque)) * (0.8 + 0.7 * Math.Max(0, Math.Min(1, r.SprintEffectif))) * dt);

@@ -131,7 +131,7 @@ namespace LanmeRex.Simulation
                 }
                 // Day-form multiplier lies in [0.97, 1.03). Non-legend AI horses also get the
                 // field-level factor below, and humans reset it to 1.
-                double lex = 0.97 + _rnd.NextDouble() * 0.06; // forme du jour
+                double forme = 0.97 + _rnd.NextDouble() * 0.06; // forme du jour
                 // Niveau 1 is the neutral level: its entries in the three level tables are 0, 0
                 // and 1.000, so skipping it changes nothing. Other values are clamped to 0..3.
                 if (!isHuman && pl == null && p.Niveau != 1)
@@ -141,7 +141,7 @@ namespace LanmeRex.Simulation
                     int lvl = Math.Max(0, Math.Min(3, p.Niveau));
                     double bonus = NiveauQualites[lvl];
                     double bonusMain = NiveauMain[lvl];
-                    lex *= NiveauPerf[lvl];
+                    forme *= NiveauPerf[lvl];
                     r.Stats = new StatsCheval
                     {
                         Vitesse = Course.Borne(r.Stats.Vitesse + bonus, 40, 99),
@@ -164,7 +164,7 @@ namespace LanmeRex.Simulation
                 {
                     r.Stats = new StatsCheval { Vitesse = 80, Endurance = 80, Acceleration = 75, Mental = 75 };
                     r.Jockey = new StatsJockey { Main = 75, Virage = 75, Finish = 75, Depart = 75 };
-                    r.DistancePreferee = p.Distance; lex = 1; lot = 0;
+                    r.DistancePreferee = p.Distance; forme = 1; lot = 0;
                     // la course tourne sur le vrai cheval du joueur ; MemeChevalPourTous garde les pilotes tous egalement bien montes
                     if (!p.MemeChevalPourTous)
                     {
@@ -187,12 +187,12 @@ namespace LanmeRex.Simulation
                     // Legend runners get a narrower form and luck spread than random ones, ±0.6 %
                     // and ±6, so the race stays close to the historical result. A human on a
                     // legend runner gets none.
-                    lex = isHuman ? 1 : 0.994 + _rnd.NextDouble() * 0.012;
+                    forme = isHuman ? 1 : 0.994 + _rnd.NextDouble() * 0.012;
                     lot = isHuman ? 0 : Course.Borne(Math.Round(Gauss() * 3), -6, 6);
                 }
                 // Preparer must run after stats, form and luck are final, because the shoe and
                 // ridden-trot multipliers below scale the VitesseMax it produces.
-                r.Preparer(Course.Disc, p.Distance, lex, lot, _rnd);
+                r.Preparer(Course.Disc, p.Distance, forme, lot, _rnd);
                 if (pl == null)
                 {
                     if (isHuman)
@@ -366,9 +366,9 @@ namespace LanmeRex.Simulation
                         // post-race drift. The start procedure has its own messages.
                         if (r.Disqualifie && r.FautesDepart < 3 && _disqualifiesDits.Add(r))
                         {
-                            string mq = Coureur.Motifs[Math.Max(0, Math.Min(Coureur.Motifs.Length - 1, r.MotifDisqualification))];
-                            if (r.PiloteParLeJoueur) Dire("Disqualifié : " + mq + ".", r.Numero);
-                            else Dire(r.Numero + " " + r.Nom + " disqualifié : " + mq + ".");
+                            string motif = Coureur.Motifs[Math.Max(0, Math.Min(Coureur.Motifs.Length - 1, r.MotifDisqualification))];
+                            if (r.PiloteParLeJoueur) Dire("Disqualifié : " + motif + ".", r.Numero);
+                            else Dire(r.Numero + " " + r.Nom + " disqualifié : " + motif + ".");
                         }
                     }
                     // fautes, fatigue, moral
@@ -557,8 +557,8 @@ namespace LanmeRex.Simulation
             {
                 _arriveeCommentee = true;
                 // A gap of 99 marks no second finisher, so there is no photo-finish.
-                double ecu = second != null && second.Fini >= 0 && second.Fini < 1e8 ? second.Fini - tete.Fini : 99;
-                string txt = ecu < 0.25
+                double ecartArrivee = second != null && second.Fini >= 0 && second.Fini < 1e8 ? second.Fini - tete.Fini : 99;
+                string txt = ecartArrivee < 0.25
                     ? "Photo-finish ! " + Nom(tete) + " devance " + Nom(second) + " d'un rien."
                     : Nom(tete) + " l'emporte" + (second != null ? " devant " + Nom(second) : "") + " !";
                 // Sous une legende chronometree, on confronte la performance au chrono du vainqueur.
@@ -566,11 +566,11 @@ namespace LanmeRex.Simulation
                 {
                     // Winner time divided by distance in km gives seconds per km. For example, 150
                     // s over 2000 m is 75.0, shown as 1'15"0. A margin of ±0.05 s counts as equal.
-                    double kg = tete.Fini / (c.Distance / 1000.0);
-                    double legKg = Legende.ReductionVainqueur;
-                    txt += kg < legKg - 0.05 ? " Chrono de la légende battu (" + Reduction(kg) + " contre " + Reduction(legKg) + ")."
-                        : kg <= legKg + 0.05 ? " Chrono de la légende égalé (" + Reduction(kg) + ")."
-                        : " La légende : " + Reduction(legKg) + ".";
+                    double reduction = tete.Fini / (c.Distance / 1000.0);
+                    double reductionLegende = Legende.ReductionVainqueur;
+                    txt += reduction < reductionLegende - 0.05 ? " Chrono de la légende battu (" + Reduction(reduction) + " contre " + Reduction(reductionLegende) + ")."
+                        : reduction <= reductionLegende + 0.05 ? " Chrono de la légende égalé (" + Reduction(reduction) + ")."
+                        : " La légende : " + Reduction(reductionLegende) + ".";
                 }
                 Commentaire(txt);
                 return;
@@ -693,7 +693,7 @@ namespace LanmeRex.Simulation
                 {
                     foreach (Coureur r in ordre)
                         if (r != tete && r.Place <= 6 && r.Lat >= 0.8 && r.V >= tete.V + 0.25 &&
-                            !(_remonteesDites.TryGetValue(r, out double deD) && t - deD < 40))
+                            !(_remonteesDites.TryGetValue(r, out double ditA) && t - ditA < 40))
                         { _remonteesDites[r] = t; Commentaire(Nom(r) + " remonte par l'extérieur !"); return; }
                 }
                 else if (quoi == 1)

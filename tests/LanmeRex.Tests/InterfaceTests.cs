@@ -128,7 +128,7 @@ namespace LanmeRex.Tests
         }
 
         [Fact]
-        public void LaZoneSureEpouseLEcranPuisEvitePoseEtBarreDUnIPhone()
+        public void LaZoneSureEpouseLEcranPuisEviteEncocheEtBarreDUnIPhone()
         {
             using var jeu = new JeuDemarre();
             RectTransform toile = JeuDemarre.Toile();
@@ -138,8 +138,8 @@ namespace LanmeRex.Tests
             Assert.Equal(ecran.height, zone.height, 2);
 
             ZoneSure.ImposerCelleDunIPhone(false);
-            RectTransform encoche = ZoneSure.Poser(toile);
-            Bounds b = RectTransformUtility.CalculateRelativeRectTransformBounds(toile, encoche);
+            RectTransform zoneIPhone = ZoneSure.Poser(toile);
+            Bounds b = RectTransformUtility.CalculateRelativeRectTransformBounds(toile, zoneIPhone);
             Assert.Equal(ecran.xMin + ecran.width * 141f / 2532f, b.min.x, 2);
             Assert.Equal(ecran.xMax - ecran.width * 141f / 2532f, b.max.x, 2);
             Assert.Equal(ecran.yMin + ecran.height * 63f / 1170f, b.min.y, 2);

@@ -150,7 +150,7 @@ namespace LanmeRex.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void LeMachefersuitLaPisteFaceAuCiel(bool cordeAGauche)
+        public void LeMacheferSuitLaPisteFaceAuCiel(bool cordeAGauche)
         {
             Piste p = Piste.DepuisOvale(450, 110, cordeAGauche, 16, 2, new[,] { { 0d, 0d }, { 0.5, 4.5 }, { 1d, 0d } });
             PisteMaillage.Construire(p, _racine, _machefer, _herbe, _lice, _tribune);
