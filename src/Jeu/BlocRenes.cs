@@ -150,7 +150,7 @@ namespace LanmeRex.Jeu
             var barreObj = new GameObject("Réserve d'attaque", typeof(RectTransform), typeof(Image));
             // The bar is a child of the ATTAQUE button, so it follows that button's size and
             // position.
-            barreObj.transform.SetParent(((RectTransform)_attaque.fond.transform), false);
+            barreObj.transform.SetParent(_attaque.fond.transform, false);
             _reserveBarre = barreObj.GetComponent<Image>();
             _reserveBarre.raycastTarget = false;
             var brt = _reserveBarre.rectTransform;

@@ -71,8 +71,7 @@ namespace LanmeRex.Jeu
             float demiHorizontal = Mathf.Atan(Mathf.Tan(champ * 0.5f * Mathf.Deg2Rad) * rapport);
             // The 100° cap stops very tall portrait screens from producing an extreme vertical
             // angle.
-            float v = Mathf.Min(2f * Mathf.Atan(Mathf.Tan(demiHorizontal) / aspect) * Mathf.Rad2Deg, 100f);
-            return v;
+            return Mathf.Min(2f * Mathf.Atan(Mathf.Tan(demiHorizontal) / aspect) * Mathf.Rad2Deg, 100f);
         }
 
         public static string Nom(VueCourse v, bool monte)
@@ -181,15 +180,14 @@ namespace LanmeRex.Jeu
                 if (_enRalenti) { Time.timeScale = 1f; _enRalenti = false; }
             }
             if (lc == null || !ralentiArrivee || !Application.isPlaying) return;
-            double centreCourse;
-            double tete = PositionTete(lc, out centreCourse);
+            double tete = PositionTete(lc, out _);
             var joueur = course.Joueur;
             // Spectateur ou course regardée : c'est la tête de la course qui compte.
             double proue;
             if (joueur == null || course.Spectateur || course.Regarde) proue = tete;
             else if (joueur.Disqualifie) proue = double.MinValue;
             else if (joueur.Fini >= 0) proue = lc.Distance + 20;
-            else { double xj, zj, ej; course.Affiche(joueur, out xj, out ej, out zj); proue = xj; }
+            else { course.Affiche(joueur, out double xj, out _, out _); proue = xj; }
             if (!_ralentiFait && course.Phase == PhaseCourse.Course && proue >= lc.Distance - 14)
             {
                 _ralentiFait = true;
@@ -549,7 +547,6 @@ namespace LanmeRex.Jeu
         void Travelling(Piste p, double s, Vector3 cheval, Vector3 avant,
                         out Vector3 pos, out Vector3 vise)
         {
-            double baseM = PisteMaillage.BordExterieur(p);
             Vector3 aplomb = PisteMaillage.MondeMetres(p, s - 4, -19.2, 0);
             // The height follows the horse's elevation, not the ground under the camera.
             pos = new Vector3(aplomb.x, cheval.y + 12, aplomb.z);
@@ -568,7 +565,6 @@ namespace LanmeRex.Jeu
             double sCentre = p.S0 + centre;
             Vector3 chevalTete = PisteMaillage.Monde(p, sCentre, 3, 0);
             Vector3 avantCourse = PisteMaillage.Orientation(p, sCentre, 0) * Vector3.forward;
-            double baseM = PisteMaillage.BordExterieur(p);
             champ = ChampDeBase;
             douceur = 2.5f;
 

@@ -136,9 +136,8 @@ namespace LanmeRex.Jeu
                 animateur.CrossFadeInFixedTime(galop ? EtatGalop : EtatTrot, 0.15f);
             }
 
-            float kmh = (float)vitesse;
             // Jamais à l'arrêt complet.
-            float cadence = galop ? 1.6f + kmh * 0.03f : 1.15f + kmh * 0.085f;
+            float cadence = galop ? 1.6f + _vitesse * 0.03f : 1.15f + _vitesse * 0.085f;
             // At full stretch the cadence drops by 14%, giving longer, slower strides during the
             // final push.
             cadence *= Mathf.Lerp(1f, 0.86f, _allonge);

@@ -63,38 +63,38 @@ namespace LanmeRex.Jeu
                 var estJoueur = c2 == joueur;
                 // Every runner gets a marker, even a disqualified one, so that index i always
                 // matches c.Coureurs[i].
-                var i = new GameObject("Attelage " + c2.Numero, typeof(RectTransform)).GetComponent<RectTransform>();
-                i.SetParent(_radarPiste, false);
-                i.anchorMin = i.anchorMax = Vector2.zero - new Vector2(0, 0);
-                i.pivot = new Vector2(0.5f, 0.5f);
-                i.sizeDelta = new Vector2(MarqueLargeur, 24f);
-                _radarGroupes.Add(i.gameObject.AddComponent<CanvasGroup>());
-                var trainee = Boite(i, "Traînée", new Color(1, 1, 1, 0.28f));
+                var marque = new GameObject("Attelage " + c2.Numero, typeof(RectTransform)).GetComponent<RectTransform>();
+                marque.SetParent(_radarPiste, false);
+                marque.anchorMin = marque.anchorMax = Vector2.zero;
+                marque.pivot = new Vector2(0.5f, 0.5f);
+                marque.sizeDelta = new Vector2(MarqueLargeur, 24f);
+                _radarGroupes.Add(marque.gameObject.AddComponent<CanvasGroup>());
+                var trainee = Boite(marque, "Traînée", new Color(1, 1, 1, 0.28f));
                 trainee.type = Image.Type.Simple; trainee.sprite = null;
                 trainee.rectTransform.anchorMin = trainee.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
                 trainee.gameObject.SetActive(false);
                 _radarTrainees.Add(trainee);
-                var halo = Boite(i, "Halo", RougeVif);
+                var halo = Boite(marque, "Halo", RougeVif);
                 Etirer(halo.rectTransform); halo.rectTransform.offsetMin = new Vector2(-5, -5); halo.rectTransform.offsetMax = new Vector2(5, 5);
                 halo.gameObject.SetActive(false);
                 _radarHalos.Add(halo);
                 if (estJoueur)
                 {
-                    var contour = Boite(i, "Contour", Color.white);
+                    var contour = Boite(marque, "Contour", Color.white);
                     Etirer(contour.rectTransform); contour.rectTransform.offsetMin = new Vector2(-3, -3); contour.rectTransform.offsetMax = new Vector2(3, 3);
                 }
-                var casaque = Boite(i, "Casaque", estJoueur ? Or : CourseJeu.CouleurCasaque(c2));
+                var casaque = Boite(marque, "Casaque", estJoueur ? Or : CourseJeu.CouleurCasaque(c2));
                 Etirer(casaque.rectTransform);
                 if (!estJoueur) casaque.gameObject.AddComponent<Outline>().effectColor = new Color(1, 1, 1, 0.35f);
                 var couleur = casaque.color;
                 // Weighted luminance of the colour, used to choose dark digits on light silks and
                 // light digits on dark silks.
                 var clair = couleur.r * 0.3f + couleur.g * 0.59f + couleur.b * 0.11f > 0.55f;
-                Etirer(Texte(i, c2.Numero.ToString(), 16, FontStyle.Bold, TextAnchor.MiddleCenter, clair ? new Color(0.05f, 0.06f, 0.08f) : Encre).rectTransform);
+                Etirer(Texte(marque, c2.Numero.ToString(), 16, FontStyle.Bold, TextAnchor.MiddleCenter, clair ? new Color(0.05f, 0.06f, 0.08f) : Encre).rectTransform);
                 // Hidden until RafraichirRadar places it.
-                i.gameObject.SetActive(false);
-                _radarAttelages.Add(i);
-                if (estJoueur) joueurRt = i;
+                marque.gameObject.SetActive(false);
+                _radarAttelages.Add(marque);
+                if (estJoueur) joueurRt = marque;
             }
             // The player's marker is moved to the end so it is drawn above the other horses.
             if (joueurRt != null) joueurRt.SetAsLastSibling();
@@ -102,9 +102,9 @@ namespace LanmeRex.Jeu
 
         void Trait(Transform parent, float x, float epaisseur, Color couleur)
         {
-            var i = Boite(parent, "Trait", couleur);
-            i.type = Image.Type.Simple; i.sprite = null;
-            var rt = i.rectTransform; rt.anchorMin = rt.anchorMax = Vector2.zero;
+            var trait = Boite(parent, "Trait", couleur);
+            trait.type = Image.Type.Simple; trait.sprite = null;
+            var rt = trait.rectTransform; rt.anchorMin = rt.anchorMax = Vector2.zero;
             rt.pivot = new Vector2(0.5f, 0);
             // The height of 234 and the offset of 24 must match the Puits and the y position of
             // the track background.
@@ -114,9 +114,9 @@ namespace LanmeRex.Jeu
 
         void TraitHorizontal(Transform parent, float y, float epaisseur, Color couleur)
         {
-            var i = Boite(parent, "Repère", couleur);
-            i.type = Image.Type.Simple; i.sprite = null;
-            var rt = i.rectTransform; rt.anchorMin = rt.anchorMax = Vector2.zero;
+            var repere = Boite(parent, "Repère", couleur);
+            repere.type = Image.Type.Simple; repere.sprite = null;
+            var rt = repere.rectTransform; rt.anchorMin = rt.anchorMax = Vector2.zero;
             rt.pivot = new Vector2(0, 0.5f);
             rt.sizeDelta = new Vector2(RadarLargeur - 2 * RadarMarge, epaisseur);
             rt.anchoredPosition = new Vector2(RadarMarge, y);

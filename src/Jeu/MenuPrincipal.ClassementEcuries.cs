@@ -207,7 +207,7 @@ namespace LanmeRex.Jeu
             _ecurieAucune = Texte(t, "", 20, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             _ecurieAucune.horizontalOverflow = HorizontalWrapMode.Wrap;
             Placer(_ecurieAucune.rectTransform, new Vector2(0f, 1f), new Vector2(112f, -430f), new Vector2(880f, 90f));
-            Placer(Texte(t, "FONDER MON ÉCURIE", 22, FontStyle.Bold, TextAnchor.UpperLeft, Pale).rectTransform, new Vector2(0f, 1f), new Vector2(112f, Ecran.Tactile ? -790f : -790f), new Vector2(880f, Ecran.Tactile ? 52f : 30f));
+            Placer(Texte(t, "FONDER MON ÉCURIE", 22, FontStyle.Bold, TextAnchor.UpperLeft, Pale).rectTransform, new Vector2(0f, 1f), new Vector2(112f, -790f), new Vector2(880f, Ecran.Tactile ? 52f : 30f));
             _champNomEcurie = Champ(t, new Vector2(112f, Ecran.Tactile ? -862f : -824f), new Vector2(430f, Ecran.Tactile ? HauteurAuDoigt : 66f), "", "Nom de l'écurie", 28, false);
             // The abbreviation field is limited to 5 characters. FonderEcurie enforces at least 2,
             // giving the "two to five" rule.

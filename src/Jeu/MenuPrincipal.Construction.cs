@@ -286,12 +286,12 @@ namespace LanmeRex.Jeu
 
             _boutonCourir = Bouton(racine, "COURIR", new Vector2(110f, -800f), true,
                 () => { var offre = Courses[_formatChoisi]; offre.partants = _partantsChoisis; AvantLaCourse(offre); }, new Vector2(300f, 66f), 28);
-            var boutonNuit = _boutonNuit = Bouton(racine, "", new Vector2(420f, -800f), false,
+            _boutonNuit = Bouton(racine, "", new Vector2(420f, -800f), false,
                 () => { _nuitChoisie = !_nuitChoisie; MontrerNuit(); }, new Vector2(300f, 66f), 22);
-            _texteNuit = boutonNuit.GetComponentInChildren<Text>();
-            var boutonEchauff = _boutonChauffe = Bouton(racine, "", new Vector2(730f, -800f), false,
+            _texteNuit = _boutonNuit.GetComponentInChildren<Text>();
+            _boutonChauffe = Bouton(racine, "", new Vector2(730f, -800f), false,
                 () => { EchauffementChoisi = !EchauffementChoisi; MontrerNuit(); }, new Vector2(300f, 66f), 22);
-            _texteEchauffement = boutonEchauff.GetComponentInChildren<Text>();
+            _texteEchauffement = _boutonChauffe.GetComponentInChildren<Text>();
 
             _etNiveau = Etiquette(racine, "NIVEAU DE L'ORDINATEUR", -962);
             for (var i = 0; i < _boutonsNiveau.Length; i++)

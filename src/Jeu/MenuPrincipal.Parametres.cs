@@ -262,8 +262,7 @@ namespace LanmeRex.Jeu
                 }
                 // This runs only in the tab layout, which returns early and skips the desktop
                 // placement below.
-                Transform colonneParametres = _parametres != null ? _parametres.transform : null;
-                OublierAeration(colonneParametres);
+                OublierAeration(_parametres != null ? _parametres.transform : null);
                 return;
             }
             RectTransform g = (RectTransform)_colonneGauche;

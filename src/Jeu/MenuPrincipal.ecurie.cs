@@ -432,7 +432,7 @@ namespace LanmeRex.Jeu
             _offreAttendue = offre;
             // The choice screen is remembered only when it is open, so the Back button returns to
             // wherever the race was offered from.
-            _ecranPrecedent = _choix != null && _choix.activeSelf ? (GameObject)_choix : _accueil;
+            _ecranPrecedent = _choix != null && _choix.activeSelf ? _choix : _accueil;
             // Le terrain se tire avant de choisir
             _terrainAttendu = Ferrures.TirerTerrain(new System.Random());
             _avantCourse = true;

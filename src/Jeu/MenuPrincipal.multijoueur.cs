@@ -15,7 +15,7 @@ namespace LanmeRex.Jeu
 
             // Le nom affiché.
             _lignePseudo = new GameObject("Pseudo", typeof(RectTransform)).GetComponent<RectTransform>();
-            ((Transform)_lignePseudo).SetParent(parent, false);
+            _lignePseudo.SetParent(parent, false);
             Centrer(_lignePseudo, new Vector2(0f, -196f), new Vector2(880f, 66f));
             Placer(Texte(_lignePseudo, "VOTRE NOM DE DRIVER", 24, FontStyle.Bold, TextAnchor.MiddleRight, Pale).rectTransform,
                 new Vector2(0.5f, 1f), new Vector2(0f, 0f),
@@ -26,7 +26,7 @@ namespace LanmeRex.Jeu
             // Partie privée
             _cartePrivee = Carte(parent, "Partie privée", "CRÉER UNE PARTIE PRIVÉE",
                 "Elle n'apparaît dans aucune liste : vos amis la rejoignent avec son code.", true);
-            Transform carte = ((Component)_cartePrivee).transform;
+            Transform carte = _cartePrivee.transform;
             _etCourses = EtiquetteDansRetenue(carte, "NOMBRE DE COURSES", Ecran.Tactile ? -228f : -134f);
             // Bounded by both arrays. Formats beyond the button array get no button, and spare
             // buttons stay null.
@@ -50,7 +50,7 @@ namespace LanmeRex.Jeu
                 () => { _reunionEchauffement = !_reunionEchauffement; MontrerOptionsReunion(); }, tailleOption, 18);
             Text aideOptions = Texte(carte, "Nocturne : sous les projecteurs.   Armes égales : tout le monde sur le même cheval.   Échauffement : une minute avant chaque course.", 18, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             aideOptions.horizontalOverflow = HorizontalWrapMode.Wrap;
-            ((Component)aideOptions).gameObject.SetActive(!Ecran.Tactile);
+            aideOptions.gameObject.SetActive(!Ecran.Tactile);
             Placer(aideOptions.rectTransform, new Vector2(0f, 1f), new Vector2(28f, -340f), new Vector2(466f, 80f));
             _boutonCreerPartie = Bouton(carte, "CRÉER LA PARTIE", Ecran.Tactile ? new Vector2(28f, -790f) : new Vector2(28f, -448f), true, () => Creer(_nombreCoursesChoisi, true),
                 new Vector2(Ecran.Tactile ? 940f : 466f, Ecran.Tactile ? 104f : 84f), 34);
@@ -61,7 +61,7 @@ namespace LanmeRex.Jeu
             // Rejoindre par code
             _carteCode = Carte(parent, "Rejoindre avec un code", "REJOINDRE AVEC UN CODE",
                 "Un ami vous a donné le code de sa partie ? Entrez ses 5 caractères.", false);
-            Transform carteCode = ((Component)_carteCode).transform;
+            Transform carteCode = _carteCode.transform;
             _champCode = Champ(carteCode, new Vector2(28f, Ecran.Tactile ? -200f : -150f),
                 new Vector2(Ecran.Tactile ? 940f : 466f, Ecran.Tactile ? 120f : 100f), "", "CODE", 5, true);
             // The field is limited to 5 characters when created. Font and alignment are then
@@ -78,7 +78,7 @@ namespace LanmeRex.Jeu
 
             _cartePubliques = Carte(parent, "Parties publiques", "PARTIES PUBLIQUES",
                 "Rejoignez une réunion ouverte à tous, ou regardez celles déjà lancées.", false);
-            Transform carteParties = ((Component)_cartePubliques).transform;
+            Transform carteParties = _cartePubliques.transform;
             _aucuneReunion = Texte(carteParties, "", 21, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             _aucuneReunion.horizontalOverflow = HorizontalWrapMode.Wrap;
             Placer(_aucuneReunion.rectTransform, new Vector2(0f, 1f), new Vector2(28f, -140f), new Vector2(466f, 80f));
@@ -94,14 +94,14 @@ namespace LanmeRex.Jeu
                 // Rows are stacked 62 units apart. For example, row 2 sits at y = -134 - 124 =
                 // -258.
                 Placer(ligne.rectTransform, new Vector2(0f, 1f), new Vector2(20f, -134 - i * 62), new Vector2(480f, 56f));
-                Text libelleLigne = Texte(((Component)ligne).transform, "", 18, FontStyle.Normal, TextAnchor.MiddleLeft, Encre);
+                Text libelleLigne = Texte(ligne.transform, "", 18, FontStyle.Normal, TextAnchor.MiddleLeft, Encre);
                 libelleLigne.lineSpacing = 0.95f;
                 Ancrer(libelleLigne.rectTransform, Vector2.zero, Vector2.one, new Vector2(14f, 0f), new Vector2(-136f, 0f));
-                _boutonsOuverts[i] = Bouton(((Component)ligne).transform, "REJOINDRE", new Vector2(356f, -6f), true, () => ActionOuverte(k),
+                _boutonsOuverts[i] = Bouton(ligne.transform, "REJOINDRE", new Vector2(356f, -6f), true, () => ActionOuverte(k),
                     new Vector2(116f, 44f), 17);
-                _lignesOuvertes[i] = ((Component)ligne).gameObject;
+                _lignesOuvertes[i] = ligne.gameObject;
                 _textesOuvertes[i] = libelleLigne;
-                ((Component)ligne).gameObject.SetActive(false);
+                ligne.gameObject.SetActive(false);
             }
             Bouton(carteParties, "CRÉER UNE PARTIE PUBLIQUE", new Vector2(28f, -460f), false, () => Creer(_nombreCoursesChoisi, false),
                 new Vector2(466f, 64f), 24);
@@ -113,7 +113,7 @@ namespace LanmeRex.Jeu
                 new Vector2(300f, 64f), 26);
             // Opening the ranking hides the server panel, so the two panels never show together.
             _boutonClassement = Bouton(parent, Ecran.Tactile ? "CLASSEMENT" : "CLASSEMENT ET RECORDS", Vector2.zero, false,
-                () => { ((Component)_panneauClassement).gameObject.SetActive(true); ((Component)_panneauServeur).gameObject.SetActive(false); },
+                () => { _panneauClassement.gameObject.SetActive(true); _panneauServeur.gameObject.SetActive(false); },
                 new Vector2(400f, 64f), 26);
             // Dans un navigateur, le bouton « SERVEUR » est masqué.
             bool dansNavigateur = Application.platform == RuntimePlatform.WebGLPlayer;
@@ -121,7 +121,7 @@ namespace LanmeRex.Jeu
             _boutonClasseEnLigne = Bouton(parent, "LE CLASSÉ", Vector2.zero, false, () => OuvrirClassement(_enLigne), new Vector2(300f, 64f), 26);
             // The server button toggles its panel and always hides the ranking one.
             _boutonServeur = Bouton(parent, "SERVEUR", Vector2.zero, false,
-                () => { ((Component)_panneauServeur).gameObject.SetActive(!((Component)_panneauServeur).gameObject.activeSelf); ((Component)_panneauClassement).gameObject.SetActive(false); },
+                () => { _panneauServeur.gameObject.SetActive(!_panneauServeur.gameObject.activeSelf); _panneauClassement.gameObject.SetActive(false); },
                 new Vector2(300f, 64f), 26);
             // In a WebGL build the server button stays hidden, so the address field cannot be
             // reached.
@@ -133,30 +133,30 @@ namespace LanmeRex.Jeu
             Image panneauClassement = Boite(parent, "Classement général", Fond);
             _panneauClassement = panneauClassement.rectTransform;
             Centrer(_panneauClassement, new Vector2(0f, -250f), new Vector2(1100f, 660f));
-            _titreTableau = Texte(((Component)panneauClassement).transform, "CLASSEMENT DES JOUEURS", PlancherDuDoigt, FontStyle.Bold, TextAnchor.UpperLeft, Or);
+            _titreTableau = Texte(panneauClassement.transform, "CLASSEMENT DES JOUEURS", PlancherDuDoigt, FontStyle.Bold, TextAnchor.UpperLeft, Or);
             _titreTableau.font = Polices.Titre;
             Placer(_titreTableau.rectTransform, new Vector2(0f, 1f), new Vector2(40f, -26f), new Vector2(560f, 52f));
-            _boutonRecords = Bouton(((Component)panneauClassement).transform, "LES RECORDS", new Vector2(620f, -26f), false,
+            _boutonRecords = Bouton(panneauClassement.transform, "LES RECORDS", new Vector2(620f, -26f), false,
                 () => { _voirRecords = !_voirRecords; _versionListesVue = -1; }, new Vector2(210f, 52f), 20);
-            Bouton(((Component)panneauClassement).transform, "FERMER", new Vector2(850f, -26f), true, () => ((Component)_panneauClassement).gameObject.SetActive(false), new Vector2(210f, 52f), 20);
-            _classementGeneral = Texte(((Component)panneauClassement).transform, "", 24, FontStyle.Normal, TextAnchor.UpperLeft, Encre);
+            Bouton(panneauClassement.transform, "FERMER", new Vector2(850f, -26f), true, () => _panneauClassement.gameObject.SetActive(false), new Vector2(210f, 52f), 20);
+            _classementGeneral = Texte(panneauClassement.transform, "", 24, FontStyle.Normal, TextAnchor.UpperLeft, Encre);
             _classementGeneral.lineSpacing = 1.15f;
             Placer(_classementGeneral.rectTransform, new Vector2(0f, 1f), new Vector2(40f, -104f), new Vector2(1020f, 520f));
-            ((Component)panneauClassement).gameObject.SetActive(false);
+            panneauClassement.gameObject.SetActive(false);
 
             Image panneauServeur = Boite(parent, "Serveur", Fond);
             _panneauServeur = panneauServeur.rectTransform;
             Centrer(_panneauServeur, new Vector2(0f, -330f), new Vector2(760f, 280f));
-            Text sTitre = Texte(((Component)panneauServeur).transform, "SERVEUR", 36, FontStyle.Bold, TextAnchor.UpperLeft, Or);
+            Text sTitre = Texte(panneauServeur.transform, "SERVEUR", 36, FontStyle.Bold, TextAnchor.UpperLeft, Or);
             sTitre.font = Polices.Titre;
             Placer(sTitre.rectTransform, new Vector2(0f, 1f), new Vector2(36f, -24f), new Vector2(400f, 48f));
-            _champAdresse = Champ(((Component)panneauServeur).transform, new Vector2(36f, -88f), new Vector2(688f, 60f), SessionEnLigne.AdresseMemorisee, SessionEnLigne.AdresseInternet, 64, false);
-            Text sNote = Texte(((Component)panneauServeur).transform, "Laissez vide pour le serveur Paddock Kings. « localhost » : la partie se joue sur cet appareil.", 19, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
+            _champAdresse = Champ(panneauServeur.transform, new Vector2(36f, -88f), new Vector2(688f, 60f), SessionEnLigne.AdresseMemorisee, SessionEnLigne.AdresseInternet, 64, false);
+            Text sNote = Texte(panneauServeur.transform, "Laissez vide pour le serveur Paddock Kings. « localhost » : la partie se joue sur cet appareil.", 19, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             sNote.horizontalOverflow = HorizontalWrapMode.Wrap;
             Placer(sNote.rectTransform, new Vector2(0f, 1f), new Vector2(36f, -162f), new Vector2(470f, 70f));
-            Bouton(((Component)panneauServeur).transform, "FERMER", new Vector2(534f, -184f), true,
-                () => ((Component)_panneauServeur).gameObject.SetActive(false), new Vector2(190f, 56f), 20);
-            ((Component)panneauServeur).gameObject.SetActive(false);
+            Bouton(panneauServeur.transform, "FERMER", new Vector2(534f, -184f), true,
+                () => _panneauServeur.gameObject.SetActive(false), new Vector2(190f, 56f), 20);
+            panneauServeur.gameObject.SetActive(false);
 
             // Tabs are built after the three cards because MontrerOngletReunion reads _cartePrivee
             // and the other cards to show only the chosen one.
@@ -198,7 +198,7 @@ namespace LanmeRex.Jeu
             {
                 if (actives[i] != null)
                 {
-                    ((Component)actives[i]).gameObject.SetActive(i == _ongletReunion);
+                    actives[i].gameObject.SetActive(i == _ongletReunion);
                 }
                 if (_ongletsReunion[i] != null)
                 {
@@ -241,14 +241,14 @@ namespace LanmeRex.Jeu
             PoserEnBas(_boutonAmisEnLigne, portrait ? -180 : 0, portrait ? yRangee - 74 : yRangee);
             PoserEnBas(_boutonClasseEnLigne, portrait ? 180 : 330, portrait ? yRangee - 74 : yRangee);
             PoserEnBas(_boutonServeur, portrait ? 360 : 660, yRangee);
-            ((Transform)_panneauClassement).localScale = Vector3.one * (portrait ? 0.95f : 1f);
+            _panneauClassement.localScale = Vector3.one * (portrait ? 0.95f : 1f);
             _panneauClassement.anchoredPosition = new Vector2(0f, portrait ? -300 : -250);
         }
 
         static void PoserCarte(RectTransform carte, float x, float y, float echelle)
         {
             carte.anchoredPosition = new Vector2(x, y);
-            ((Transform)carte).localScale = Vector3.one * echelle;
+            carte.localScale = Vector3.one * echelle;
         }
 
         static void PoserEnBas(GameObject bouton, float x, float y)
@@ -270,25 +270,25 @@ namespace LanmeRex.Jeu
         RectTransform Carte(Transform parent, string nom, string titre, string description, bool miseEnAvant)
         {
             Image carte = Boite(parent, nom, Fond);
-            RectTransform racine = ((Graphic)carte).rectTransform;
+            RectTransform racine = carte.rectTransform;
             Centrer(racine, Vector2.zero, new Vector2(520f, 560f));
             if (miseEnAvant)
             {
                 // Highlighting only recolours a child named "Filet" when the box has one. Without
                 // it, only the title colour changes.
-                Transform filet = ((Component)carte).transform.Find("Filet");
+                Transform filet = carte.transform.Find("Filet");
                 if (filet != null)
                 {
-                    ((Graphic)((Component)filet).GetComponent<Image>()).color = new Color(Or.r, Or.g, Or.b, 0.75f);
+                    filet.GetComponent<Image>().color = new Color(Or.r, Or.g, Or.b, 0.75f);
                 }
             }
             // Text width follows the card layout: 940 on portrait touch, 1800 on landscape touch
             // and 470 otherwise. The description is 4 narrower.
             float largeur = Ecran.Tactile ? (Ecran.Portrait ? 940f : 1800f) : 470f;
-            Text t = Texte(((Component)carte).transform, titre, 38, FontStyle.Bold, TextAnchor.UpperLeft, miseEnAvant ? Or : Encre);
+            Text t = Texte(carte.transform, titre, 38, FontStyle.Bold, TextAnchor.UpperLeft, miseEnAvant ? Or : Encre);
             t.font = Polices.Titre;
             Placer(t.rectTransform, new Vector2(0f, 1f), new Vector2(28f, -22f), new Vector2(largeur, Ecran.Tactile ? 64f : 48f));
-            Text d = Texte(((Component)carte).transform, description, 20, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
+            Text d = Texte(carte.transform, description, 20, FontStyle.Normal, TextAnchor.UpperLeft, Pale);
             d.horizontalOverflow = HorizontalWrapMode.Wrap;
             Placer(d.rectTransform, new Vector2(0f, 1f), new Vector2(28f, Ecran.Tactile ? -96f : -72f), new Vector2(largeur - 4f, Ecran.Tactile ? 100f : 56f));
             return racine;
@@ -303,7 +303,7 @@ namespace LanmeRex.Jeu
             Text creee = null;
             foreach (Transform enfant in parent)
             {
-                Text t = ((Component)enfant).GetComponent<Text>();
+                Text t = enfant.GetComponent<Text>();
                 if (t != null && t.text == texte)
                 {
                     creee = t;
@@ -366,18 +366,18 @@ namespace LanmeRex.Jeu
                 }
                 Offre o = Courses[_indexDistances[i]];
                 bool actif = _indexDistances[i] == index;
-                ((Graphic)bouton.GetComponent<Image>()).color = actif ? Or : StyleJeu.Verre;
+                bouton.GetComponent<Image>().color = actif ? Or : StyleJeu.Verre;
                 Text libelle = bouton.GetComponentInChildren<Text>();
                 libelle.text = Metres(o.distance) + "\n" + (o.volte ? "volté" : "autostart");
-                ((Graphic)libelle).color = actif ? Sombre : Encre;
+                libelle.color = actif ? Sombre : Encre;
             }
             for (int i = 0; i < _boutonsPartants.Length; i++)
             {
                 // PartantsPossibles is read with the button index, so it must have at least as
                 // many entries as _boutonsPartants.
                 bool actif = PartantsPossibles[i] == _partantsChoisis;
-                ((Graphic)_boutonsPartants[i].GetComponent<Image>()).color = actif ? Or : StyleJeu.Verre;
-                ((Graphic)_boutonsPartants[i].GetComponentInChildren<Text>()).color = actif ? Sombre : Encre;
+                _boutonsPartants[i].GetComponent<Image>().color = actif ? Or : StyleJeu.Verre;
+                _boutonsPartants[i].GetComponentInChildren<Text>().color = actif ? Sombre : Encre;
             }
             Offre offre = Courses[index];
             _resumeCourse.text = offre.nom + "  ·  " + Metres(offre.distance) + "  ·  " + (offre.volte ? "départ volté" : "autostart")
@@ -434,10 +434,10 @@ namespace LanmeRex.Jeu
             {
                 return;
             }
-            ((Graphic)bouton.GetComponent<Image>()).color = actif ? Or : StyleJeu.Verre;
+            bouton.GetComponent<Image>().color = actif ? Or : StyleJeu.Verre;
             Text libelle = bouton.GetComponentInChildren<Text>();
             libelle.text = actif && coche ? etiquette + " ✓" : etiquette;
-            ((Graphic)libelle).color = actif ? Sombre : Encre;
+            libelle.color = actif ? Sombre : Encre;
         }
 
         /// <summary>Le bouton d'une réunion publique : il la regarde si elle court, sinon il la rejoint.</summary>

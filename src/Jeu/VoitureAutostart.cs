@@ -167,9 +167,8 @@ namespace LanmeRex.Jeu
             {
                 if (!c.Disqualifie)
                 {
-                    double dd; double ll; double pp;
-                    _jeu.Affiche(c, out dd, out ll, out pp);
-                    if (dd > tete) { tete = dd; vTete = c.V; }
+                    _jeu.Affiche(c, out double sAffiche, out _, out _);
+                    if (sAffiche > tete) { tete = sAffiche; vTete = c.V; }
                 }
             }
             bool attend = _jeu.Phase == PhaseCourse.MiseEnPlace ||

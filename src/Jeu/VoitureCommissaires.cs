@@ -79,11 +79,10 @@ namespace LanmeRex.Jeu
                 {
                     continue;
                 }
-                double dc; double lc; double angc;
-                _jeu.Affiche(c, out dc, out lc, out angc);
-                if (dc > tete)
+                _jeu.Affiche(c, out double sAffiche, out _, out _);
+                if (sAffiche > tete)
                 {
-                    tete = dc;
+                    tete = sAffiche;
                     vTete = c.V;
                 }
             }
