@@ -903,7 +903,7 @@ namespace LanmeRex.Jeu
                 Etape();
                 // Only the last 120 steps, which is 2 s, place the horses, so the visual state has
                 // settled without the cost of placing them every step.
-                if (i >= pas - 120) PoserChevaux(1.0f / 60);   // les deux dernières secondes : on les pose
+                if (i >= pas - 120) PoserChevaux((float)Pas);   // les deux dernières secondes : on les pose
             }
             if (pas == 0) PoserChevaux(0);
         }

@@ -28,7 +28,7 @@ namespace LanmeRex.Jeu
         {
             if (d == null) return;
             double bExt = PisteMaillage.BordExterieur(p);
-            double bord = -1.2d;
+            double bord = PisteMaillage.BordInterieur;
             int signe = PisteMaillage.SigneExterieur(p);
             Transform g = new GameObject("Arrivée").transform;
             g.SetParent(parent, false);

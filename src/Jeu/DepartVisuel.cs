@@ -46,7 +46,7 @@ namespace LanmeRex.Jeu
 
             // Sur la ligne où les chevaux sont lâchés.
             double s = piste.S0 + (dep.LigneANePasFranchir - dep.CarX);
-            double latDedans = -1.2;                          // sur la corde (-RL)
+            double latDedans = PisteMaillage.BordInterieur;   // sur la corde (-RL)
             double latDehors = PisteMaillage.BordExterieur(piste);
             Quaternion tourne = PisteMaillage.Orientation(piste, s, 0.0);
 

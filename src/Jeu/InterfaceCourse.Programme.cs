@@ -105,7 +105,7 @@ namespace LanmeRex.Jeu
 
             // Sixteen rows are built in advance, matching lignes above; a race with more runners
             // shows only the first sixteen.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < lignes; i++)
             {
                 LigneProgramme ligne = new LigneProgramme();
                 Image lr = Boite(panneau, "Partant", new Color(1, 1, 1, (i % 2 == 0 ? 0.035f : 0f)));

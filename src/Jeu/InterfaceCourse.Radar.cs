@@ -25,7 +25,7 @@ namespace LanmeRex.Jeu
             const float Puits = 234f;
             var cendree = Boite(_radarPiste, "Cendrée", new Color(0, 0, 0, 0.3f));
             cendree.type = Image.Type.Simple; cendree.sprite = null;
-            Placer(cendree.rectTransform, Vector2.zero, Vector2.zero, new Vector2(RadarMarge, 24f), new Vector2(RadarLargeur - 2 * RadarMarge, Puits));
+            Placer(cendree.rectTransform, Vector2.zero, Vector2.zero, new Vector2(RadarMarge, RadarBas), new Vector2(RadarLargeur - 2 * RadarMarge, Puits));
             // Repères de dix mètres
             for (int repere = -30; repere <= 20; repere += 10)
             {
@@ -46,7 +46,7 @@ namespace LanmeRex.Jeu
             // Corde
             Trait(_radarPiste, PositionRadar(0, -0.5f).x, 4f, new Color(1, 1, 1, 0.85f));
             // Couloirs, puis le bord extérieur (la latérale plafonne à 4,5)
-            for (int i = 1; i < 5f; i++) Trait(_radarPiste, PositionRadar(0, i - 0.5f).x, 1f, new Color(1, 1, 1, 0.12f));
+            for (int i = 1; i < RadarLignes; i++) Trait(_radarPiste, PositionRadar(0, i - 0.5f).x, 1f, new Color(1, 1, 1, 0.12f));
             Trait(_radarPiste, PositionRadar(0, 4.5f).x, 2f, new Color(1, 1, 1, 0.35f));
             foreach (var (repere, lat) in new[] { ("CORDE", 0f), ("EXTÉRIEUR", 4f) })
             {
@@ -67,7 +67,7 @@ namespace LanmeRex.Jeu
                 marque.SetParent(_radarPiste, false);
                 marque.anchorMin = marque.anchorMax = Vector2.zero;
                 marque.pivot = new Vector2(0.5f, 0.5f);
-                marque.sizeDelta = new Vector2(MarqueLargeur, 24f);
+                marque.sizeDelta = new Vector2(MarqueLargeur, MarqueHauteur);
                 _radarGroupes.Add(marque.gameObject.AddComponent<CanvasGroup>());
                 var trainee = Boite(marque, "Traînée", new Color(1, 1, 1, 0.28f));
                 trainee.type = Image.Type.Simple; trainee.sprite = null;
@@ -109,7 +109,7 @@ namespace LanmeRex.Jeu
             // The height of 234 and the offset of 24 must match the Puits and the y position of
             // the track background.
             rt.sizeDelta = new Vector2(epaisseur, 234f);
-            rt.anchoredPosition = new Vector2(x, 24f);
+            rt.anchoredPosition = new Vector2(x, RadarBas);
         }
 
         void TraitHorizontal(Transform parent, float y, float epaisseur, Color couleur)
@@ -127,7 +127,7 @@ namespace LanmeRex.Jeu
             // Lateral runs from -0.5 (the inside rail) to 4.5 (the outer edge), so adding 0.5 and
             // dividing by 5 maps it onto 0..1; for example, lane 2 gives (2 + 0.5) / 5 = 0.5, the
             // middle of the track.
-            var x = (Mathf.Clamp(lat, -0.5f, 4.5f) + 0.5f) / 5f;
+            var x = (Mathf.Clamp(lat, -0.5f, 4.5f) + 0.5f) / RadarLignes;
             // When the rail is on the right, the horizontal axis is mirrored so the rail stays on
             // the same side as the real track.
             if (!_cordeAGauche) x = 1f - x;

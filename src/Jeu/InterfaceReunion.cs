@@ -121,7 +121,7 @@ namespace LanmeRex.Jeu
             }
             // Eight rows are built, matching Lignes. Each is 50 units below the previous one, from
             // y 146 down to 496, which stays above the champion line at 552.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Lignes; i++)
             {
                 _lignes.Add(NouvelleLigne(new Vector2(20f, 146f + i * 50f)));
             }

@@ -494,7 +494,7 @@ namespace LanmeRex.Jeu
                 float espace = Ecran.Tactile ? 112f : 66f;
                 UnityEngine.UI.Text item = Bouton(s, l.Epoque.ToUpperInvariant() + "  ·  " + l.Titre,
                     new Vector2(110f, -338f - i * espace), false, () => MontrerLegende(l),
-                    new Vector2(Ecran.Tactile ? LargeLigne : 720f, Ecran.Tactile ? 96f : 56f), 22).GetComponentInChildren<Text>();
+                    new Vector2(Ecran.Tactile ? LargeLigne : 720f, Ecran.Tactile ? HauteurAuDoigt : 56f), 22).GetComponentInChildren<Text>();
                 item.alignment = TextAnchor.MiddleLeft;
                 item.rectTransform.offsetMin = new Vector2(24f, 0f);
             }

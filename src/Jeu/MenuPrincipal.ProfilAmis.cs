@@ -157,7 +157,7 @@ namespace LanmeRex.Jeu
             Bouton(t, "RETOUR", new Vector2(112f, -910f), false,
                    () => Afficher(_retourAmis == null ? _accueil : _retourAmis), new Vector2(260f, 70f), 28);
             Bouton(t, "ACTUALISER", new Vector2(392f, Ecran.Tactile ? -960f : -910f), false,
-                   () => ChargerAmis(true), new Vector2(280f, Ecran.Tactile ? 96f : 70f), 24);
+                   () => ChargerAmis(true), new Vector2(280f, Ecran.Tactile ? HauteurAuDoigt : 70f), 24);
             _amis.SetActive(false);
         }
 
@@ -481,7 +481,7 @@ namespace LanmeRex.Jeu
             {
                 int k = i;
                 _ongletsClassement[i] = Bouton(t, libelles[i], new Vector2(112f + i * (Ecran.Tactile ? 332f : 300f), Ecran.Tactile ? -480f : -412f), false,
-                                               () => ChoisirPortee(portees[k]), new Vector2(Ecran.Tactile ? 320f : 286f, Ecran.Tactile ? 96f : 58f), 20);
+                                               () => ChoisirPortee(portees[k]), new Vector2(Ecran.Tactile ? 320f : 286f, Ecran.Tactile ? HauteurAuDoigt : 58f), 20);
                 Image souligne = Boite(t, "Onglet choisi", Or);
                 souligne.raycastTarget = false;
                 // The underline positions use the non-touch spacing of 300 even on touch screens,
@@ -527,7 +527,7 @@ namespace LanmeRex.Jeu
                    () => Afficher(_retourDepuisClassement == null ? _accueil : _retourDepuisClassement),
                    new Vector2(260f, 70f), 28);
             Bouton(t, "ACTUALISER", new Vector2(392f, Ecran.Tactile ? -1520f : -974f), false, ChargerClassement,
-                   new Vector2(280f, Ecran.Tactile ? 96f : 70f), 24);
+                   new Vector2(280f, Ecran.Tactile ? HauteurAuDoigt : 70f), 24);
             _classement.SetActive(false);
         }
 

@@ -512,7 +512,7 @@ namespace LanmeRex.Jeu
                 var sur = Carriere.Cheval(d.cheval);
                 _salonCheval.text = armesEgales ? "Le même cheval pour tous" : Carriere.NomDuCheval(d.cheval);
                 _salonChevalProfil.text = armesEgales ? "Armes égales : tout le monde court sur le même cheval, seule la conduite compte."
-                    : (d.cheval == 255 ? "Tiré au sort  ·  niveau " + Ecurie.Niveau(sur) + " / 100" : sur.Profil) + "\nÀ son meilleur sur " + Metres(sur.DistancePreferee);
+                    : (d.cheval == Ecurie.IndexTirage ? "Tiré au sort  ·  niveau " + Ecurie.Niveau(sur) + " / 100" : sur.Profil) + "\nÀ son meilleur sur " + Metres(sur.DistancePreferee);
             }
             // Le cheval et la tenue ne se changent plus une fois la course lancée ou terminée.
             bool peutChanger = tire == null && salon != null && !armesEgales && salon.Etat != EtatReunion.Course && salon.Etat != EtatReunion.Terminee;

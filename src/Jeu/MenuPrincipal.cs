@@ -332,7 +332,7 @@ namespace LanmeRex.Jeu
             {
                 // This needs Courses to hold at least one entry.
                 AvantLaCourse(Courses[0]);
-                MontrerCheval(255);
+                MontrerCheval(Ecurie.IndexTirage);
             }
             else if (ecran == 5 || ecran == 6)
             {
@@ -407,7 +407,7 @@ namespace LanmeRex.Jeu
             else if (ecran == 19)
             {
                 AvantLaCourse(Courses[0]);
-                MontrerCheval(255);
+                MontrerCheval(Ecurie.IndexTirage);
                 OuvrirChevalDeLaListe(0);
             }
             else Afficher(_accueil);

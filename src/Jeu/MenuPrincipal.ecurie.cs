@@ -237,9 +237,9 @@ namespace LanmeRex.Jeu
                 Carriere.Donnees.graineTirage = Carriere.NouvelleGraine();
                 Carriere.Enregistrer();
                 SessionEnLigne s = SessionEnLigne.Instance;
-                if (s != null && s.Salon == null && Carriere.Donnees.cheval == 255) SessionEnLigne.Fermer();
-                if (s != null && s.Salon != null && Carriere.Donnees.cheval == 255) s.ChoisirCheval();
-                MontrerCheval(255);
+                if (s != null && s.Salon == null && Carriere.Donnees.cheval == Ecurie.IndexTirage) SessionEnLigne.Fermer();
+                if (s != null && s.Salon != null && Carriere.Donnees.cheval == Ecurie.IndexTirage) s.ChoisirCheval();
+                MontrerCheval(Ecurie.IndexTirage);
             }, new Vector2(366f, 62f), 24);
             RectTransform rr = (RectTransform)_boutonRetirer.transform;
             rr.anchorMin = new Vector2(0.5f, 1f);
@@ -292,13 +292,13 @@ namespace LanmeRex.Jeu
         {
             // Any index past the real specialties means the random draw, whose list holds just
             // 255, the random-horse marker.
-            if (_specialiteRegardee >= Ecurie.NombreSpecialites) return new[] { 255 };
+            if (_specialiteRegardee >= Ecurie.NombreSpecialites) return new[] { Ecurie.IndexTirage };
             return Ecurie.DeLaSpecialite(Ecurie.Specialites[_specialiteRegardee, 0]);
         }
 
         private void OuvrirSpecialite(int famille)
         {
-            if (famille >= Ecurie.NombreSpecialites) { MontrerCheval(255); return; }
+            if (famille >= Ecurie.NombreSpecialites) { MontrerCheval(Ecurie.IndexTirage); return; }
             int[] trotteurs = Ecurie.DeLaSpecialite(Ecurie.Specialites[famille, 0]);
             // An empty specialty leaves the current horse unchanged instead of indexing past the
             // end.
@@ -344,7 +344,7 @@ namespace LanmeRex.Jeu
             Voir(_retourEcurie, liste);
             Voir(_boutonChauffeEcurie, liste && _avantCourse);
             if (_ficheCheval != null) Voir(_ficheCheval.gameObject, fiche);
-            Voir(_fermerFiche, doigt && _ficheEnFenetre && _chevalRegarde != 255);
+            Voir(_fermerFiche, doigt && _ficheEnFenetre && _chevalRegarde != Ecurie.IndexTirage);
             AdapterEcran();
         }
 
@@ -361,9 +361,9 @@ namespace LanmeRex.Jeu
             if (_boutonsSpecialites[0] == null) return;
             // 255 is passed through as is; any other index is clamped into the catalogue, so a
             // stale saved index still shows a real horse.
-            _chevalRegarde = index == 255 ? index : Mathf.Clamp(index, 0, Ecurie.Chevaux.Length - 1);
+            _chevalRegarde = index == Ecurie.IndexTirage ? index : Mathf.Clamp(index, 0, Ecurie.Chevaux.Length - 1);
             ChevalEcurie cheval = Carriere.Cheval(_chevalRegarde);
-            bool tirageAuSort = _chevalRegarde == 255;
+            bool tirageAuSort = _chevalRegarde == Ecurie.IndexTirage;
             int votre = Carriere.Donnees.cheval;
             // The random draw selects the extra button past the real specialties, which keeps the
             // highlight in line with ChevauxDeLaFamille.
@@ -374,7 +374,7 @@ namespace LanmeRex.Jeu
                 bool aleatoire = i >= Ecurie.NombreSpecialites;
                 // The check mark goes on the random button when the player's horse is 255, and
                 // otherwise on the specialty of the saved horse.
-                bool contientVotre = aleatoire ? votre == 255 : votre != 255 && Ecurie.IndexSpecialite(votre) == i;
+                bool contientVotre = aleatoire ? votre == Ecurie.IndexTirage : votre != Ecurie.IndexTirage && Ecurie.IndexSpecialite(votre) == i;
                 _boutonsSpecialites[i].GetComponentInChildren<Text>().text = (contientVotre ? "✓  " : "") + (aleatoire ? "TIRAGE AU SORT" : Ecurie.Specialites[i, 1]);
                 _boutonsSpecialites[i].GetComponent<Image>().color = aleatoire
                     ? new Color(0.95f, 0.76f, 0.31f, i == _specialiteRegardee ? 0.45f : 0.22f)
@@ -392,7 +392,7 @@ namespace LanmeRex.Jeu
                 int qui = liste[i];
                 ChevalEcurie nomme = Carriere.Cheval(qui);
                 _boutonsChevaux[i].GetComponentInChildren<Text>().text = (qui == votre ? "✓  " : "") + Carriere.NomDuCheval(qui) + "  ·  niveau " + Ecurie.Niveau(nomme);
-                _boutonsChevaux[i].GetComponent<Image>().color = qui == 255 ? new Color(0.95f, 0.76f, 0.31f, qui == _chevalRegarde ? 0.45f : 0.22f) : new Color(0.96f, 0.95f, 0.91f, qui == _chevalRegarde ? 0.32f : 0.14f);
+                _boutonsChevaux[i].GetComponent<Image>().color = qui == Ecurie.IndexTirage ? new Color(0.95f, 0.76f, 0.31f, qui == _chevalRegarde ? 0.45f : 0.22f) : new Color(0.96f, 0.95f, 0.91f, qui == _chevalRegarde ? 0.32f : 0.14f);
             }
             bool doigt = Ecran.Tactile;
             _titreEcurie.text = _avantCourse ? (doigt ? "AVANT LA COURSE" : "AVANT LA COURSE : UN CHEVAL DE L'ÉCURIE, OU TIREZ-EN UN AU SORT")

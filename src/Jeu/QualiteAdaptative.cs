@@ -165,11 +165,11 @@ namespace LanmeRex.Jeu {
       _asset.shadowCascadeCount = Niveau >= 2 ? 1 : _cascades;
       // Le niveau 3 pousse le rendu interne au plancher (0,7 sur navigateur, 0,67 ailleurs).
       // 2 : rendu à 0,8, ombres courtes (60 m).
-      _asset.renderScale = Niveau >= 3 ? (Web ? 0.7f : 0.67f)
+      _asset.renderScale = Niveau >= NiveauMax ? (Web ? 0.7f : 0.67f)
                            : Niveau == 2 ? 0.8f
                            : _echelle;
       // 3 : sur navigateur, le format flottant s'efface. Sur les autres plateformes, il reste.
-      _asset.supportsHDR = (Web ? Niveau < 3 : true) && _hdr;
+      _asset.supportsHDR = (Web ? Niveau < NiveauMax : true) && _hdr;
       _asset.upscalingFilter = Niveau >= 2 ? (Web ? UpscalingFilterSelection.Linear : UpscalingFilterSelection.FSR)
                                : _filtre;
 

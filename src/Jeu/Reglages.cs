@@ -93,7 +93,7 @@ namespace LanmeRex.Jeu
             get { if (_qualite < -1) _qualite = PlayerPrefs.GetInt(CleQualite, -1); return _qualite; }
             // Any quality change resets the adaptive quality so it starts again from the new
             // choice.
-            set { _qualite = Mathf.Clamp(value, -1, 3); PlayerPrefs.SetInt(CleQualite, _qualite); PlayerPrefs.Save(); QualiteAdaptative.Reinitialiser(); }
+            set { _qualite = Mathf.Clamp(value, -1, QualiteAdaptative.NiveauMax); PlayerPrefs.SetInt(CleQualite, _qualite); PlayerPrefs.Save(); QualiteAdaptative.Reinitialiser(); }
         }
 
         /// Caméra au départ d'une course, de 0 à 10 (9 par défaut).

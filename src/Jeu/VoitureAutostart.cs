@@ -226,7 +226,7 @@ namespace LanmeRex.Jeu
                 {
                     // Near a stopping target, the speed is the one that can still brake to zero
                     // over the gap: sqrt(2·5·d). For example, a gap of 0.4 m gives 2 m/s.
-                    cibleV = System.Math.Max(0, System.Math.Sqrt(System.Math.Max(0, 2 * 5.0 * ecart)));
+                    cibleV = System.Math.Max(0, System.Math.Sqrt(System.Math.Max(0, 2 * Freinage * ecart)));
                 }
                 double dv = cibleV - _v;
                 // The change in speed per frame is clamped. At dt = 0.02 it can gain at most 0.084

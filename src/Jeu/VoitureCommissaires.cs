@@ -123,7 +123,7 @@ namespace LanmeRex.Jeu
                 {
                     // This is the stopping speed for a braking rate of 5.5. For example, a gap of
                     // 0.2 m gives about 1.48 m/s.
-                    cibleV = System.Math.Max(0, System.Math.Sqrt(System.Math.Max(0, 2 * 5.5 * ecart)));
+                    cibleV = System.Math.Max(0, System.Math.Sqrt(System.Math.Max(0, 2 * Freinage * ecart)));
                 }
                 double dv = cibleV - _v;
                 _v += System.Math.Max(-Freinage * dt, System.Math.Min(Acceleration * dt, dv));

@@ -324,26 +324,26 @@ namespace LanmeRex.Reseau
                 // tested in Appliquer. Moving a bit in only one place silently swaps two states on
                 // the client.
                 byte d = 0;
-                if (r.RetenirTenu) d |= 1;
-                if (r.Abrite) d |= 2;
-                if (r.NezAuVent) d |= 4;
-                if (r.Enferme) d |= 8;
-                if (r.Recupere) d |= 16;
-                if (r.Disqualifie) d |= 32;
+                if (r.RetenirTenu) d |= EtatCoureur.RetenirTenu;
+                if (r.Abrite) d |= EtatCoureur.Abrite;
+                if (r.NezAuVent) d |= EtatCoureur.NezAuVent;
+                if (r.Enferme) d |= EtatCoureur.Enferme;
+                if (r.Recupere) d |= EtatCoureur.Recupere;
+                if (r.Disqualifie) d |= EtatCoureur.Disqualifie;
                 // Only whether Faute is positive is sent. Appliquer restores it as 1, so the
                 // magnitude is lost.
-                if (r.Faute > 0) d |= 64;
-                if (r.EnEpaisseur) d |= 128;
+                if (r.Faute > 0) d |= EtatCoureur.AuGalop;
+                if (r.EnEpaisseur) d |= EtatCoureur.EnEpaisseur;
                 byte d2 = 0;
                 // Desuni, Reprise, Aspiration and Froid travel as a single bit each. The client
                 // rebuilds fixed values from these bits (0.5, 1, 1, 0.5), not the server's values.
-                if (r.Desuni > 0) d2 |= 1;
-                if (r.Reprise > 0) d2 |= 2;
-                if (r.Rythme) d2 |= 4;
-                if (r.Aspiration > 0) d2 |= 8;
-                if (r.Froid > 0) d2 |= 16;
-                if (r.BienEchauffe) d2 |= 32;
-                if (r.Echauffe) d2 |= 64;
+                if (r.Desuni > 0) d2 |= EtatCoureur.Desuni;
+                if (r.Reprise > 0) d2 |= EtatCoureur.Reprise;
+                if (r.Rythme) d2 |= EtatCoureur.Rythme;
+                if (r.Aspiration > 0) d2 |= EtatCoureur.Aspiration;
+                if (r.Froid > 0) d2 |= EtatCoureur.Froid;
+                if (r.BienEchauffe) d2 |= EtatCoureur.BienEchauffe;
+                if (r.Echauffe) d2 |= EtatCoureur.Echauffe;
                 inst.Coureurs[i] = new EtatCoureur
                 {
                     X = (float)r.X,
@@ -401,13 +401,13 @@ namespace LanmeRex.Reseau
             r.Place = e.Place;
             r.Fini = e.Fini;
             r.LatCible = e.LatCible;
-            r.RetenirTenu = (e.Drapeaux & 1) != 0;
-            r.Abrite = (e.Drapeaux & 2) != 0;
-            r.NezAuVent = (e.Drapeaux & 4) != 0;
-            r.Enferme = (e.Drapeaux & 8) != 0;
-            r.Recupere = (e.Drapeaux & 16) != 0;
-            r.Disqualifie = (e.Drapeaux & 32) != 0;
-            r.Faute = (e.Drapeaux & 64) != 0 ? 1 : 0;
+            r.RetenirTenu = (e.Drapeaux & EtatCoureur.RetenirTenu) != 0;
+            r.Abrite = (e.Drapeaux & EtatCoureur.Abrite) != 0;
+            r.NezAuVent = (e.Drapeaux & EtatCoureur.NezAuVent) != 0;
+            r.Enferme = (e.Drapeaux & EtatCoureur.Enferme) != 0;
+            r.Recupere = (e.Drapeaux & EtatCoureur.Recupere) != 0;
+            r.Disqualifie = (e.Drapeaux & EtatCoureur.Disqualifie) != 0;
+            r.Faute = (e.Drapeaux & EtatCoureur.AuGalop) != 0 ? 1 : 0;
             r.Reserve = e.Reserve / 255.0 * 100.0;
             r.Fatigue = e.Fatigue / 255.0;
             r.FouleesGalop = e.Foulees / 20.0;
@@ -416,16 +416,16 @@ namespace LanmeRex.Reseau
             r.Contact = e.Contact / 255.0;
             r.Accrochages = e.Accrochages;
             r.Frottement = e.Frottement / 255.0 * 100.0;
-            r.EnEpaisseur = (e.Drapeaux & 128) != 0;
-            r.Desuni = (e.Drapeaux2 & 1) != 0 ? 0.5 : 0;
-            r.Reprise = (e.Drapeaux2 & 2) != 0 ? 1 : 0;
-            r.Rythme = (e.Drapeaux2 & 4) != 0;
-            r.Aspiration = (e.Drapeaux2 & 8) != 0 ? 1 : 0;
+            r.EnEpaisseur = (e.Drapeaux & EtatCoureur.EnEpaisseur) != 0;
+            r.Desuni = (e.Drapeaux2 & EtatCoureur.Desuni) != 0 ? 0.5 : 0;
+            r.Reprise = (e.Drapeaux2 & EtatCoureur.Reprise) != 0 ? 1 : 0;
+            r.Rythme = (e.Drapeaux2 & EtatCoureur.Rythme) != 0;
+            r.Aspiration = (e.Drapeaux2 & EtatCoureur.Aspiration) != 0 ? 1 : 0;
             r.Elan = e.Elan / 255.0;
             r.Chaleur = e.Chaleur / 255.0 * 100.0;
-            r.Froid = (e.Drapeaux2 & 16) != 0 ? 0.5 : 0;
-            r.BienEchauffe = (e.Drapeaux2 & 32) != 0;
-            r.Echauffe = (e.Drapeaux2 & 64) != 0;
+            r.Froid = (e.Drapeaux2 & EtatCoureur.Froid) != 0 ? 0.5 : 0;
+            r.BienEchauffe = (e.Drapeaux2 & EtatCoureur.BienEchauffe) != 0;
+            r.Echauffe = (e.Drapeaux2 & EtatCoureur.Echauffe) != 0;
         }
 
         public void Ecrire(BinaryWriter w)
@@ -550,7 +550,7 @@ namespace LanmeRex.Reseau
         /// <summary>Les caractères d'un code de réunion : ni I, ni O, ni 0, ni 1, qu'on confond.</summary>
         private const string Lettres = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         /// <summary>Un cheval tiré au sort par le serveur court sous ce numéro, avec son numéro du catalogue.</summary>
-        private const int ChevalDuCatalogue = 254;
+        private const int ChevalDuCatalogue = Catalogue.Index;
 
         /// <summary>Un joueur connecté, tel que son Bonjour l'a présenté.</summary>
         private sealed class Joueur

@@ -142,19 +142,19 @@ namespace LanmeRex.Simulation
                         // shrinks with the jockey's Main, for example 0.75 * 0.75 = 0.56 s for a
                         // normal break at Main 100.
                         if (r.RetenirTenu && r.TenuAuGalop >= facteurTenu) r.Faute = 0;
-                        r.FouleesGalop += dt * 2.3;
+                        r.FouleesGalop += dt * Coureur.FouleesParSeconde;
                         r.GalopDepuis += dt;
                         // A horse in a break first surges by 7% for 1.1 s, then drops to 58% of
                         // its speed.
-                        vitesse *= r.GalopDepuis < 1.1 ? 1.07 : 0.58;
+                        vitesse *= r.GalopDepuis < Coureur.DureeGalopEmballe ? 1.07 : 0.58;
                         // Un cheval au galop s'écarte vers l'extérieur.
                         r.LatCible = Borne(r.LatCible + dt * 0.55, 0.0, Piste.LatMax - 0.8);
                         r.RisqueFaute = 1.0;
                         // Disqualification checks run in order: too many galloping strides for the
                         // distance left, then any break within the last 200 m. Only if neither
                         // applies does the horse go back to trot, with a 2.5 s recovery penalty.
-                        if (r.FouleesGalop > Coureur.FouleesTolerees(Distance - r.X)) Disqualifier(r, 1);
-                        else if (Distance - r.X <= 200) Disqualifier(r, 2);
+                        if (r.FouleesGalop > Coureur.FouleesTolerees(Distance - r.X)) Disqualifier(r, Coureur.MotifGalopProlonge);
+                        else if (Distance - r.X <= Coureur.ZoneFinale) Disqualifier(r, Coureur.MotifGalopFinal);
                         else if (r.Faute <= 0) { r.Faute = 0; r.GalopDepuis = 0; r.Reprise = 2.5; }
                     }
                     else if (r.Desuni > 0)
@@ -183,7 +183,7 @@ namespace LanmeRex.Simulation
                         r.RisqueFaute = Math.Min(1.0, faute / (FauteBase * EchelleRisque));
                         // Danger maps a risk of 0.7–1.0 onto 0–1. The roll probability per step is
                         // faute * FauteDansLeRouge * min(1, 0.5 + danger) * dt.
-                        double danger = (r.RisqueFaute - 0.7) / (1.0 - 0.7);
+                        double danger = (r.RisqueFaute - Coureur.RisqueRouge) / (1.0 - Coureur.RisqueRouge);
                         if (danger > 0 && _rnd.NextDouble() < faute * FauteDansLeRouge * Math.Min(1.0, 0.5 + danger) * dt)
                         { r.Desuni = 0.6 + _rnd.NextDouble() * 0.7; r.Rattrapage = 0; r.TirageReaction = _rnd.NextDouble(); r.RisqueFaute = 1.0; }
                     }
@@ -262,7 +262,7 @@ namespace LanmeRex.Simulation
                 if (contact > 0.3) vitesse *= 1 - 0.06 * contact;
                 // Once friction reaches 100, the runner is disqualified with reason 4 and skips
                 // the rest of its step.
-                if (r.Frottement >= 100) { Disqualifier(r, 4); continue; }
+                if (r.Frottement >= 100) { Disqualifier(r, Coureur.MotifCasse); continue; }
 
                 if (Lancee && gros != null && contact > 0.35 && r.DepuisAccrochage > 2.5)
                 {
@@ -277,7 +277,7 @@ namespace LanmeRex.Simulation
                         if (Disc == Discipline.Trot && r.Faute <= 0 && _rnd.NextDouble() < 0.45)
                         {
                             r.Fautes++; r.GalopFranc = false; r.Faute = DureeGalop * (1 + 2.5 * _rnd.NextDouble());
-                            if (Distance - r.X <= 200) Disqualifier(r, 2);
+                            if (Distance - r.X <= Coureur.ZoneFinale) Disqualifier(r, Coureur.MotifGalopFinal);
                         }
                     }
                 }
@@ -463,7 +463,7 @@ namespace LanmeRex.Simulation
             // Break length is skewed toward short values by the 1.7 power, runs 3.5x longer for a
             // full gallop, and shrinks with mental strength and the jockey's Main.
             r.Faute = DureeGalop * (0.9 + 5.0 * Math.Pow(_rnd.NextDouble(), 1.7)) * (r.GalopFranc ? 3.5 : 1.0) * (1.25 - r.Stats.Mental / 100.0 * 0.5) * (1.2 - r.Jockey.Main / 100.0 * 0.4);
-            if (Distance - r.X <= 200) Disqualifier(r, 2);
+            if (Distance - r.X <= Coureur.ZoneFinale) Disqualifier(r, Coureur.MotifGalopFinal);
         }
 
         public static void Disqualifier(Coureur r, int motif)

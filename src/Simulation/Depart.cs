@@ -137,7 +137,7 @@ namespace LanmeRex.Simulation
                 r.V = V;
                 r.Faute = 0;
                 r.ModeCourse = Mode.Allure;
-                r.Allure = 2;
+                r.Allure = Allures.Train;
                 r.SurRegime = 0;
                 // Fault counts reset only on a fresh start, so they survive recalls and three
                 // faults can add up to a withdrawal.
@@ -393,7 +393,7 @@ namespace LanmeRex.Simulation
             string quoi = Volte
                 ? "Tout le monde revient : nouvelle volte, chacun reprend sa ligne."
                 : "La voiture regagne son point de départ, chacun reprend sa place.";
-            if (coupable.FautesDepart >= 3)
+            if (coupable.FautesDepart >= Coureur.ReprisesNonPartant)
             {
                 coupable.Disqualifie = true;
                 // A very large finishing value ranks the withdrawn horse behind every runner.

@@ -124,8 +124,8 @@ namespace LanmeRex.Simulation
             if (ferrure == Ferre)
             {
                 // ferré des 4 : aucun gain, aucun risque — on explique ce qu'un déferré aurait apporté
-                double gain = 72.0 * (1 - 1 / MultiplicateurVitesse(Ferre + 3, pieds, terrain, usure));
-                int risque = (int)Math.Round((MultiplicateurFaute(Ferre + 3, pieds, terrain) - 1) * 100);
+                double gain = 72.0 * (1 - 1 / MultiplicateurVitesse(DeferreDes4, pieds, terrain, usure));
+                int risque = (int)Math.Round((MultiplicateurFaute(DeferreDes4, pieds, terrain) - 1) * 100);
                 return "Ferré des 4 : ni gain ni risque. Déferré des 4 sur ce terrain " + NomsTerrain[Borne(terrain)]
                     + ", il " + Secondes(gain) + ", avec " + risque + " % de fautes en plus.";
             }

@@ -58,7 +58,7 @@ namespace LanmeRex.Simulation
         public SeanceCourse(ParametresSeance p, IList<EngageHumain> humains)
         {
             _rnd = p.Graine != 0 ? new Random(p.Graine) : new Random();
-            Lieu = Hippodrome.Par(p.Hippodrome) ?? Hippodrome.Par("Grand-Bois");
+            Lieu = Hippodrome.Par(p.Hippodrome) ?? Hippodrome.Par(Reunion.Hippodrome);
             Piste = Lieu.Construire();
             Piste.PoserDepart(p.Distance);
             Course = new Course(_rnd)
@@ -70,7 +70,7 @@ namespace LanmeRex.Simulation
                 Meteo = new Meteo
                 {
                     DrainTerrain = Ferrures.DrainTerrain(p.Terrain),
-                    Humide = p.Terrain >= 2,
+                    Humide = p.Terrain >= Ferrures.Lourd,
                     VentX = 1, VentY = 0, VentForce = 8
                 }
             };
@@ -171,8 +171,8 @@ namespace LanmeRex.Simulation
                         // The Cheval byte selects the source: 255 means a stable draw from
                         // GraineTirage, 254 a catalogue horse from the same seed, and anything
                         // else a stable index.
-                        ChevalEcurie ce = eh.Cheval == 255 ? Ecurie.Tirer(eh.GraineTirage)
-                            : eh.Cheval == 254 ? Catalogue.Cheval(eh.GraineTirage) : Ecurie.ParIndex(eh.Cheval);
+                        ChevalEcurie ce = eh.Cheval == Ecurie.IndexTirage ? Ecurie.Tirer(eh.GraineTirage)
+                            : eh.Cheval == Catalogue.Index ? Catalogue.Cheval(eh.GraineTirage) : Ecurie.ParIndex(eh.Cheval);
                         r.Stats = ce.Qualites; r.DistancePreferee = ce.DistancePreferee;
                         r.Paresseux = ce.Paresseux;
                         r.Fougueux = ce.Fougueux;
@@ -244,7 +244,7 @@ namespace LanmeRex.Simulation
             {
                 Commentaire(Ferrures.AnnoncesTerrain[Math.Max(0, Math.Min(3, p.Terrain))]);
                 foreach (Coureur h in _humains)
-                    if (h.Ferrure != 0) Dire("Vous courez " + Ferrures.Noms[h.Ferrure] + " sur terrain " + Ferrures.NomsTerrain[Math.Max(0, Math.Min(3, p.Terrain))] + (p.Terrain >= 2 ? " : gare à la faute !" : " : plus vite, mais attention à la faute."), h.Numero);
+                    if (h.Ferrure != Ferrures.Ferre) Dire("Vous courez " + Ferrures.Noms[h.Ferrure] + " sur terrain " + Ferrures.NomsTerrain[Math.Max(0, Math.Min(3, p.Terrain))] + (p.Terrain >= Ferrures.Lourd ? " : gare à la faute !" : " : plus vite, mais attention à la faute."), h.Numero);
             }
 
             // Disciplines without a start procedure skip warm-up and the start entirely, and are
@@ -364,7 +364,7 @@ namespace LanmeRex.Simulation
                     {
                         // Runners with three or more start faults are excluded here and from the
                         // post-race drift. The start procedure has its own messages.
-                        if (r.Disqualifie && r.FautesDepart < 3 && _disqualifiesDits.Add(r))
+                        if (r.Disqualifie && r.FautesDepart < Coureur.ReprisesNonPartant && _disqualifiesDits.Add(r))
                         {
                             string motif = Coureur.Motifs[Math.Max(0, Math.Min(Coureur.Motifs.Length - 1, r.MotifDisqualification))];
                             if (r.PiloteParLeJoueur) Dire("Disqualifié : " + motif + ".", r.Numero);
@@ -413,7 +413,7 @@ namespace LanmeRex.Simulation
                 default:
                     // Pose : chacun finit sa trajectoire en ralentissant.
                     foreach (Coureur r in Course.Coureurs)
-                        if (!r.Disqualifie || r.FautesDepart < 3)
+                        if (!r.Disqualifie || r.FautesDepart < Coureur.ReprisesNonPartant)
                         {
                             // After the finish, runners coast and slow by 2.5 m/s² down to a floor
                             // of 3 m/s.
@@ -449,7 +449,7 @@ namespace LanmeRex.Simulation
                 r.Chaleur = 15 + _rnd.NextDouble() * 10;
                 // Horses line up 7 m apart, starting 4 m behind the car.
                 r.X = Depart.CarX - 4 - a * 7;           // le lot se met au trot derriere le chariot
-                r.V = 3; r.Allure = 2;
+                r.V = 3; r.Allure = Allures.Train;
                 r.AllureEchauffement = -1;
                 a++;
             }
@@ -507,8 +507,8 @@ namespace LanmeRex.Simulation
             foreach (Coureur r in _humains)
             {
                 int pct = (int)Math.Round(r.Chaleur);
-                Dire(r.Chaleur < 55 ? "Échauffement trop léger (" + pct + " %) : votre cheval part froid, prudence au départ."
-                    : r.Chaleur <= 85 ? "Cheval bien échauffé (" + pct + " %) : il est prêt à courir."
+                Dire(r.Chaleur < Coureur.ChaleurIdealeMin ? "Échauffement trop léger (" + pct + " %) : votre cheval part froid, prudence au départ."
+                    : r.Chaleur <= Coureur.ChaleurIdealeMax ? "Cheval bien échauffé (" + pct + " %) : il est prêt à courir."
                     : "Échauffement trop poussé (" + pct + " %) : il est nerveux et a laissé du souffle.", r.Numero);
             }
             // The start is reset because warm-up moved every horse and Messages were cleared when
@@ -525,10 +525,10 @@ namespace LanmeRex.Simulation
                 {
                     // Cold grows linearly below 55 and saturates at 15. For example, Chaleur 35
                     // gives 0.5.
-                    r.Froid = r.Chaleur < 55 ? Math.Min(1, (55 - r.Chaleur) / 40) : 0;
-                    r.BienEchauffe = r.Chaleur >= 55 && r.Chaleur <= 85;
+                    r.Froid = r.Chaleur < Coureur.ChaleurIdealeMin ? Math.Min(1, (Coureur.ChaleurIdealeMin - r.Chaleur) / 40) : 0;
+                    r.BienEchauffe = r.Chaleur >= Coureur.ChaleurIdealeMin && r.Chaleur <= Coureur.ChaleurIdealeMax;
                     if (r.BienEchauffe) r.Moral = Math.Min(100, r.Moral + 6);
-                    else if (r.Chaleur > 85) r.Moral = Math.Max(5, r.Moral - 4 - (r.Chaleur - 85) * 0.3);
+                    else if (r.Chaleur > Coureur.ChaleurIdealeMax) r.Moral = Math.Max(5, r.Moral - 4 - (r.Chaleur - Coureur.ChaleurIdealeMax) * 0.3);
                 }
         }
 
@@ -588,7 +588,7 @@ namespace LanmeRex.Simulation
                 }
             }
             foreach (Coureur r in c.Coureurs)
-                if (r.Disqualifie && r.FautesDepart < 3 && !_daiDits.Contains(r) && now - _dernierCommentaire > 1.5)
+                if (r.Disqualifie && r.FautesDepart < Coureur.ReprisesNonPartant && !_daiDits.Contains(r) && now - _dernierCommentaire > 1.5)
                 { _daiDits.Add(r); Commentaire(Nom(r) + " est disqualifié."); }
 
             // A new leader is only named after holding the lead for 1.5 s, so brief swaps are not
