@@ -4,7 +4,7 @@ using LanmeRex.Simulation;
 
 namespace LanmeRex.Jeu
 {
-    // Habille le cheval du harnachement de course (v0.44), sans toucher au
+    // Habille le cheval du harnachement de course, sans toucher au
     // modèle du cheval ni à ses animations.
     //
     // Les os du rig sont animés à CHAQUE image : chaque pièce est posée en

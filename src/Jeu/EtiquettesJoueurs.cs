@@ -7,7 +7,7 @@ using Course = LanmeRex.Simulation.Course;
 
 namespace LanmeRex.Jeu
 {
-    // Pseudo des autres joueurs au-dessus de leur cheval (v0.38). Un Canvas
+    // Pseudo des autres joueurs au-dessus de leur cheval. Un Canvas
     // Screen Space - Overlay ; chaque étiquette est replacée sur le cheval
     // chaque image en LateUpdate, après les caméras, pour suivre la même
     // image de la même caméra sans trembler.
@@ -24,7 +24,7 @@ namespace LanmeRex.Jeu
         private Course _courseConnue;
         private Camera _camera;
 
-        // Bulles d'émoji au-dessus d'un cheval (v0.53) : gardées à part des
+        // Bulles d'émoji au-dessus d'un cheval : gardées à part des
         // étiquettes, qui sont reconstruites quand la course change.
         private readonly List<Bulle> _bulles = new();
 

@@ -6,7 +6,7 @@ namespace LanmeRex.Jeu
     // sinon une forme dessinée une fois à partir de capsules.
     public static class FormeMain
     {
-        // Photo (v0.62) détourée, fond transparent, chargée depuis les
+        // Photo détourée, fond transparent, chargée depuis les
         // ressources ; si elle manque, la forme dessinée ci-dessous sert.
         public static bool EstPhoto => Main != null && _photo;
         private static Sprite _main;
@@ -92,7 +92,7 @@ namespace LanmeRex.Jeu
             return d;
         }
 
-        // Relief (v0.69) : bord assombri, creux entre les doigts et sous le
+        // Relief : bord assombri, creux entre les doigts et sous le
         // pouce, pouce et jointures éclairés.
         private static float Relief(Vector2 p, float d)
         {

@@ -287,7 +287,7 @@ namespace LanmeRex.Jeu
         }
 
         // Les chevaux se choisissent par spécialité : le catalogue est plat et ordonné,
-        // une entrée par trotteur (v4.1.09). Le dernier bouton tire un trotteur au hasard.
+        // une entrée par trotteur. Le dernier bouton tire un trotteur au hasard.
         private int[] ChevauxDeLaFamille()
         {
             // Any index past the real specialties means the random draw, whose list holds just
@@ -323,7 +323,7 @@ namespace LanmeRex.Jeu
         }
 
         // Sur téléphone, l'écurie alterne entre la liste des chevaux et la fiche
-        // du cheval qu'on regarde : chaque chose à sa page (v4.1.08).
+        // du cheval qu'on regarde : chaque chose à sa page.
         private void MontrerListeEcurie()
         {
             PoserFicheAuDoigt();
