@@ -542,7 +542,7 @@ namespace LanmeRex.Jeu
                 }
             }
             // When every index is apart no run has a start, so the whole lap is one run.
-            if (res.Count == 0 && n > 0 && Array.TrueForAll(horsPelouse, h => h))
+            if (n > 0 && Array.TrueForAll(horsPelouse, h => h))
             {
                 res.Add((0, n));
             }

@@ -99,7 +99,7 @@ namespace LanmeRex.Reseau
             string b = Raccourcir(mot, 1);
             // No letter repeats at all, so neither reduced form can differ from the word already
             // tested.
-            if (a == mot && b == mot) return false;
+            if (b == mot) return false;
             return Mots.Contains(a) || Mots.Contains(b) || Pluriel(a) || Pluriel(b);
         }
 
