@@ -102,12 +102,12 @@ namespace LanmeRex.Jeu
 
         public void MontrerSprint(float cadence, bool attaque)
         {
-            if (_sprintBarre == null) return;
-            // The bar eases toward its target at 3 units per second of unscaled time, so a full
-            // bar empties in about a third of a second. Outside an attack the target is 0 whatever
-            // cadence is reported.
+            // The shown cadence eases toward its target at 3 units per second of unscaled time, so
+            // a full bar empties in about a third of a second. Outside an attack the target is 0
+            // whatever cadence is reported. The cadence ring reads it even without the bar.
             _sprintVu = Mathf.MoveTowards(_sprintVu, attaque ? Mathf.Clamp01(cadence) : 0f,
                 Time.unscaledDeltaTime * 3f);
+            if (_sprintBarre == null) return;
             // The right edge runs from 6 % of the width at rest to 94 % at full cadence. For
             // example, 0.5 puts it at 0.06 + 0.44 = 0.50.
             _sprintBarre.rectTransform.anchorMax = new Vector2(0.06f + 0.88f * _sprintVu, 0f);

@@ -164,6 +164,21 @@ namespace LanmeRex.Tests
         }
 
         [Fact]
+        public void AuDoigtLAttaqueTapeeViteRemplitLAnneauDeLaCadence()
+        {
+            LanmeRex.Jeu.Ecran.ForceTactile = true;
+            try
+            {
+                CourseJeu course = Partir();
+                JusquAuLacher(course);
+                for (int i = 0; i < 9; i++) { JeuDemarre.Console("clic ATTAQUE"); Lecteur.Trames(2); }
+                Lecteur.Secondes(0.3f);
+                Assert.Contains("À FOND !", Texte());
+            }
+            finally { LanmeRex.Jeu.Ecran.ForceTactile = null; }
+        }
+
+        [Fact]
         public void LArriveeInscritLeResultatUneFoisParCourseEtMenuOuEchapRamenentAuMenu()
         {
             CourseJeu course = Partir();
